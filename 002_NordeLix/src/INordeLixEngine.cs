@@ -108,9 +108,6 @@ public interface INordeLixEngineDelegate
 
     void UserJoined(INordeLixEngine engine, User user) { }
 
-    /// <summary>
-    /// The callback gets a leave reason, while UserLeftEvent carries only the uid.
-    /// </summary>
     void UserLeft(INordeLixEngine engine, uint uid, UserLeftReason reason) { }
 
     void DidError(INordeLixEngine engine, NordeLixError error) { }

@@ -5,38 +5,16 @@ using System.Threading.Channels;
 namespace NordeLix;
 
 /// <summary>
-/// 引擎 → 业务层事件(对应 Swift 的 INordeLixEngineDelegate 回调;Windows WPF 用 SynchronizationContext
-/// 由 UI 侧自行编组,引擎本身不碰 UI 线程)。
-/// </summary>
-public abstract record NordeLixEvent;
-
-/// <summary>
 /// Raised on join with the room id, uid and role that DidJoin also reports.
 /// </summary>
 public sealed record ConnectedEvent(string RoomId, uint Uid, Role Role) : NordeLixEvent;
 
-public sealed record UserJoinedEvent(User User) : NordeLixEvent;
-
-public sealed record UserLeftEvent(uint Uid) : NordeLixEvent;
-
 public sealed record EngineErrorEvent(NordeLixError Error) : NordeLixEvent;
-
-/// <summary>
-/// Reconnecting and Rejoined events carry no elapsed count, unlike their delegate callbacks.
-/// </summary>
-public sealed record ReconnectingEvent(string RoomId, uint Uid) : NordeLixEvent;
-
-public sealed record RejoinedEvent(string RoomId, uint Uid) : NordeLixEvent;
 
 /// <summary>
 /// Keeps one availability flag where the delegate callback takes a state and a reason.
 /// </summary>
 public sealed record RemoteVideoStateEvent(uint Uid, bool Available) : NordeLixEvent;
-
-/// <summary>
-/// Tx and Rx are the send and receive quality reported for the given uid.
-/// </summary>
-public sealed record NetworkQualityEvent(uint Uid, NetworkQuality Tx, NetworkQuality Rx) : NordeLixEvent;
 
 /// <summary>
 /// Only an errored flag is kept; the delegate's int reason is not carried here.
@@ -46,8 +24,6 @@ public sealed record LocalAudioStateEvent(bool Errored) : NordeLixEvent;
 public sealed record LocalVideoStateEvent(bool Errored) : NordeLixEvent;
 
 public sealed record ChatEvent(Message Message) : NordeLixEvent;
-
-public sealed record HandSignalEvent(uint Uid, HandSignal Signal) : NordeLixEvent;
 
 public sealed record ClassEndedEvent(uint Uid) : NordeLixEvent;
 

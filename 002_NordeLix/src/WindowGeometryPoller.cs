@@ -28,7 +28,8 @@ public sealed class WindowGeometryPoller : IDisposable
     {
         if (!Win32.IsWindow(_hwnd)) { ReportMissing(); return; }
         if (Win32.IsIconic(_hwnd)) { ReportMissing(); return; }
-        if (!Win32.GetWindowRect(_hwnd, out var rect)) { ReportMissing(); return; }
+        var rect = default(Win32.RECT);
+        if (!Win32.GetWindowRect(_hwnd, ref rect)) { ReportMissing(); return; }
 
         // 宽高 < 16(MIN_CAPTURE_DIM) 纯噪声 + 位置 <= -30000 疑似最小化/变换态
         if (rect.Width <= 0 || rect.Height <= 0

@@ -14,7 +14,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using FFmpeg.AutoGen;
 using NordeLix;
-using NordeLix.FfmpegCodec;
+using static NordeLix.FfmpegCodec;
 
 namespace BrivoDor.Meeting;
 

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
 using NordeLix;
-using NordeLix.FfmpegCodec;
+using static NordeLix.FfmpegCodec;
 
 namespace BrivoDor.Meeting
 {

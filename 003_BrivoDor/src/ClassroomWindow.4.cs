@@ -328,11 +328,6 @@ namespace BrivoDor
         {
         }
 
-        /// <summary>
-        /// Whether the chat panel is open. While false, each incoming message sets the unread
-        /// badge.
-        /// </summary>
-        private bool _chatPanelVisible = false;
 
         public void ChatMessage(INordeLixEngine engine, Message message)
         {

@@ -241,43 +241,6 @@ public partial class ClassroomWindow : Window, INordeLixEngineDelegate, IScreenS
     private uint _remoteBindRetryUid; // 重试对象；跟 _remoteUid 比对防旧重试覆盖
     private Func<nint>? _remoteBindRetryProvider;
 
-    // ── 界面元素 ──
-    internal RoomTopBar TopBar;
-    /// <summary>
-    /// In WireClassroomShell, its first child is taken out and set as the stage's extra content.
-    /// Any later children stay here.
-    /// </summary>
-    internal Grid ClassStageStaging;
-    internal Grid ContentGrid;
-    internal Grid RemoteScreenArea;
-    internal Grid ParticipantShareOverlay;
-    internal Border ParticipantShareFullscreenBadge;
-    internal Button ParticipantShareFullscreenExit;
-    internal TextBlock ParticipantSharePausedHint;
-    internal Border ParticipantShareErrorBox;
-    internal TextBlock ParticipantShareErrorHint;
-    internal Grid DualVideoPanel;
-    internal Border VideoOverlayGlass;
-    internal Border ParticipantVideosGrip;
-    internal TextBlock VideoOverlayCount;
-    internal MicSpeakingBadge ParticipantVideosMic;
-    internal Button ParticipantVideosToggleButton;
-    internal Grid RemoteVideoTile;
-    internal HwndHostVideoView RemoteVideoHost;
-    internal AvatarPlaceholderControl RemoteCameraOffOverlay;
-    internal AvatarPlaceholderControl RemoteWaitingOverlay;
-    internal AvatarPlaceholderControl RemoteLeftOverlay;
-    internal Grid LocalVideoTile;
-    internal HwndHostVideoView LocalVideoHost;
-    internal AvatarPlaceholderControl LocalCameraOffOverlay;
-    internal Border ParticipantVideosCapsule;
-    internal TextBlock VideoCapsuleCount;
-    internal StackPanel VideoCapsuleAvatars;
-    internal Button ParticipantVideosExpandButton;
-    internal AnnotationToolbarControl AnnotationToolbar;
-    internal Border DockScrim;
-    internal RoomStage Stage;
-    internal RoomSidePanel SidePanel;
 
     // ── 顶栏 / 底栏元素别名 ──
     private TextBlock ClassTitleLabel => TopBar.ClassTitleLabel;

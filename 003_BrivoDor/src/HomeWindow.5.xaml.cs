@@ -39,10 +39,6 @@ namespace BrivoDor
         /// </summary>
         private static readonly Regex BareCodeRe = new(@"^[0-9A-Za-z]{8}$", RegexOptions.Compiled);
 
-        /// <summary>
-        /// Groups the controls of one home tile: host button, square border, icon and caption.
-        /// </summary>
-        private sealed record HomeTileVisual(Button Host, Border Square, InClassIcon Icon, TextBlock Label);
 
         public sealed class ScheduleItem
         {

@@ -47,7 +47,6 @@ public partial class HomeWindow : Window
     /// </summary>
     private readonly Task _videoConfigTask = Task.CompletedTask;
 
-    private readonly List<HomeTileVisual> _tiles = new();
     private bool _joining;
     // 回放加载是否正在进行(防重入)
     private bool _replayBusy;
@@ -85,14 +84,10 @@ public partial class HomeWindow : Window
     private bool _replayRetryAfterBusy;
     // 隐私政策版本号,仅用于显示
     private string _policyVersion = "";
-    private HomePage _page;
-    // 阻止 RadioButton / Tab 选中切换反向触发 Checked 处理
-    private bool _syncingNav;
     private bool _previewLoggedIn;
     private string _previewName = "";
     private ClassroomWindow? _classroom;
     private bool _quickMeetingBusy;
-    private bool _bookMeetingOpen;
     private Button? QuickMeetingButton;
     private TextBlock? QuickMeetingText;
     private Button? BookMeetingButton;
@@ -116,8 +111,6 @@ public partial class HomeWindow : Window
     private Task? _businessLoadTask;
     // 启动时被登录门挡下的深链:(是否会议号, 码),登录成功后重放
     private readonly List<(bool, string)> _pendingGatedLaunches = new();
-    private double _lastLayoutWidth = -1;
-    private double _lastLayoutHeight = -1;
     private HomeSettingsWindow? _settingsWindow;
 
     public HomeWindow()

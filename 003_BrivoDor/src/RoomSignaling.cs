@@ -176,7 +176,7 @@ public static class RoomSignaling
     /// A throwing publish marks only that packet false and never aborts the other.
     /// </summary>
     public static async Task<Delivery> SendAsync(
-        Room room,
+        LiveKit.Rtc.Room room,
         string eventName,
         string kind,
         string dataJson,

@@ -38,10 +38,10 @@ public sealed class MeetingScreenCapture : IDisposable
         try
         {
             // 优先用选择器给的 GraphicsCaptureItem，其次按窗口或显示器句柄创建；都没有才落回整屏
-            Windows.Graphics.Capture.GraphicsCaptureItem item;
+            global::Windows.Graphics.Capture.GraphicsCaptureItem item;
             int width;
             int height;
-            if (target.Item is Windows.Graphics.Capture.GraphicsCaptureItem picked)
+            if (target.Item is global::Windows.Graphics.Capture.GraphicsCaptureItem picked)
             {
                 SourceTitle = target.Title;
                 item = picked;

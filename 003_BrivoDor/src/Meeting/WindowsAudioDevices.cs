@@ -235,7 +235,7 @@ internal static class WindowsAudioDevices
         // silently missing.
         var all = EnumerateRaw(DeviceType.Microphone);
         if (all.Count == 0) return null;
-        foreach (var role in new[] { Windows.Media.Devices.AudioDeviceRole.Communications, Windows.Media.Devices.AudioDeviceRole.Default })
+        foreach (var role in new[] { global::Windows.Media.Devices.AudioDeviceRole.Communications, global::Windows.Media.Devices.AudioDeviceRole.Default })
         {
             var id = DefaultCaptureId(role);
             // An empty id, meaning none or a read failure, moves on to the next role.
@@ -260,11 +260,11 @@ internal static class WindowsAudioDevices
     /// <summary>
     /// Folds both a null id and an exception into "", so callers only need to test for empty.
     /// </summary>
-    private static string DefaultCaptureId(Windows.Media.Devices.AudioDeviceRole role)
+    private static string DefaultCaptureId(global::Windows.Media.Devices.AudioDeviceRole role)
     {
         try
         {
-            return Windows.Media.Devices.MediaDevice.GetDefaultAudioCaptureId(role) ?? "";
+            return global::Windows.Media.Devices.MediaDevice.GetDefaultAudioCaptureId(role) ?? "";
         }
         catch (Exception ex)
         {

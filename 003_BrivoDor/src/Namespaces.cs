@@ -1,4 +1,4 @@
-// Namespaces that the application's files import; their types are declared where they are used.
+// Namespaces that the application's files import and nobody declared; they hold no types yet.
 namespace BrivoDor.AI { }
 namespace BrivoDor.Bridges { }
 namespace BrivoDor.Chat { }

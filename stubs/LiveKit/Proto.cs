@@ -42,7 +42,8 @@ namespace LiveKit.Proto
 
     public sealed class FfiOwnedHandle { public ulong Id { get; set; } }
 
-    public sealed class ApmProcessStreamRequest
+    /// <summary>One 10 ms block of 16-bit PCM at DataPtr for the echo canceller.</summary>
+    public abstract class ApmStreamRequest
     {
         public ulong ApmHandle { get; set; }
         public ulong DataPtr { get; set; }
@@ -51,14 +52,9 @@ namespace LiveKit.Proto
         public uint NumChannels { get; set; }
     }
 
-    public sealed class ApmProcessReverseStreamRequest
-    {
-        public ulong ApmHandle { get; set; }
-        public ulong DataPtr { get; set; }
-        public uint Size { get; set; }
-        public uint SampleRate { get; set; }
-        public uint NumChannels { get; set; }
-    }
+    public sealed class ApmProcessStreamRequest : ApmStreamRequest { }
+
+    public sealed class ApmProcessReverseStreamRequest : ApmStreamRequest { }
 
     public sealed class ApmStreamResponse { public string? Error { get; set; } }
 

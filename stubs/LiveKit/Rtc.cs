@@ -294,7 +294,7 @@ namespace LiveKit.Rtc
 
         public void CaptureFrame(AudioFrame frame)
         {
-            if (frame.SampleRate != SampleRate && frame.SampleRate <= 0) throw new ArgumentException("bad sample rate");
+            if (frame.SampleRate <= 0) throw new ArgumentException("bad sample rate");
             CapturedSamples += frame.SamplesPerChannel;
         }
 
@@ -350,23 +350,22 @@ namespace LiveKit.Rtc
 
     public readonly record struct AudioFrameEvent(AudioFrame Frame);
 
-    public sealed class VideoStream : IDisposable
+    /// <summary>Reads the frames of one kind that arrive on a remote track.</summary>
+    public abstract class FrameStream<TEvent> : IDisposable where TEvent : struct
     {
         private readonly RemoteTrack _track;
         private readonly CancellationTokenSource _disposed = new();
 
-        private VideoStream(RemoteTrack track) => _track = track;
-
-        public static VideoStream FromTrack(RemoteTrack track, VideoBufferType format, int capacity) => new(track);
+        private protected FrameStream(RemoteTrack track) => _track = track;
 
         /// <summary>Waits for the next frame; null once the stream is disposed.</summary>
-        public async ValueTask<VideoFrameEvent?> ReadAsync(CancellationToken cancellationToken)
+        public async ValueTask<TEvent?> ReadAsync(CancellationToken cancellationToken)
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _disposed.Token);
             try
             {
                 while (true)
-                    if (await _track.Frames.Reader.ReadAsync(linked.Token).ConfigureAwait(false) is VideoFrameEvent ev) return ev;
+                    if (await _track.Frames.Reader.ReadAsync(linked.Token).ConfigureAwait(false) is TEvent ev) return ev;
             }
             catch (OperationCanceledException) when (_disposed.IsCancellationRequested) { return null; }
         }
@@ -374,28 +373,19 @@ namespace LiveKit.Rtc
         public void Dispose() => _disposed.Cancel();
     }
 
-    public sealed class AudioStream : IDisposable
+    public sealed class VideoStream : FrameStream<VideoFrameEvent>
     {
-        private readonly RemoteTrack _track;
-        private readonly CancellationTokenSource _disposed = new();
+        private VideoStream(RemoteTrack track) : base(track) { }
 
-        private AudioStream(RemoteTrack track) => _track = track;
+        public static VideoStream FromTrack(RemoteTrack track, VideoBufferType format, int capacity) => new(track);
+    }
+
+    public sealed class AudioStream : FrameStream<AudioFrameEvent>
+    {
+        private AudioStream(RemoteTrack track) : base(track) { }
 
         public static AudioStream FromTrack(RemoteTrack track, uint sampleRate, uint channels, object? options,
             int capacity, object? noiseCancellation, object? userData) => new(track);
-
-        public async ValueTask<AudioFrameEvent?> ReadAsync(CancellationToken cancellationToken)
-        {
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _disposed.Token);
-            try
-            {
-                while (true)
-                    if (await _track.Frames.Reader.ReadAsync(linked.Token).ConfigureAwait(false) is AudioFrameEvent ev) return ev;
-            }
-            catch (OperationCanceledException) when (_disposed.IsCancellationRequested) { return null; }
-        }
-
-        public void Dispose() => _disposed.Cancel();
     }
 
     public interface IAudioStreamSource

@@ -59,36 +59,6 @@ public static class KeyCenter
     public const string AppVersion = "0.3.64";
 }
 
-/// <summary>回放纪要的处理状态。</summary>
-public enum ReplayMinutesState
-{
-    /// <summary>纪要已生成。</summary>
-    Ready,
-    /// <summary>处理中。</summary>
-    Pending,
-    /// <summary>转写失败。</summary>
-    Failed,
-    /// <summary>本场跳过纪要。</summary>
-    Skipped,
-    /// <summary>未知 / 尚未加载。</summary>
-    None,
-}
-
-/// <summary>
-/// Block categories for parsed markdown; list blocks cover both ordered and unordered lists.
-/// </summary>
-public enum MdBlockKind
-{
-    /// <summary>Heading 1..6。</summary>
-    Heading,
-    /// <summary>一段正文。</summary>
-    Paragraph,
-    /// <summary>无序 / 有序列表。</summary>
-    List,
-    /// <summary>表格。</summary>
-    Table,
-}
-
 public enum VideoPointerKind
 {
     Wheel,

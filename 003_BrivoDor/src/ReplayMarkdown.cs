@@ -267,3 +267,18 @@ public static class ReplayMarkdown
         return trimmed.Split('|').Select(cell => cell.Trim()).ToList();
     }
 }
+
+/// <summary>
+/// Block categories for parsed markdown; list blocks cover both ordered and unordered lists.
+/// </summary>
+public enum MdBlockKind
+{
+    /// <summary>Heading 1..6。</summary>
+    Heading,
+    /// <summary>一段正文。</summary>
+    Paragraph,
+    /// <summary>无序 / 有序列表。</summary>
+    List,
+    /// <summary>表格。</summary>
+    Table,
+}

@@ -25,3 +25,18 @@ public sealed class ReplayInfoRow
     public string Key { get; }
     public string Value { get; }
 }
+
+/// <summary>回放纪要的处理状态。</summary>
+public enum ReplayMinutesState
+{
+    /// <summary>纪要已生成。</summary>
+    Ready,
+    /// <summary>处理中。</summary>
+    Pending,
+    /// <summary>转写失败。</summary>
+    Failed,
+    /// <summary>本场跳过纪要。</summary>
+    Skipped,
+    /// <summary>未知 / 尚未加载。</summary>
+    None,
+}

@@ -233,3 +233,118 @@ public sealed class RailsGeometry {
     }
 
 }
+
+// MARK: - 状态层
+
+/// <summary>单段的运行态快照。</summary>
+public sealed class SegRuntime
+{
+    /// <summary>
+    /// Stores ReplayTimelineLogic.RelMs of the segment's offset and end against zeroAtMs. Both are
+    /// computed once here, while the public fields below change during playback.
+    /// </summary>
+    public SegRuntime(ReplaySegment seg, long zeroAtMs)
+    {
+        Seg = seg;
+        ZeroAtMs = zeroAtMs;
+        OffsetMs = ReplayTimelineLogic.RelMs(seg.OffsetMs, zeroAtMs);
+        EndMs = ReplayTimelineLogic.RelMs(seg.EndMs, zeroAtMs);
+    }
+
+    public ReplaySegment Seg { get; }
+    public long ZeroAtMs { get; }
+    public long? OffsetMs { get; }
+    public long? EndMs { get; }
+
+    public string Participant => Seg.Participant;
+    public string Source => Seg.Source;
+    public string Key => Seg.Key;
+
+    /// <summary>段本身或任一码流档可播。</summary>
+    public bool Playable => Seg.Playable || Seg.Variants.Exists(v => v.Playable);
+
+    /// <summary>来源不是进房记录、帧清单或录制起点的段算估算段。</summary>
+    public bool Estimated => Source.Length > 0 && Source != "presence" && Source != "manifest" && Source != "recStart";
+
+    /// <summary>段媒体时间。</summary>
+    public long MediaMs;
+
+    /// <summary>音轨自己的位置(分轨音频段)。</summary>
+    public long AudioMs;
+
+    public long? StartMs;
+
+    public bool HeadAligned;
+    public bool TailAligned;
+    public bool Failed;
+
+    /// <summary>当前选中的码流档;null = 服务端默认。</summary>
+    public string? PickedKind;
+
+    public long? AnchorRecStartMs;
+
+    /// <summary>当前实际播的 URL / 音频 URL。</summary>
+    public string ActiveUrl = "";
+
+    public string ActiveAudioUrl = "";
+}
+
+/// <summary>一格的运行态。</summary>
+public sealed class TileRuntime
+{
+    public TileRuntime(ReplayTile tile, long zeroAtMs)
+    {
+        Tile = tile;
+        // Each segment gets its own SegRuntime built with the same zero moment as the tile.
+        Segments = tile.Segments.ConvertAll(s => new SegRuntime(s, zeroAtMs));
+    }
+
+    public ReplayTile Tile { get; }
+    public List<SegRuntime> Segments { get; }
+    public string Role => Tile.Role;
+    public string Label => Tile.Label;
+
+    /// <summary>任一段可播。</summary>
+    public bool HasPlayable => Segments.Exists(s => s.Playable);
+
+    /// <summary>
+    /// Starts at -1, the same no-selection value that SegmentPick.Index uses.
+    /// </summary>
+    public int ActiveIndex = -1;
+}
+
+/// <summary>`pickActiveSegment` 的结果。</summary>
+public sealed class SegmentPick
+{
+    public SegRuntime? Segment;
+    public SegRuntime? Next;
+    public SegRuntime? Previous;
+    public int Index = -1;
+}
+
+/// <summary>`reconcileTile` 的一档:既是决策结果,也是执行载体。</summary>
+public abstract class SyncAction
+{
+    /// <summary>
+    /// Ok has no fields, so a single shared instance serves every no-op result.
+    /// </summary>
+    public static readonly Ok OkAction = new();
+
+    public sealed class Ok : SyncAction
+    {
+    }
+
+    public sealed class Seek : SyncAction
+    {
+        public long ToMs;
+    }
+
+    public sealed class Nudge : SyncAction
+    {
+        public float Speed;
+    }
+
+    public sealed class WaitPrepared : SyncAction
+    {
+    }
+}

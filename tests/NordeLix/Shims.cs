@@ -13,3 +13,4 @@ public static class UiThread
 {
     public static void Post(Action action) => action();
 }
+

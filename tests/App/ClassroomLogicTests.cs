@@ -1,0 +1,51 @@
+using BrivoDor;
+using BrivoDor.Overlay;
+using Xunit;
+using static BrivoDor.ShareTargetMatch;
+
+namespace BrivoDor.Tests.App;
+
+public class ClassroomLogicTests
+{
+    [Fact]
+    public void ShareTargetPrefersTitledWindowThenSoleDisplay()
+    {
+        var displays = new[] { new DisplayCandidate(7, 1920, 1080), new DisplayCandidate(8, 1280, 720) };
+        var windows = new[] { new WindowCandidate(1, "Doc", 800, 600), new WindowCandidate(2, "Doc", 1280, 720) };
+        Assert.Equal(new Result(TargetKind.Window, 2, 0, "Doc"), Resolve("Doc", 1280, 720, displays, windows));
+        Assert.Equal(new Result(TargetKind.Window, 1, 0, "Doc"), Resolve("Doc", 1, 1, displays, windows));
+        Assert.Equal(new Result(TargetKind.Display, 0, 7, ""), Resolve("Screen 1", 1920, 1080, displays, windows));
+        var twin = new[] { new DisplayCandidate(7, 1920, 1080), new DisplayCandidate(9, 1920, 1080) };
+        Assert.Equal(TargetKind.Unresolved, Resolve("Screen 1", 1920, 1080, twin, windows).Kind);
+        Assert.Equal(TargetKind.Unresolved, Resolve("x", 1, 1, Array.Empty<DisplayCandidate>(), new[] { new WindowCandidate(0, "x", 1, 1) }).Kind);
+
+        Assert.Equal((true, true), ShareCapturePolicy.For(false, false, false, false));
+        Assert.Equal((true, true), ShareCapturePolicy.For(true, true, false, false));
+        Assert.Equal((false, false), ShareCapturePolicy.For(true, false, false, true));
+        Assert.Equal((false, false), ShareCapturePolicy.For(true, true, false, true));
+    }
+
+    [Fact]
+    public void NetworkBannerShowsAfterSustainedPoorAndHidesAfterSustainedGood()
+    {
+        var m = new LocalNetworkQualityMonitor();
+        m.OnQuality(true, 0);
+        Assert.False(m.Tick(4_999));
+        Assert.True(m.Tick(5_000));
+        m.OnQuality(false, 6_000);
+        m.OnQuality(true, 7_000);
+        m.OnQuality(false, 8_000);
+        Assert.True(m.Tick(15_999));
+        Assert.False(m.Tick(16_000));
+        Assert.True(LocalNetworkQualityMonitor.IsLocalParticipant(5, 0, 5));
+        Assert.False(LocalNetworkQualityMonitor.IsLocalParticipant(5, 6, 5));
+    }
+
+    [Fact]
+    public void UnknownVirtualBackgroundFallsBackToOff()
+    {
+        Assert.Equal("blur-light", VirtualBackgroundPrefs.Normalize("blur-light"));
+        Assert.Equal(VirtualBackgroundPrefs.OffId, VirtualBackgroundPrefs.Normalize("Blur-Light"));
+        Assert.Equal(VirtualBackgroundPrefs.OffId, VirtualBackgroundPrefs.Normalize(null));
+    }
+}

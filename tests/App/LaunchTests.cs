@@ -1,0 +1,64 @@
+using BrivoDor;
+using Xunit;
+
+namespace BrivoDor.Tests.App;
+
+public class LaunchTests
+{
+    [Fact]
+    public void SecondLaunchArgumentsRouteToTheRunningInstance()
+    {
+        LaunchArgs.Parse(new[] { "nordelix://AB12cd34", "https://h.example/m/123456789", "https://h.example/replay/123456789/" });
+        Assert.Equal("AB12cd34", LaunchArgs.ShortCode);
+        Assert.Equal("123456789", LaunchArgs.MeetingNo);
+        Assert.Equal("https://h.example/replay/123456789", LaunchArgs.ReplayUrl);
+        Assert.False(LaunchArgs.SkipUpdateCheck);
+
+        Assert.Equal(LaunchRouting.Action.JoinInExistingUi, LaunchRouting.Decide(LaunchRouting.UiState.Ui, LaunchRouting.Request.DeepLink));
+        Assert.Equal(LaunchRouting.Action.OpenMeetingInExistingUi, LaunchRouting.Decide(LaunchRouting.UiState.Ui, LaunchRouting.Request.MeetingDeepLink));
+        Assert.Equal(LaunchRouting.Action.OpenReplayInBrowser, LaunchRouting.Decide(LaunchRouting.UiState.Ui, LaunchRouting.Request.ReplayDeepLink));
+        Assert.Equal(LaunchRouting.Action.BringExistingUiToFront, LaunchRouting.Decide(LaunchRouting.UiState.Ui, LaunchRouting.Request.Plain));
+        Assert.Equal(LaunchRouting.Action.ReportShuttingDown, LaunchRouting.Decide(LaunchRouting.UiState.ShuttingDown, LaunchRouting.Request.DeepLink));
+    }
+
+    [Fact]
+    public void SwitchesAndValuesAreReadCaseInsensitively()
+    {
+        LaunchArgs.Parse(new[] { "-ROOMID", "r1", "-crashUploadBase", "http://127.0.0.1:1", "-uiPreview" });
+        Assert.Equal("r1", LaunchArgs.RoomId);
+        Assert.Equal("http://127.0.0.1:1", LaunchArgs.CrashUploadBase);
+        Assert.True(LaunchArgs.UiPreview);
+        Assert.True(LaunchArgs.SkipUpdateCheck);
+        LaunchArgs.Parse(new[] { "-roomId" });
+        Assert.Null(LaunchArgs.RoomId);
+    }
+
+    [Fact]
+    public void ClassCodeIsNotTakenFromMeetingOrReplayLinks()
+    {
+        Assert.Null(LaunchArgs.TryExtractCode("https://h.example/m/12345678"));
+        Assert.Null(LaunchArgs.TryExtractCode("nordelix://replay/12345678"));
+        Assert.Equal("Zx9Zx9Zx", LaunchArgs.TryExtractCode("https://h.example/join/Zx9Zx9Zx"));
+        Assert.Null(LaunchArgs.TryExtractCode("https://h.example/join/Zx9Zx9Zx9"));
+    }
+
+    [Fact]
+    public void OnlyTheAccessibilityBridgeLoadFailureIsRecoverable()
+    {
+        var bridge = new FileNotFoundException("Could not load Accessibility at ForceMsaaToUiaBridge");
+        Assert.True(CrashRecoveryPolicy.IsRecoverableUiException(bridge));
+        Assert.False(CrashRecoveryPolicy.IsRecoverableUiException(new FileNotFoundException("Accessibility")));
+        Assert.False(CrashRecoveryPolicy.IsRecoverableUiException(new InvalidOperationException("ForceMsaaToUiaBridge Accessibility")));
+        var handled = false;
+        Assert.True(CrashRecoveryPolicy.TryHandleDispatcherException(new DllNotFoundException("OLEACC ForceMsaaToUiaBridge"), () => handled = true));
+        Assert.True(handled);
+    }
+
+    [Fact]
+    public void ErrorCategoryIsAlwaysAKnownName()
+    {
+        Assert.Equal("network", ErrorCategories.Normalize(" Network "));
+        Assert.Equal("other", ErrorCategories.Normalize("crash"));
+        Assert.Equal("other", ErrorCategories.Normalize(null));
+    }
+}

@@ -575,15 +575,3 @@ public partial class RatingWindow : Window
     /// </summary>
     private static string Truncate(string s) => s.Length > 200 ? s[..200] : s;
 }
-
-/// <summary>
-/// A replay-API business failure carrying the server's code and message.
-/// </summary>
-public sealed class ReplayApiException : Exception
-{
-    /// <summary>
-    /// The message becomes Exception.Message, and Code keeps the server's numeric code.
-    /// </summary>
-    public ReplayApiException(int code, string message) : base(message) { Code = code; }
-    public int Code { get; }
-}

@@ -193,7 +193,7 @@ public static class ReplayApi
                 Encoding.UTF8,
                 "application/json");
             using var cts = new CancellationTokenSource(Timeout);
-            using var resp = await client.PostAsync("https://biz.example" + path, content, cts.Token);
+            using var resp = await client.PostAsync(Meeting.MeetingApi.BaseUrl + path, content, cts.Token);
             status = resp.StatusCode;
             body = await resp.Content.ReadAsStringAsync(cts.Token);
         }
@@ -242,4 +242,16 @@ public static class ReplayApi
             throw new ReplayApiException(0, "业务服务器响应异常(HTTP " + (int)status + ")");
         }
     }
+}
+
+/// <summary>
+/// A replay-API business failure carrying the server's code and message.
+/// </summary>
+public sealed class ReplayApiException : Exception
+{
+    /// <summary>
+    /// The message becomes Exception.Message, and Code keeps the server's numeric code.
+    /// </summary>
+    public ReplayApiException(int code, string message) : base(message) { Code = code; }
+    public int Code { get; }
 }

@@ -1,0 +1,82 @@
+using System.Text.Json;
+using BrivoDor.Meeting;
+using BrivoDor.Tests.Support;
+using Xunit;
+
+namespace BrivoDor.Tests.App;
+
+// MeetingApi and ReplayApi against the in-process business server; NORDELIX_BIZ_BASE points them at it.
+public class ServerApiTests
+{
+    private static LocalBizServer Serve(Func<BizRequest, object> handler)
+    {
+        var server = new LocalBizServer(handler);
+        Environment.SetEnvironmentVariable("NORDELIX_BIZ_BASE", server.Url + "/");
+        return server;
+    }
+
+    [Fact]
+    public async Task LoginThenBookAndReadAMeeting()
+    {
+        using var server = Serve(r => r.Path switch
+        {
+            "/api/v1/auth/code" => LocalBizServer.Ok(new { cooldown = 60, ttlSeconds = 300 }),
+            "/api/v1/auth/login" => r.Body.GetProperty("code").GetString() == "1234"
+                ? LocalBizServer.Ok(new { token = "t-" + r.Body.GetProperty("phone").GetString(), registered = true,
+                    user = new { id = "u1", phone = r.Body.GetProperty("phone").GetString(), displayName = "Ann" } })
+                : LocalBizServer.Fail(50034, "验证码错误"),
+            "/api/v1/meeting/create" => r.Token == "t-138"
+                ? LocalBizServer.Ok(new { meetingNo = "123456789", title = r.Body.GetProperty("title").GetString(),
+                    durationMinutes = r.Body.GetProperty("durationMinutes").GetInt32() })
+                : LocalBizServer.Fail(50005, ""),
+            "/api/v1/meeting/info" => LocalBizServer.Ok(new { meetingNo = r.Body.GetProperty("meetingNo").GetString(),
+                status = "active", endAt = 99, replayUrl = "/replay/123456789" }),
+            _ => LocalBizServer.Fail(404, "no route " + r.Path),
+        });
+
+        Assert.Equal(300, (await MeetingApi.SendLoginCodeAsync("138")).TtlSeconds);
+        var login = await MeetingApi.LoginByCodeAsync("138", "1234");
+        Assert.Equal(("t-138", "Ann"), (login.Token, login.User.DisplayName));
+        var created = await MeetingApi.CreateMeetingAsync(login.Token, "Weekly", false, 0, 45);
+        Assert.Equal(("123456789", "Weekly", 45), (created.MeetingNo, created.Title, created.DurationMinutes));
+        var info = await MeetingApi.GetInfoAsync(created.MeetingNo);
+        Assert.Equal(("active", 99L, "meeting"), (info.Status, info.EndAt, info.Kind));
+
+        var wrong = await Assert.ThrowsAsync<MeetingApiException>(() => MeetingApi.LoginByCodeAsync("138", "0000"));
+        Assert.Equal((50034, "验证码错误"), (wrong.Code, wrong.Message));
+        var stale = await Assert.ThrowsAsync<MeetingApiException>(() => MeetingApi.CreateMeetingAsync("old", "x", true, 0, 30));
+        Assert.Equal((50005, "请求失败(50005)"), (stale.Code, stale.Message));
+    }
+
+    [Fact]
+    public async Task BrokenRepliesAndUnreachableServerBecomeApiErrors()
+    {
+        using (Serve(r => r.Path.EndsWith("/visibility")
+                   ? LocalBizServer.Fail(1, "down")
+                   : new LocalBizServer.Raw("<html>")))
+        {
+            var bad = await Assert.ThrowsAsync<MeetingApiException>(() => MeetingApi.GetShareAsync("123456789"));
+            Assert.Equal(0, bad.Code);
+            var vis = await MeetingApi.ReportVisibilityAsync("123456789", "t", new List<string> { "a" }, true);
+            Assert.False(vis.Ended || vis.Unsupported);
+            Assert.True(vis.Policy.Enabled);
+        }
+        var gone = await Assert.ThrowsAsync<MeetingApiException>(() => MeetingApi.GetShareAsync("123456789"));
+        Assert.Equal(-1, gone.Code);
+        Assert.Contains("无法连接", gone.Message);
+    }
+
+    [Fact]
+    public async Task ReplayListAndRejectionText()
+    {
+        using var server = Serve(r => r.Body.GetProperty("userToken").GetString() == "good"
+            ? LocalBizServer.Ok(new { mode = "user", items = new[] { new { roomId = r.Body.GetProperty("deviceId").GetString(), status = "ok" } } })
+            : LocalBizServer.Fail(ReplayApi.CodeUserTokenInvalid, " "));
+        var list = await ReplayApi.ListAsync("good", "dev-1");
+        Assert.True(list.ByUserToken);
+        Assert.Equal("dev-1", Assert.Single(list.Items).RoomId);
+        var ex = await Assert.ThrowsAsync<ReplayApiException>(() => ReplayApi.ListAsync("bad", "dev-1"));
+        Assert.Equal(ReplayApi.CodeUserTokenInvalid, ex.Code);
+        Assert.Contains("重新进入", ex.Message);
+    }
+}

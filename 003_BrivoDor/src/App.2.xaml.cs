@@ -44,11 +44,3 @@ public interface ITileVideoHost
 {
     void SetPlayer(ReplayMediaPlayer player);
 }
-
-public enum VideoPointerKind
-{
-    Wheel,
-    LeftDown,
-    Move,
-    LeftUp,
-}

@@ -269,10 +269,10 @@ internal sealed class HwndVideoSink : IDisposable
             if (t == null) return;
             // Zoom is clamped first because ClampPan receives the clamped value and the client
             // size, which stays 0 by 0 when GetClientRect fails.
-            t.Zoom = NordeLix.ShareZoomLogic.ClampZoom(zoom);
+            t.Zoom = ShareZoomLogic.ClampZoom(zoom);
             double cw = 0, ch = 0;
             if (GetClientRect(hwnd, out var rc)) { cw = rc.Right - rc.Left; ch = rc.Bottom - rc.Top; }
-            var (px, py) = NordeLix.ShareZoomLogic.ClampPan(t.Zoom, cw, ch, panX, panY);
+            var (px, py) = ShareZoomLogic.ClampPan(t.Zoom, cw, ch, panX, panY);
             t.PanX = px; t.PanY = py;
             if (_last != null) BlitTargetLocked(t);
         }
@@ -393,7 +393,7 @@ internal sealed class HwndVideoSink : IDisposable
         // otherwise the full frame fills the client area, or is scaled uniformly in cover mode.
         if (target.Zoom > 1.001)
         {
-            var (x, y, w, h) = NordeLix.ShareZoomLogic.SourceRect(target.Zoom, target.PanX, target.PanY, _lastW, _lastH, cw, ch);
+            var (x, y, w, h) = ShareZoomLogic.SourceRect(target.Zoom, target.PanX, target.PanY, _lastW, _lastH, cw, ch);
             srcX = x; srcY = y; srcW = w; srcH = h;
         }
         else if (target.Cover)

@@ -10,6 +10,14 @@ using NordeLix;
 
 namespace BrivoDor;
 
+public enum VideoPointerKind
+{
+    Wheel,
+    LeftDown,
+    Move,
+    LeftUp,
+}
+
 /// <summary>视频区的一次指针事件(客户区坐标).</summary>
 public readonly struct VideoPointerEvent
 {

@@ -48,4 +48,13 @@ public class ClassroomLogicTests
         Assert.Equal(VirtualBackgroundPrefs.OffId, VirtualBackgroundPrefs.Normalize("Blur-Light"));
         Assert.Equal(VirtualBackgroundPrefs.OffId, VirtualBackgroundPrefs.Normalize(null));
     }
+
+    [Fact]
+    public void ShareZoomSelfCheckPassesAndZoomKeepsTheAnchor()
+    {
+        Assert.Equal(0, ShareZoomLogic.RunSelfCheck());
+        var z = ShareZoomLogic.ZoomAt(1.0, 0, 0, 600, 300, 1000, 600, 2.0);
+        Assert.Equal((2.0, -100.0), (z.Zoom, z.PanX));
+        Assert.Equal((0, 0, 1920, 1080), ShareZoomLogic.SourceRect(1.0, 50, 50, 1920, 1080, 800, 450));
+    }
 }

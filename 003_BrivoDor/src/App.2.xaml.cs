@@ -12,27 +12,6 @@ using BrivoDor.Room;
 
 namespace BrivoDor;
 
-public enum AppUpdateAction
-{
-    None,
-    ForceDownload,
-    ForceReady,
-    ForceManual,
-    OptionalDownload,
-    OptionalReady,
-    OptionalManual,
-}
-
-public enum AppUpdatePhase
-{
-    Idle,
-    Checking,
-    Downloading,
-    Downloaded,
-    Manual,
-    Dismissed,
-}
-
 public enum ChatSurfaceMode
 {
     Lines,

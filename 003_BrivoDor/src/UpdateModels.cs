@@ -52,3 +52,24 @@ public sealed record AppUpdateSnapshot(
     long Total,
     string? PackagePath,
     string? Error);
+
+public enum AppUpdateAction
+{
+    None,
+    ForceDownload,
+    ForceReady,
+    ForceManual,
+    OptionalDownload,
+    OptionalReady,
+    OptionalManual,
+}
+
+public enum AppUpdatePhase
+{
+    Idle,
+    Checking,
+    Downloading,
+    Downloaded,
+    Manual,
+    Dismissed,
+}

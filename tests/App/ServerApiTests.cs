@@ -79,4 +79,30 @@ public class ServerApiTests
         Assert.Equal(ReplayApi.CodeUserTokenInvalid, ex.Code);
         Assert.Contains("重新进入", ex.Message);
     }
+
+    [Fact]
+    public async Task UpdateCheckDownloadsAndVerifiesThePackage()
+    {
+        Assert.Equal(0, AppUpdate.RunSelfCheck());
+        using var server = Serve(r => r.Path switch
+        {
+            AppUpdate.CheckPath => LocalBizServer.Ok(new { hasUpdate = true, force = r.Body.GetProperty("version").GetString() == KeyCenter.AppVersion,
+                latestVersion = "99.0", packageUrl = "/pkg/setup.exe", fileName = "../setup.exe", sizeBytes = 3,
+                sha256 = "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad" }),
+            "/pkg/setup.exe" => new LocalBizServer.Raw("abc"),
+            _ => new LocalBizServer.Raw("abcd"),
+        });
+        var payload = await AppUpdate.CheckAsync();
+        Assert.True(AppUpdate.IsForceBlocking);
+        Assert.Equal(AppUpdateAction.ForceDownload, AppUpdate.Decide(payload, AppUpdate.Snapshot!.Phase));
+        var dir = Path.Combine(Path.GetTempPath(), "update-test-" + Guid.NewGuid().ToString("N"));
+        var result = await AppUpdate.DownloadAsync(payload, dir);
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal(Path.Combine(dir, "setup.exe"), result.FilePath);
+        Assert.Equal(AppUpdateAction.ForceReady, AppUpdate.Decide(payload, AppUpdate.Snapshot!.Phase));
+        var bad = await AppUpdate.DownloadAsync(payload with { PackageUrl = "/pkg/other" }, dir);
+        Assert.False(bad.Ok);
+        Assert.False(File.Exists(Path.Combine(dir, "setup.exe")));
+        Directory.Delete(dir, true);
+    }
 }

@@ -356,7 +356,7 @@ public static partial class MeetingApi
     /// Tries each candidate base in order; only a host-resolution failure moves on to the next one.
     /// The base that answered becomes the preferred one.
     /// </summary>
-    private static async Task<JsonDocument> PostAsync(string path, string? token, object payload, CancellationToken ct)
+    internal static async Task<JsonDocument> PostAsync(string path, string? token, object payload, CancellationToken ct)
     {
         var bases = MeetingEndpointFallback.CandidateBases(BaseUrl, path, _preferredBase);
         string body = "";

@@ -218,6 +218,9 @@ public sealed unsafe class Win32ScreenCapture : IDisposable
 
     // MARK: - Items, devices and the lists of shareable targets
 
+    /// <summary>Items can be made straight from an HWND or HMONITOR from Windows 10 1903 on.</summary>
+    public static bool SupportsDirectItemCreation => OperatingSystem.IsWindowsVersionAtLeast(10, 0, 18362);
+
     public static GraphicsCaptureItem CreateItemForWindow(nint hwnd) => CreateItem(hwnd, forWindow: true);
 
     public static GraphicsCaptureItem CreateItemForMonitor(nint monitor) => CreateItem(monitor, forWindow: false);

@@ -238,7 +238,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
 
     // 只报 MeetingLiveKitEngine 实际接入了的设备类型
     public bool SupportsDeviceEnumerationFor(DeviceType type)
-        => !DeviceEnumerationDisabled && type is DeviceType.Recording or DeviceType.Playback;
+        => !DeviceEnumerationDisabled && type is DeviceType.Microphone or DeviceType.Speaker;
 
     public IReadOnlyList<Device> EnumerateDevices(DeviceType type)
         => SupportsDeviceEnumerationFor(type)

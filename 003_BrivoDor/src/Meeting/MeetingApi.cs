@@ -205,6 +205,28 @@ public static partial class MeetingApi
                 isHost ? "host" : "participant", JsonHelp.Str(d, "name")));
     }
 
+    /// <summary>Joins the meeting with the account token.</summary>
+    public static async Task<MeetingJoin> JoinAsync(string meetingNo, string name, string token, CancellationToken ct = default)
+    {
+        using var doc = await PostAsync("/api/v1/meeting/join", token, new { meetingNo, name }, ct);
+        var d = doc.RootElement;
+        var info = ParseInfo(JsonHelp.Obj(d, "meeting"));
+        var uid = (uint)Math.Max(0, JsonHelp.Long(d, "uid"));
+        var role = JsonHelp.Str(d, "role") is { Length: > 0 } r ? r : "participant";
+        var caps = JsonHelp.Obj(d, "capabilities");
+        return new MeetingJoin(info, JsonHelp.Str(d, "token"), JsonHelp.Str(d, "sessionId"), uid, JsonHelp.Str(d, "name"),
+            role, ParseLiveKit(d), JsonHelp.Long(d, "expiresAt"), JsonHelp.Str(d, "userId"),
+            ParticipantDevice.FromMetadata(JsonHelp.Str(d, "metadata")), JsonHelp.Bool(d, "micLocked"),
+            JsonHelp.BoolOrNull(d, "micCanSpeak") ?? true, JsonHelp.Bool(d, "recording"), JsonHelp.Bool(d, "captions"),
+            ParseRolePolicy(JsonHelp.Obj(d, "rolePolicy")),
+            caps.ValueKind == JsonValueKind.Object ? RoomCapabilities.Parse(caps, RoomCapabilities.Meeting) : null,
+            JsonHelp.Bool(d, "allowMultiDevice"),
+            RoomContext.ParseOrFallback(JsonHelp.Obj(d, "room"), info.MeetingNo, "meeting", 0, uid.ToString(), role, JsonHelp.Str(d, "name")))
+        {
+            WsUrl = JsonHelp.Str(d, "wsUrl"),
+        };
+    }
+
     public static async Task<long> ExtendAsync(string meetingNo, string token, long fromEndAt, int minutes, CancellationToken ct = default)
     {
         using var doc = await PostAsync("/api/v1/meeting/extend", token, new { meetingNo, fromEndAt, minutes }, ct);

@@ -212,7 +212,7 @@ public partial class HomeWindow : Window
         // out shows a login prompt, failed shows nothing because the error row covers it, and a
         // loaded but empty segment gets its own text.
         string empty = rows.Count > 0 ? ""
-            : _meetingListState == MeetingReplayLoadState.NotLoaded ? "正在加载…"
+            : _meetingListState == MeetingReplayLoadState.Loading ? "正在加载…"
             : _meetingListState == MeetingReplayLoadState.LoggedOut ? "登录后可查看会议"
             : _meetingListState == MeetingReplayLoadState.Failed ? ""
             : MeetingPortalMeetings.EmptyText(_meetingSegment);
@@ -234,7 +234,7 @@ public partial class HomeWindow : Window
     private async void OnMeetingsRefreshClick(object sender, RoutedEventArgs e)
     {
         if (!LoginSatisfied) return;
-        await RefreshMeetingsAsync(userInitiated: true);
+        await RefreshMeetingsAsync(force: true);
     }
 
 
@@ -325,65 +325,10 @@ public partial class HomeWindow : Window
         == MessageBoxResult.OK;
 
 
-    private async void OnReplayDeleteClick(object sender, RoutedEventArgs e)
-    {
-        e.Handled = true;
-        // Rows without CanDelete are ignored before the confirmation dialog appears.
-        if (((sender as Button)?.Tag as ReplayItem) is not { CanDelete: true } item) return;
-        if (!ConfirmDeleteReplay()) return;
-
-        try
-        {
-            // The row is removed locally only after this call returns; any exception leaves the
-            // list untouched.
-            await ReplayApi.DeleteLessonAsync(item.DeleteToken, item.LessonType, item.LessonUniqueId,
-                MeetingAccountStore.Token);
-            // 只从本地列表移除，不重拉整表。
-            _replayItems.Remove(item);   // 引用相等，精确命中这一行
-            RenderReplayList();
-            ReplayStatus.Text = "已删除这条记录";
-        }
-        catch (ReplayApiException ex) when (ex.Code == 30022)
-        {
-            // 身份失效：清掉身份，提示重进教室再重试
-            if (ReplayIdentityStore.Latest() is { } identity)
-                ReplayIdentityStore.Remove(identity.UserId);
-            ReplayStatus.Text = "删除失败：重新进一次教室后再试。";
-        }
-        catch (Exception ex)
-        {
-            NordeLixLog.D($"replay delete failed: code={(ex as ReplayApiException)?.Code} message={ex.Message}");
-            ReplayStatus.Text = $"删除失败：{ex.Message}";
-        }
-    }
+    private void OnReplayDeleteClick(object sender, RoutedEventArgs e) => ReplayDelete_Click(sender, e);
 
 
-    private async void OnMeetingReplayDeleteClick(object sender, RoutedEventArgs e)
-    {
-        e.Handled = true;
-        if (((sender as Button)?.Tag as MeetingReplayRow) is not { CanDelete: true } row) return;
-        if (!ConfirmDeleteReplay()) return;
-        try
-        {
-            // The meeting replay load state is passed along with the row's merge key to identify
-            // the record to delete.
-            await ReplayApi.DeleteMeetingAsync(_meetingReplayState, row.MergeKey, MeetingAccountStore.Token);
-            _meetingReplayItems.Remove(row);
-            RenderMeetingReplays();
-            ReplayStatus.Text = "已删除这条记录";
-        }
-        catch (ReplayApiException ex) when (ex.Code == 30022)
-        {
-            if (!string.IsNullOrEmpty(MeetingAccountStore.Token))
-                MeetingAccountStore.Clear();
-            ReplayStatus.Text = "删除失败：账号认证已失效，请重新登录。";
-        }
-        catch (Exception ex)
-        {
-            NordeLixLog.D($"meeting replay delete failed: code={(ex as ReplayApiException)?.Code} message={ex.Message}");
-            ReplayStatus.Text = $"删除失败：{ex.Message}";
-        }
-    }
+    private void OnMeetingReplayDeleteClick(object sender, RoutedEventArgs e) => MeetingReplayDelete_Click(sender, e);
 
 
     /// <summary>点回放条目主体 → 打开播放器窗口 <see cref="ReplayWindow"/>。</summary>
@@ -409,9 +354,6 @@ public partial class HomeWindow : Window
         }
         win.Owner = this;
         win.Show();                        // 先开窗，再载入回放
-        // Player events are forwarded to _engine as a "player"/"mouse-move" playback event, and
-        // nothing is forwarded when _engine is null.
-        win.PlayerSender = _ => _engine?.DispatchPlaybackEvent("player", "mouse-move");
         // Not awaited, so the handler returns at once while the payload loads inside the already
         // visible window.
         _ = LoadReplayPlayerAsync(win, item);
@@ -423,7 +365,7 @@ public partial class HomeWindow : Window
     private async void OnReplayOpenClick(object sender, RoutedEventArgs e)
     {
         e.Handled = true;
-        await OpenReplayPlayerAsync((sender as Button)?.Tag as ReplayItem ?? _selectedReplay!);
+        await OpenReplayPlayerAsync((sender as Button)?.Tag as ReplayItem ?? _replayTarget!);
     }
 
 
@@ -709,7 +651,7 @@ public partial class HomeWindow : Window
             item.HostName, item.SkuName,
             item.Star, item.LessonId,
             item.StartTs, item.EndTs, item.EndTs,
-            tags: null, existingComment: "",
+            initialTags: null, initialComment: "",
             meetingToken: meetingToken) { Owner = this };
         win.Closed += (_, _) =>
         {

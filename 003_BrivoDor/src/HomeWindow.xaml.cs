@@ -307,6 +307,27 @@ public partial class HomeWindow : Window
     }
 
     /// <summary>
+    /// Shows the required login dialog for this generation and reports whether the user is signed
+    /// in once it closes. A gate dismissed for the system meanwhile (a newer generation) reports
+    /// false and leaves the newer gate's state alone; a successful login loads the home content.
+    /// </summary>
+    private async Task<bool> RunRequiredLoginGateAsync(int generation)
+    {
+        await Dispatcher.Yield();
+        if (_closed || generation != _loginGateGeneration) return false;
+        var dialog = new MeetingLoginWindow("", required: true);
+        if (IsVisible) dialog.Owner = this;
+        _requiredLoginDialog = dialog;
+        dialog.ShowDialog();
+        if (generation != _loginGateGeneration) return false;
+        _requiredLoginDialog = null;
+        _requiredLoginTask = null;
+        if (_closed || !LoginSatisfied) return false;
+        await LoadBusinessAfterLoginAsync();
+        return true;
+    }
+
+    /// <summary>
     /// Incrementing the generation and clearing the task means the next EnsureRequiredLoginAsync
     /// starts a fresh gate. The dialog reference is cleared before the forced close, and any
     /// exception from closing is only logged.
@@ -487,7 +508,7 @@ public partial class HomeWindow : Window
         catch (ArgumentOutOfRangeException) { return ""; }
     }
 
-    private static (string date, string weekday) FmtDay(long ts)
+    private static (string DateText, string Weekday) FmtDay(long ts)
     {
         if (ts <= 0) return ("—", "");
         try
@@ -506,7 +527,7 @@ public partial class HomeWindow : Window
     /// The tag compares local calendar dates with today: today gives "今天", tomorrow gives "明天", and
     /// any other day gives M/d without padding, such as "4/6".
     /// </summary>
-    private static (string time, string dayTag) FmtWhen(long ts)
+    private static (string Time, string Day) FmtWhen(long ts)
     {
         if (ts <= 0) return ("—", "");
         try
@@ -522,7 +543,7 @@ public partial class HomeWindow : Window
     }
 
     /// <summary>与课堂详情页相同的格式:M月d日 HH:mm,例如「4月6日 06:00」。</summary>
-    private static (string time, string dayTag) FmtMeetingWhen(long ts)
+    private static (string Time, string Day) FmtMeetingWhen(long ts)
     {
         if (ts <= 0) return ("—", "");
         try

@@ -220,7 +220,7 @@ public sealed class RailsGeometry {
     public float Fraction(long relMs) => (float)Math.Clamp((double)relMs / _span, 0, 1);
 
     /// <summary>The part of one track's media a rail draws as (start, end) ms: from the media start to the earlier of the recording's end and the media's end, never before the start; null when the media start is unknown.</summary>
-    public (long start, long end)? Span(SegRuntime rt, ReplayVariant? track, bool isAudio) {
+    public (long Start, long End)? Span(SegRuntime rt, ReplayVariant? track, bool isAudio) {
         if (ReplayTimelineLogic.MediaStartMs(rt, track) is not long a) return null;
         var dur = isAudio ? rt.AudioMs : rt.MediaMs;
         long? media = dur <= 0 ? null : a + dur;

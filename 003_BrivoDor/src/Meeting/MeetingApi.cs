@@ -165,7 +165,7 @@ public static partial class MeetingApi
     // ---- meetings ----
 
     public static async Task<CreatedMeeting> CreateMeetingAsync(string token, string title, bool instant,
-        long startAt, int durationMinutes, CancellationToken ct = default)
+        long? startAt, int durationMinutes, CancellationToken ct = default)
     {
         using var doc = await PostAsync("/api/v1/meeting/create", token, new { title, instant, startAt, durationMinutes }, ct);
         var d = doc.RootElement;

@@ -56,9 +56,7 @@ internal static class MeetingCreateFlow
 
     private static bool EnsureLogin(Window owner)
     {
-        var login = new MeetingLoginWindow(
-            reason: "创建会议需要 NordeLix 账号(监督人手机号,首次自动注册)。",
-            allowGuest: false)
+        var login = new MeetingLoginWindow("", required: false)
         { Owner = owner };
         // Success needs both a true dialog result and a non-blank stored token, so a dialog that
         // closes with true but saves no token still counts as backing out.

@@ -628,11 +628,11 @@ public partial class App : System.Windows.Application
 
         var home = _home;
         // The state is Startup whenever no home window exists.
-        var state = home != null ? LaunchRouting.UiState.Home : LaunchRouting.UiState.Startup;
-        var request = replayUrl != null ? LaunchRouting.Request.Replay
-                    : meetingNo != null ? LaunchRouting.Request.Meeting
-                    : code != null      ? LaunchRouting.Request.Code
-                    : LaunchRouting.Request.None;
+        var state = home != null ? LaunchRouting.UiState.Ui : LaunchRouting.UiState.ShuttingDown;
+        var request = replayUrl != null ? LaunchRouting.Request.ReplayDeepLink
+                    : meetingNo != null ? LaunchRouting.Request.MeetingDeepLink
+                    : code != null      ? LaunchRouting.Request.DeepLink
+                    : LaunchRouting.Request.Plain;
         var action = LaunchRouting.Decide(state, request);
 
         NordeLixLog.D($"single instance: state={state} request={request} → {action} " +

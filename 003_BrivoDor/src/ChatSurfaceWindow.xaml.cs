@@ -56,7 +56,7 @@ public sealed partial class ChatSurfaceWindow : Window
         // 传入时共用上层的消息集合,否则自建。
         _ownsHistory = history == null;
         _history = history ?? new();
-        if (_mode == ChatSurfaceMode.Meeting)
+        if (_mode == ChatSurfaceMode.Lines)
         {
             Title = "会议互动";
             Width = 360; Height = 520;
@@ -144,7 +144,7 @@ public sealed partial class ChatSurfaceWindow : Window
         // nor transcript".
         var metaVisible = tab == PanelTab.Members;
         var transcriptVisible = tab == PanelTab.Transcript;
-        if (_mode == ChatSurfaceMode.Meeting)
+        if (_mode == ChatSurfaceMode.Lines)
         {
             // 消息 / 成员 / 记录三选一
             var bubbles = !metaVisible && !transcriptVisible;
@@ -215,7 +215,7 @@ public sealed partial class ChatSurfaceWindow : Window
     {
         Dispatcher.BeginInvoke(() =>
         {
-            if (_mode == ChatSurfaceMode.Meeting) { LineScroll.ScrollToEnd(); return; }
+            if (_mode == ChatSurfaceMode.Lines) { LineScroll.ScrollToEnd(); return; }
             BubbleScroll.ScrollToEnd();
         }, System.Windows.Threading.DispatcherPriority.Background);
     }
@@ -263,7 +263,7 @@ public sealed partial class ChatSurfaceWindow : Window
 
     private void Send()
     {
-        if (_mode == ChatSurfaceMode.Meeting)
+        if (_mode == ChatSurfaceMode.Lines)
         {
             // Whitespace-only input is ignored and left in the box. The box is cleared before the
             // event, so a handler reading InputText sees "".

@@ -82,7 +82,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
     public System.Threading.Channels.ChannelReader<NordeLixEvent> Events => _events.Reader;
 
     // 本端角色:决定远端共享音频是否上报,以及未知远端成员的角色推断
-    private volatile Role _localRole = Role.Student;
+    private volatile Role _localRole = Role.Participant;
 
     public void SetRole(Role role)
     {
@@ -156,7 +156,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
             $"classroom-meeting: 进教室 room={_credentials.Room} uid={options.Uid} " +
             $"role={RoleName(options.Role)} 采集档={_config.VideoProfile.Width}x{_config.VideoProfile.Height}");
 
-        Emit(new ConnectionChangedEvent(ConnectionState.Connecting, ConnectionChangedReason.Normal));
+        Emit(new ConnectionChangedEvent(ConnectionState.Connecting, ConnectionChangedReason.Unknown));
         // LiveKit 握手异步,连接成功后才发 JoinedEvent
         _ = Task.Run(() => JoinAsync(options));
     }
@@ -170,7 +170,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
             _connected = true;
 
             Emit(new JoinedEvent(options.RoomId, options.Uid, options.Role));
-            Emit(new ConnectionChangedEvent(ConnectionState.Connected, ConnectionChangedReason.Normal));
+            Emit(new ConnectionChangedEvent(ConnectionState.Connected, ConnectionChangedReason.JoinSuccess));
 
             if (options.PreferRemoteLow)
                 _meeting.SetPreferRemoteLow(true);
@@ -182,7 +182,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
         catch (System.Exception ex)
         {
             _connected = false;
-            Emit(new NordeLixErrorEvent(new NordeLixError(-1, "音视频连接失败:" + ex.Message, NordeLixErrorSource.Rtc)));
+            Emit(new NordeLixErrorEvent(new NordeLixError(-1, "音视频连接失败:" + ex.Message, NordeLixErrorSource.None)));
             Emit(new ConnectionChangedEvent(ConnectionState.Failed, ConnectionChangedReason.JoinFailed));
         }
     }
@@ -197,7 +197,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
         try { _meeting.Dispose(); } catch (System.Exception ex) { NordeLixLog.D("classroom-meeting: leave 释放引擎 " + ex.Message); }
         lock (_remoteScreenGate) { _remoteScreenView = null; _remoteScreenIdentity = null; _remoteScreenSession = ""; }
 
-        Emit(new ConnectionChangedEvent(ConnectionState.Disconnected, ConnectionChangedReason.LeaveRoom));
+        Emit(new ConnectionChangedEvent(ConnectionState.Disconnected, ConnectionChangedReason.LeaveChannel));
     }
 
     // LeaveClassroom 已释放连接，这里再兜一次幂等清理
@@ -416,7 +416,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
         StopScreenShare();
         if (!_connected)
         {
-            ScreenShareFailed?.Invoke(new NordeLixError(-1, "未进入教室,无法共享屏幕", NordeLixErrorSource.Rtc));
+            ScreenShareFailed?.Invoke(new NordeLixError(-1, "未进入教室,无法共享屏幕", NordeLixErrorSource.None));
             return;
         }
         _ = StartScreenShareGuardedAsync(config);
@@ -437,7 +437,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
         catch (System.Exception ex)
         {
             NordeLixLog.D("classroom-meeting screen: 启动失败 " + ex.GetType().Name + ": " + ex.Message);
-            ScreenShareFailed?.Invoke(new NordeLixError(-1, "启动采集失败: " + ex.Message, NordeLixErrorSource.Rtc));
+            ScreenShareFailed?.Invoke(new NordeLixError(-1, "启动采集失败: " + ex.Message, NordeLixErrorSource.None));
         }
     }
 
@@ -751,7 +751,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
     {
         var source = message.StartsWith("摄像头", System.StringComparison.Ordinal)
             ? NordeLixErrorSource.Camera
-            : NordeLixErrorSource.Rtc;
+            : NordeLixErrorSource.None;
         Emit(new NordeLixErrorEvent(new NordeLixError(-1, message, source)));
     }
 
@@ -904,8 +904,8 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
         var parsed = RoleWire.Parse(p.Role?.ToUpperInvariant());
         if (parsed.HasValue) return parsed.Value;
         if (p.Identity.StartsWith("host-", System.StringComparison.OrdinalIgnoreCase)) return Role.Host;
-        if (p.Identity.StartsWith("participant-", System.StringComparison.OrdinalIgnoreCase)) return Role.Student;
-        return _localRole != Role.Host ? Role.Host : Role.Student;
+        if (p.Identity.StartsWith("participant-", System.StringComparison.OrdinalIgnoreCase)) return Role.Participant;
+        return _localRole != Role.Host ? Role.Host : Role.Participant;
     }
 
     private static string RoleName(Role role) => role == Role.Host ? "host" : "participant";

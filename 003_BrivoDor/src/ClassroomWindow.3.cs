@@ -151,7 +151,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
     private void PromptClassEndIfNeeded()
     {
         // 仅主持人弹窗。
-        if (Role != Role.Speaker) return;
+        if (Role != Role.Host) return;
         // Not joined, already left, or ending the class: no dialog.
         if (!_isJoined || _left) return;
         if (_endingClass) return;
@@ -448,7 +448,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         SuspendAnnotationForDialog();
         // Only a sharing host with an overlay uses it as owner; everyone else gets the main
         // window.
-        var dlgOwner = (Role == Role.Speaker && _screenSharing && _overlayWindow != null) ? (Window)_overlayWindow : (Window)this;
+        var dlgOwner = (Role == Role.Host && _screenSharing && _overlayWindow != null) ? (Window)_overlayWindow : (Window)this;
         // MessageBox.Show blocks until dismissed, so leaving runs first and RTC closes without
         // waiting for the user.
         if (!_left) LeaveInternal();
@@ -672,10 +672,10 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         SyncMembersPanel(null);
         RebuildMemberWall(true);
         // 学生端已举手:新远端加入后补发一次举手信号
-        if (Role == Role.Listener && _handRaised) _engine?.SendHandSignal(HandSignal.Up);
+        if (Role == Role.Participant && _handRaised) _engine?.SendHandSignal(HandSignal.Raise);
         // A sharing host with a share-panel handle binds the remote view there; otherwise the
         // share overlay is used when active, and with neither no binding is attempted.
-        if (Role == Role.Speaker && _screenSharing && _shareDockHosts.TryGetValue(ShareDockRemote, out var dockHost) && dockHost.Handle != IntPtr.Zero)
+        if (Role == Role.Host && _screenSharing && _shareDockHosts.TryGetValue(ShareDockRemote, out var dockHost) && dockHost.Handle != IntPtr.Zero)
             BindRemoteVideoWithRetry(user.Uid, () => _shareDockHosts.TryGetValue(ShareDockRemote, out var h) ? h.Handle : IntPtr.Zero, "共享面板");
         else if (RemoteShareUiActive)
             BindRemoteVideoWithRetry(user.Uid, () => RemoteVideoHost.Handle, "共享浮层");
@@ -685,7 +685,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
     public void UserLeft(INordeLixEngine engine, uint uid, UserLeftReason reason)
     {
         // 对方离开教室的提示:主持人与学生都展示
-        StatusLabel.Text = Role == Role.Speaker ? "参会者已退出教室" : "主持人已退出教室";
+        StatusLabel.Text = Role == Role.Host ? "参会者已退出教室" : "主持人已退出教室";
         var wasNonEmpty = _remoteUids.Count > 0;
         // The all-offline prompt fires only on the change from some remote users to none; an
         // unknown uid changes nothing.
@@ -702,7 +702,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         SyncMembersPanel(null);
         RebuildMemberWall(true);
         // Any departure clears the host's raised-hand indicator.
-        if (Role == Role.Speaker && _remoteHandRaised)
+        if (Role == Role.Host && _remoteHandRaised)
         {
             _remoteHandRaised = false;
             UpdateHandUi();

@@ -43,7 +43,7 @@ namespace BrivoDor
                     info: new Dictionary<string, string> { { "code", error.Code.ToString() }, { "source", error.Source.ToString() }, { "roomId", RoomId } });
             }
             // 摄像头已被占用(录屏软件等独占)时,广播为关闭状态,告知其他人不要等视频,显示头像。
-            if (error.Source == NordeLixErrorSource.LocalCamera && !_localCameraOff)
+            if (error.Source == NordeLixErrorSource.Camera && !_localCameraOff)
             {
                 // The !_localCameraOff guard means repeated camera errors change state and force a
                 // member-wall rebuild only once, until the camera is marked on again.
@@ -108,7 +108,7 @@ namespace BrivoDor
             }
             // Only two cases are reported: a NetworkLoss disconnect as a network error, and any
             // other Failed state as a join error. JoinFailed has already returned above.
-            if (!_left && state == ConnectionState.Disconnected && reason == ConnectionChangedReason.NetworkLoss)
+            if (!_left && state == ConnectionState.Disconnected && reason == ConnectionChangedReason.NetworkLost)
             {
                 ErrorReporter.ReportErrorText(
                     errorType: "network",
@@ -176,7 +176,7 @@ namespace BrivoDor
                 _remoteCameraOff = false;
                 _remoteCameraOn[uid] = true;
             }
-            else if ((state == RemoteVideoState.Stopped || state == RemoteVideoState.CameraUnavailable)
+            else if ((state == RemoteVideoState.Stopped || state == RemoteVideoState.Failed)
                      && (!_interactiveVideoOff || reason != RemoteVideoStateReason.NetworkCongestion))
             {
                 _remoteCameraOff = true;
@@ -358,7 +358,7 @@ namespace BrivoDor
             }
             else
             {
-                if (signal == NordeLix.HandSignal.KillHand)
+                if (signal == NordeLix.HandSignal.Dismiss)
                 {
                     _handRaised = false;
                     UpdateHandUi();
@@ -373,7 +373,7 @@ namespace BrivoDor
             NordeLixLog.D($"classEnded: recv from={uid}");
             // Only a student that has not left acts on it. The close runs on the dispatcher
             // thread: directly when already there, queued otherwise.
-            if (Role != Role.Student || _left)
+            if (Role != Role.Participant || _left)
             {
                 return;
             }
@@ -390,7 +390,7 @@ namespace BrivoDor
         public void HostAway(INordeLixEngine engine, uint uid)
         {
             // 主持人暂时离开(如接电话):**课程不结束**,参会者留在教室等待,不自动退房、不弹评价页。
-            if (Role != Role.Student || _left)
+            if (Role != Role.Participant || _left)
             {
                 NordeLixLog.D($"hostAway: recv from={uid} 但忽略(role={Role} left={_left})");
                 return;
@@ -487,7 +487,7 @@ namespace BrivoDor
             // non-empty _participantId; then _capabilities.Rating, a short code or _ratingCanRate.
             // Example: _ratingCanRate false, _participantId "p1", Rating false and _shortCode
             // empty pass the context gate but are stopped by the capability check.
-            if (Role != Role.Student)
+            if (Role != Role.Participant)
             {
                 return;
             }
@@ -688,7 +688,7 @@ namespace BrivoDor
             // from DidTrackWindowFrame.
             StatusLabel.Text = $"屏幕共享: 画面已调整为 {width}×{height}";
             // 参会者端把共享源尺寸同步给标注服务
-            if (Role == Role.Student)
+            if (Role == Role.Participant)
             {
                 _annotationService?.OnVideoSizeChanged(width, height);
             }
@@ -735,10 +735,10 @@ namespace BrivoDor
 
         // MARK: - 远端共享本地缩放/平移(本地态不回传)
 
-        private AnnotationTool RemoteShareTool() => _toolbarWindow?.CurrentTool ?? AnnotationTool.None;
+        private AnnotationTool RemoteShareTool() => _toolbarWindow?.CurrentTool ?? AnnotationTool.Pointer;
 
         /// <summary>标注工具激活(非 none)时,滚轮缩放与按住平移让给标注,不吞事件。</summary>
-        private bool RemoteShareInputBlocked() => _annotating && RemoteShareTool() != AnnotationTool.None;
+        private bool RemoteShareInputBlocked() => _annotating && RemoteShareTool() != AnnotationTool.Pointer;
 
         private void OnRemoteShareWheel(object sender, MouseWheelEventArgs e)
         {
@@ -895,7 +895,7 @@ namespace BrivoDor
             _participantVideosCollapsed = false;
             _participantVideosUserMoved = false;
             _participantVideosAnchor = null;
-            if (Role == Role.Student)
+            if (Role == Role.Participant)
             {
                 _screenSharing = true;
             }
@@ -936,7 +936,7 @@ namespace BrivoDor
             _participantVideosAnchor = null;
             // A student leaves annotation and fullscreen when the remote share ends. The host only
             // gets the status text and layout refresh.
-            if (Role == Role.Student)
+            if (Role == Role.Participant)
             {
                 _screenSharing = false;
                 ExitParticipantAnnotation();
@@ -1025,7 +1025,7 @@ namespace BrivoDor
             // The host's button state is set in ApplyHostPromotion. For a student, the button
             // depends on both AnnotationRelay and the permission, and the tooltip names which one
             // is missing.
-            if (Role != Role.Student) return;
+            if (Role != Role.Participant) return;
             bool enabled = _features.AnnotationRelay && _participantAnnotAllowed;
             AnnotationButton.IsEnabled = enabled;
             AnnotationButton.ToolTip = enabled

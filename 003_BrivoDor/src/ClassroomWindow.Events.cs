@@ -85,7 +85,7 @@ public partial class ClassroomWindow
         _annotating = false;
         AnnotationButton.Content = "标注";
         UpdateParticipantAnnotationToolbarVisibility();
-        _annotationService?.SetTool(AnnotationTool.None);
+        _annotationService?.SetTool(AnnotationTool.Pointer);
         UpdateParticipantAnnotEntry();
         NordeLixLog.D("annot: 参会者端退出标注模式");
     }

@@ -473,7 +473,7 @@ public static class CrashReporter
         var normalized = (kind ?? "").Trim().ToLowerInvariant();
         // Writes the self-test room, session and uid into session.json before crashing, so the
         // resulting report carries them.
-        SetClassroom(SelfTestRoomId, SelfTestSessionId, SelfTestUid, RoleWire.Name(Role.Teacher), NowMs());
+        SetClassroom(SelfTestRoomId, SelfTestSessionId, SelfTestUid, RoleWire.Name(Role.Host), NowMs());
         NordeLixLog.D("crashTest: kind=" + normalized + " 即将制造崩溃(自检钩子,非生产参数)");
         switch (normalized)
         {

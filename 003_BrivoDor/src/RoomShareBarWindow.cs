@@ -398,13 +398,13 @@ public sealed class RoomShareBarWindow : Window
         // An unmuted mic reuses the Sharing state as its lit look. The annotate button is
         // re-applied from _annotActive, so a state refresh does not drop its highlight.
         ClassroomUiMetrics.ApplyButtonState(_micBtn,
-            muted ? ClassroomUiMetrics.DockState.Muted : ClassroomUiMetrics.DockState.Sharing);
+            muted ? ClassroomUiMetrics.DockState.Off : ClassroomUiMetrics.DockState.On);
         ClassroomUiMetrics.ApplyButtonState(_cameraBtn,
-            cameraOn ? ClassroomUiMetrics.DockState.Sharing : ClassroomUiMetrics.DockState.Muted);
+            cameraOn ? ClassroomUiMetrics.DockState.On : ClassroomUiMetrics.DockState.Off);
         ClassroomUiMetrics.ApplyButtonState(_shareBtn,
-            sharing ? ClassroomUiMetrics.DockState.Sharing : ClassroomUiMetrics.DockState.Normal);
+            sharing ? ClassroomUiMetrics.DockState.On : ClassroomUiMetrics.DockState.Normal);
         ClassroomUiMetrics.ApplyButtonState(_annotBtn,
-            _annotActive ? ClassroomUiMetrics.DockState.Sharing : ClassroomUiMetrics.DockState.Normal);
+            _annotActive ? ClassroomUiMetrics.DockState.On : ClassroomUiMetrics.DockState.Normal);
         // Members is reset to Normal on every sync. Its panel state is shown only through the dot.
         if (_membersBtn != null)
             ClassroomUiMetrics.ApplyButtonState(_membersBtn, ClassroomUiMetrics.DockState.Normal);
@@ -451,7 +451,7 @@ public sealed class RoomShareBarWindow : Window
         _annotLabel.Opacity = available ? 1 : 0.45;
         _annotBtn.ToolTip = available ? "在自己的共享画面上标注" : "当前共享方式不支持标注";
         ClassroomUiMetrics.ApplyButtonState(_annotBtn,
-            active ? ClassroomUiMetrics.DockState.Sharing : ClassroomUiMetrics.DockState.Normal);
+            active ? ClassroomUiMetrics.DockState.On : ClassroomUiMetrics.DockState.Normal);
     }
 
     // 举手入口默认隐藏时，举手后才出现并以等待态显示；否则常驻，举手后文案变为“取消…”。
@@ -468,7 +468,7 @@ public sealed class RoomShareBarWindow : Window
         {
             _handBtn.IsDanger = raised;
             ClassroomUiMetrics.ApplyButtonState(_handBtn,
-                raised ? ClassroomUiMetrics.DockState.Waiting : ClassroomUiMetrics.DockState.Normal);
+                raised ? ClassroomUiMetrics.DockState.Danger : ClassroomUiMetrics.DockState.Normal);
             // The == and != operators associate left to right, so this is true only when the
             // cell's current visibility differs from raised. That avoids a needless ReMeasure.
             if (_handCell != null && _handCell.Visibility == Visibility.Visible != raised)
@@ -482,7 +482,7 @@ public sealed class RoomShareBarWindow : Window
             _handBtn.IsDanger = false;
             if (_handLabel != null) _handLabel.Text = text;
             ClassroomUiMetrics.ApplyButtonState(_handBtn,
-                raised ? ClassroomUiMetrics.DockState.Sharing : ClassroomUiMetrics.DockState.Normal);
+                raised ? ClassroomUiMetrics.DockState.On : ClassroomUiMetrics.DockState.Normal);
             // In the always-visible mode, the cell is forced visible on every call.
             if (_handCell != null) _handCell.Visibility = Visibility.Visible;
         }

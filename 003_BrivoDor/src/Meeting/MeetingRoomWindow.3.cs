@@ -681,8 +681,8 @@ public partial class MeetingRoomWindow : Window
         {
             return;
         }
-        var currentTool = _annotToolbar?.CurrentTool ?? AnnotationTool.None;
-        bool clickThrough = !_annotating || currentTool == AnnotationTool.None;
+        var currentTool = _annotToolbar?.CurrentTool ?? AnnotationTool.Pointer;
+        bool clickThrough = !_annotating || currentTool == AnnotationTool.Pointer;
         _annotOverlay.SetClickThrough(clickThrough);
     }
 

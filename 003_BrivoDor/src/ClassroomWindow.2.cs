@@ -232,7 +232,7 @@ public partial class ClassroomWindow
             Stage.ShowMemberWall();
             // Rebuilds the member wall with forceTracks so the videos unbound above are attached
             // to the wall again.
-            RebuildMemberWall(forceTracks: true);
+            RebuildMemberWall(force: true);
             // Drag state is cleared so the next share opens the panel at its default position.
             _participantVideosUserMoved = false;
             _participantVideosAnchor = null;

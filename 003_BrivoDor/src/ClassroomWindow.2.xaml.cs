@@ -535,8 +535,8 @@ public partial class ClassroomWindow : Window, INordeLixEngineDelegate, IScreenS
 
         // 未进房/对方离开/摄像头关 → 占位
         bool remoteHasVideo = _remoteUids.Count > 0 && !RemoteWaiting && !_remoteLeft && !_remoteCameraOff;
-        dock.SetTileVideo(ShareDockRemote, videoAvailable: remoteHasVideo, name: remoteLabel, offlineGray: false, cameraBlocked: _remoteCameraOff);
-        dock.SetTileVideo(ShareDockLocal, videoAvailable: !_localCameraOff, name: localLabel, offlineGray: false, cameraBlocked: _localCameraOff);
+        dock.SetTileVideo(ShareDockRemote, hasVideo: remoteHasVideo, name: remoteLabel, standby: false, cameraOff: _remoteCameraOff);
+        dock.SetTileVideo(ShareDockLocal, hasVideo: !_localCameraOff, name: localLabel, standby: false, cameraOff: _localCameraOff);
 
         // Status priority is waiting, then left, then camera off; when none applies, this call
         // sets no remote status.

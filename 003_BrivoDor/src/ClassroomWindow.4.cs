@@ -36,11 +36,11 @@ namespace BrivoDor
             if (!_left)
             {
                 ErrorReporter.ReportErrorText(
-                    errorType: "media",
-                    message: "engine error",
-                    detail: $"错误 {error.Code}: {error.Reason}",
-                    classroomContext: "classroom",
-                    info: new Dictionary<string, string> { { "code", error.Code.ToString() }, { "source", error.Source.ToString() }, { "roomId", RoomId } });
+                    category: "media",
+                    exceptionType: "engine error",
+                    message: $"错误 {error.Code}: {error.Reason}",
+                    page: "classroom",
+                    context: new Dictionary<string, string> { { "code", error.Code.ToString() }, { "source", error.Source.ToString() }, { "roomId", RoomId } });
             }
             // 摄像头已被占用(录屏软件等独占)时,广播为关闭状态,告知其他人不要等视频,显示头像。
             if (error.Source == NordeLixErrorSource.Camera && !_localCameraOff)
@@ -111,20 +111,20 @@ namespace BrivoDor
             if (!_left && state == ConnectionState.Disconnected && reason == ConnectionChangedReason.NetworkLost)
             {
                 ErrorReporter.ReportErrorText(
-                    errorType: "network",
-                    message: "connection lost",
-                    detail: "课堂连接断开(网络丢失)",
-                    classroomContext: "classroom",
-                    info: new Dictionary<string, string> { { "roomId", RoomId } });
+                    category: "network",
+                    exceptionType: "connection lost",
+                    message: "课堂连接断开(网络丢失)",
+                    page: "classroom",
+                    context: new Dictionary<string, string> { { "roomId", RoomId } });
             }
             else if (!_left && state == ConnectionState.Failed)
             {
                 ErrorReporter.ReportErrorText(
-                    errorType: "join",
-                    message: "join failed",
-                    detail: $"课堂连接失败(reason={reason})",
-                    classroomContext: "classroom",
-                    info: new Dictionary<string, string> { { "roomId", RoomId } });
+                    category: "join",
+                    exceptionType: "join failed",
+                    message: $"课堂连接失败(reason={reason})",
+                    page: "classroom",
+                    context: new Dictionary<string, string> { { "roomId", RoomId } });
             }
         }
 
@@ -334,7 +334,7 @@ namespace BrivoDor
             NordeLixLog.D($"chat: recv from={message.FromUid} name={message.SenderName ?? ""} text={message.Text}");
             // Messages from the engine are always shown as not-self. A null SenderName is logged
             // as empty.
-            AppendChat(ChatDisplayName(message.SenderRole, message.SenderName, message.FromUid), message.Text, isSelf: false);
+            AppendChat(ChatDisplayName(message.SenderRole, message.SenderName, message.FromUid), message.Text, own: false);
 
             // 收起聊天框时收到新消息,浮动"聊天"角标显示未读红点
             if (!_chatPanelVisible)
@@ -527,11 +527,11 @@ namespace BrivoDor
             if (!_left)
             {
                 ErrorReporter.ReportErrorText(
-                    errorType: "share",
-                    message: "screenshare error",
-                    detail: $"共享错误 {error.Code}: {error.Reason}",
-                    classroomContext: "classroom",
-                    info: new Dictionary<string, string> { { "code", error.Code.ToString() }, { "localSharing", _localSharing ? "1" : "0" }, { "roomId", RoomId } });
+                    category: "share",
+                    exceptionType: "screenshare error",
+                    message: $"共享错误 {error.Code}: {error.Reason}",
+                    page: "classroom",
+                    context: new Dictionary<string, string> { { "code", error.Code.ToString() }, { "localSharing", _localSharing ? "1" : "0" }, { "roomId", RoomId } });
             }
             // 共享出错时,若本端正在共享(或持有共享会话),停止本端共享。
             if (_localSharing || !string.IsNullOrEmpty(_shareSessionId))
@@ -592,11 +592,11 @@ namespace BrivoDor
                 // A failed claim keeps the student role and is logged and reported.
                 NordeLixLog.D("claimHost failed: no=" + no + " " + e.Message);
                 ErrorReporter.ReportError(
-                    errorType: "other",
+                    category: "other",
                     message: "课堂主持人认领失败",
                     ex: e,
-                    classroomContext: "classroom",
-                    info: new Dictionary<string, string> { { "roomId", RoomId } });
+                    page: "classroom",
+                    context: new Dictionary<string, string> { { "roomId", RoomId } });
             }
         }
 
@@ -988,11 +988,11 @@ namespace BrivoDor
             if (!_left)
             {
                 ErrorReporter.ReportErrorText(
-                    errorType: "share",
-                    message: "annotation error",
-                    detail: $"标注错误 {error.Code}: {error.Reason}",
-                    classroomContext: "classroom",
-                    info: new Dictionary<string, string> { { "code", error.Code.ToString() }, { "roomId", RoomId } });
+                    category: "share",
+                    exceptionType: "annotation error",
+                    message: $"标注错误 {error.Code}: {error.Reason}",
+                    page: "classroom",
+                    context: new Dictionary<string, string> { { "code", error.Code.ToString() }, { "roomId", RoomId } });
             }
         }
 

@@ -612,8 +612,8 @@ public partial class ClassroomWindow
             }
             // 3 次都没上报成功 → 房间未锁上(参会者可能仍能用原链接进入),记日志并上报错误、不影响客户端继续退出
             NordeLixLog.D("endClass: 下课标记 3 次都没上报成功 —— 房间未锁上,参会者可能仍能用原链接进入,请到管理后台确认");
-            ErrorReporter.ReportErrorText("network", "end class failed", "下课标记 3 次上报均失败(房间未锁上)", source: "classroom",
-                extraTags: new() { ["roomId"] = RoomId });
+            ErrorReporter.ReportErrorText("network", "end class failed", "下课标记 3 次上报均失败(房间未锁上)", page: "classroom",
+                context: new() { ["roomId"] = RoomId });
         });
     }
 
@@ -634,7 +634,7 @@ public partial class ClassroomWindow
         ResetNetworkWarning();
         _networkConnected = true;
         // didChangeQuality has already fired by the time didJoin arrives on large rooms — re-read it.
-        if (engine.LocalNetworkQuality == NetworkQuality.Down) _networkMonitor.OnQuality(isUpLink: true, System.Environment.TickCount64);
+        if (engine.LocalNetworkQuality == NetworkQuality.Down) _networkMonitor.OnQuality(poor: true, System.Environment.TickCount64);
         _networkTimer.Start();
         StatusLabel.Text = $"已连接(uid={uid})";
         NordeLixLog.D($"didJoin roomId={roomId} uid={uid} role={RoleWire.Name(role)}");

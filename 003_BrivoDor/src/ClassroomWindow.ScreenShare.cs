@@ -491,7 +491,7 @@ public partial class ClassroomWindow
             if (_chatPanelWindow is { } cw && !cw.IsVisible)
             {
                 cw.Show();
-                cw.ShowTab(_panelTab, animate: false);
+                cw.ShowTab(_panelTab);
             }
             PositionChatPanelForShare();
         }
@@ -658,7 +658,7 @@ public partial class ClassroomWindow
         _engine?.SetupLocalVideo(IntPtr.Zero);
         if (_remoteUid != 0) _engine?.SetupRemoteVideo(IntPtr.Zero, _remoteUid);
         _wall?.DetachAll();
-        RebuildMemberWall(rebindVideos: true);
+        RebuildMemberWall(force: true);
         UpdateCameraOffOverlays();
         NordeLixLog.D("overlay: 视频已交回成员墙");
     }

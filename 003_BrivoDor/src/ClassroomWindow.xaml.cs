@@ -438,7 +438,7 @@ public partial class ClassroomWindow : Window, INordeLixEngineDelegate, IScreenS
         // Started last, once the engine exists, because the refresh result reloads the engine's
         // background image.
         StartClassroomBackgroundRefresh();
-        RebuildMemberWall(useCache: true);
+        RebuildMemberWall(force: false);
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ public sealed class HostAwayToastWindow : Window
             // and still closes on the timer.
             if (hwnd != IntPtr.Zero)
             {
-                OverlayPlacement.PlaceTopCenter(win, owner, topOffset: 60, insertAfter: Win32.HWND_TOPMOST);
+                OverlayPlacement.PlaceTopCenter(win, owner, topInsetDip: 60, insertAfter: Win32.HWND_TOPMOST);
                 Win32.TryExcludeFromCapture(hwnd);
             }
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };

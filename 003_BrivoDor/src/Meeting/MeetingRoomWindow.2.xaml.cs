@@ -137,8 +137,8 @@ public partial class MeetingRoomWindow : Window
         menu.Items.Add(MenuItem("邀请", () => OnInviteClick(this, new RoutedEventArgs())));
         menu.Items.Add(MenuItem("修改我的名字", () =>
         {
-            if (fromShareBar) PromptRenameSelf(showOverShareBar: true);
-            else PromptRenameSelf(showOverShareBar: false);
+            if (fromShareBar) PromptRenameSelf(floating: true);
+            else PromptRenameSelf(floating: false);
         }));
         // 管理员临时顶替主持人后,准主持人可随时收回身份(meeting API reclaim_creator)。
         if (_rolePolicy?.CanReclaim == true)

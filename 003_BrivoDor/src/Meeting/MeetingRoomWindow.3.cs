@@ -392,7 +392,7 @@ public partial class MeetingRoomWindow : Window
             // Owner is the annotation overlay if present, else the brackets window; it stays null
             // when neither exists.
             _shareBar.Owner = (Window?)_annotOverlay ?? _shareBrackets;
-            _shareBar.SyncStates(micOn: !_micOn, camOn: _camOn, sharing: true);
+            _shareBar.SyncStates(muted: !_micOn, cameraOn: _camOn, sharing: true);
             // Shows the annotate button as available only if annotation started, in the off state.
             _shareBar.SetAnnotateState(annotationReady, false);
             SyncShareBarChatState();

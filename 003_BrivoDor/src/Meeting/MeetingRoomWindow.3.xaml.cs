@@ -104,7 +104,7 @@ public partial class MeetingRoomWindow : Window
     /// <summary>
     /// Rebinds videos, unlike the resize path, which rebuilds without rebinding.
     /// </summary>
-    private void RequestMemberWallRebuild() => RebuildMemberWall(rebindVideos: true);
+    private void RequestMemberWallRebuild() => RebuildMemberWall(force: true);
 
     /// <summary>控件占位变化（最大化/还原）后更新覆盖层位置。</summary>
     private void OnHostSizeChanged(object? sender, EventArgs? e)
@@ -133,7 +133,7 @@ public partial class MeetingRoomWindow : Window
         PositionMeetingChatWindow();
         PositionNetworkWarningWindow();
         // 尺寸变化（换页/全屏切换）时用最新高度再算一次。
-        if (MemberWallScroll.Visibility == Visibility.Visible) RebuildMemberWall(rebindVideos: false);
+        if (MemberWallScroll.Visibility == Visibility.Visible) RebuildMemberWall(force: false);
     }
 
     private void OnWindowLocationChanged(object? sender, EventArgs e)

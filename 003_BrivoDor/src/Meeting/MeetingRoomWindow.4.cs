@@ -139,7 +139,7 @@ public partial class MeetingRoomWindow
         {
             // SyncStates takes a muted flag, hence the inverse of _micOn; the remote bar is
             // refreshed whenever it exists, regardless of local sharing.
-            _remoteShareBar.SyncStates(!_micOn, _camOn, active: false);
+            _remoteShareBar.SyncStates(!_micOn, _camOn, sharing: false);
             _remoteShareBar.SetHandRaised(_handRaised);
             SyncShareBarChatState();
         }
@@ -149,7 +149,7 @@ public partial class MeetingRoomWindow
         {
             // The local share bar is only refreshed while this client is sharing, and also carries
             // the annotation overlay's presence and whether annotating is on.
-            _shareBar.SyncStates(!_micOn, _camOn, active: true);
+            _shareBar.SyncStates(!_micOn, _camOn, sharing: true);
             _shareBar.SetHandRaised(_handRaised);
             _shareBar.SetAnnotateState(_annotation is not null, _annotating);
             SyncShareBarChatState();
@@ -379,9 +379,9 @@ public partial class MeetingRoomWindow
         }
         try
         {
-            await _engine.StartScreenShareAsync(target.WindowId, target.DisplayId, publishAudio: true,
-                width: profile.Width, height: profile.Height, fps: profile.Fps, maxBitrate: profile.MaxBitrate,
-                item: target.Item);
+            await _engine.StartScreenShareAsync(target.WindowId, target.DisplayId, audio: true,
+                maxWidth: profile.Width, maxHeight: profile.Height, fps: profile.Fps, maxBitrate: profile.MaxBitrate,
+                presetItem: target.Item);
             // await 期间会议可能已离开或共享未真正开始;必须重新判空/重新
             // 判 IsScreenSharing 再做后续 UI/状态更新。
             if (_leaving) return;
@@ -589,7 +589,7 @@ public partial class MeetingRoomWindow
         _chatBubbles.Add(new ChatBubbleEntry { Sender = name, Text = text, Mine = own });
         while (_chatBubbles.Count > 500) _chatBubbles.RemoveAt(0);
         if (_danmakuOn && _capabilities.Danmaku)
-            PushDanmakuToActiveLayer(name, text, own, ignoreDanmakuOn: false);
+            PushDanmakuToActiveLayer(name, text, own);
         // Unread counts only others' messages while neither the floating window is visible nor the
         // docked panel is open on the chat tab.
         if (!own

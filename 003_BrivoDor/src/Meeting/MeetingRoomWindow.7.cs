@@ -156,7 +156,7 @@ public partial class MeetingRoomWindow : System.Windows.Window
                     ? new System.Collections.Generic.List<string>()
                     : System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
                         System.Linq.Enumerable.Where(
-                            ChosenShareParticipants(MaxDockTiles(), compact: Humans.Count <= 2),
+                            ChosenShareParticipants(MaxDockTiles()),
                             p => !p.IsLocal),
                         p => p.Identity)))
                 : (_panelOpen && _panelTab == 0

@@ -402,7 +402,7 @@ public partial class MeetingRoomWindow : Window
             },
         };
         // A page change rebuilds at once, bypassing any deferral.
-        _wall.PageChanged += () => RebuildMemberWall(ignoreDeferral: true);
+        _wall.PageChanged += () => RebuildMemberWall(force: true);
         // A window move, resize or state change repositions the live overlay, share dock, remote
         // share bar, chat window and network warning, so these windows follow the meeting window.
         LocationChanged += (_, _) =>
@@ -430,7 +430,7 @@ public partial class MeetingRoomWindow : Window
             PositionNetworkWarningWindow();
             // Stage resizes also rebuild the wall, but only when it is visible, and they keep
             // deferral so frequent resizes can be coalesced.
-            if (MemberWallScroll.Visibility == Visibility.Visible) RebuildMemberWall(ignoreDeferral: false);
+            if (MemberWallScroll.Visibility == Visibility.Visible) RebuildMemberWall(force: false);
         };
         StateChanged += (_, _) =>
         {

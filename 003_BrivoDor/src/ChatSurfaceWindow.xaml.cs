@@ -24,6 +24,9 @@ namespace BrivoDor;
 /// 窗体不进屏幕采集,窗形为圆角。消息集合可由上层传入共用。</summary>
 public sealed partial class ChatSurfaceWindow : Window
 {
+    /// <summary>Width of the invisible border the docked panel extends beyond its host, in DIP.</summary>
+    public const int ResizeBorderThickness = 6;
+
     /// <summary>
     /// Set once here; ShowTab, ScrollToEnd and Send all branch on it.
     /// </summary>

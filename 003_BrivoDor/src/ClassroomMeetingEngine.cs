@@ -43,7 +43,7 @@ public sealed class ClassroomMeetingEngine : INordeLixEngine, System.IDisposable
     public RoomContext? Room
     {
         get => _room;
-        init
+        set
         {
             _room = value is { IsClass: true } ? value : null;
             Features = _room?.Features ?? RoomFeatures.Classroom;

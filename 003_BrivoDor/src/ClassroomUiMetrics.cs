@@ -117,3 +117,10 @@ public static class ClassroomUiMetrics
             Visibility = Visibility.Collapsed
         };
 }
+
+/// <summary>Placement of the chat panel docked at the classroom canvas's top-right corner.</summary>
+public static class OutgoingChatDock
+{
+    /// <summary>Gap between the panel and the canvas's right edge, in DIP.</summary>
+    public const double CanvasTopRightInset = 12;
+}

@@ -325,7 +325,7 @@ public partial class ClassroomWindow : Window, INordeLixEngineDelegate, IScreenS
         if (Role == Role.Host)
         {
             if (!_remoteHandRaised) return;
-            _engine?.SendHandSignal(HandSignal.HostAcknowledge);
+            _engine?.SendHandSignal(NordeLix.HandSignal.Dismiss);
             // The remote flag is cleared locally right after sending, without waiting for any
             // reply.
             _remoteHandRaised = false;
@@ -335,7 +335,7 @@ public partial class ClassroomWindow : Window, INordeLixEngineDelegate, IScreenS
             return;
         }
         _handRaised = !_handRaised;
-        _engine?.SendHandSignal(_handRaised ? HandSignal.ParticipantRaise : HandSignal.ParticipantLower);
+        _engine?.SendHandSignal(_handRaised ? NordeLix.HandSignal.Raise : NordeLix.HandSignal.Lower);
         UpdateHandUi();
         StatusLabel.Text = _handRaised ? "已举手,主持人会看到你的状态" : "已取消举手";
         NordeLixLog.D($"hand: participant {(_handRaised ? "raise" : "lower")}");

@@ -672,7 +672,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         SyncMembersPanel(null);
         RebuildMemberWall(true);
         // 学生端已举手:新远端加入后补发一次举手信号
-        if (Role == Role.Participant && _handRaised) _engine?.SendHandSignal(HandSignal.Raise);
+        if (Role == Role.Participant && _handRaised) _engine?.SendHandSignal(NordeLix.HandSignal.Raise);
         // A sharing host with a share-panel handle binds the remote view there; otherwise the
         // share overlay is used when active, and with neither no binding is attempted.
         if (Role == Role.Host && _screenSharing && _shareDockHosts.TryGetValue(ShareDockRemote, out var dockHost) && dockHost.Handle != IntPtr.Zero)

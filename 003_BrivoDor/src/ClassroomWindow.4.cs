@@ -334,7 +334,7 @@ namespace BrivoDor
             NordeLixLog.D($"chat: recv from={message.FromUid} name={message.SenderName ?? ""} text={message.Text}");
             // Messages from the engine are always shown as not-self. A null SenderName is logged
             // as empty.
-            AppendChat(ChatDisplayName(message.SenderRole, message.SenderName, message.FromUid), message.Text, own: false);
+            AppendChat(ChatDisplayName(message.SenderRole, message.SenderName, message.FromUid), message.Text, mine: false);
 
             // 收起聊天框时收到新消息,浮动"聊天"角标显示未读红点
             if (!_chatPanelVisible)

@@ -634,7 +634,7 @@ public partial class ClassroomWindow
         ResetNetworkWarning();
         _networkConnected = true;
         // didChangeQuality has already fired by the time didJoin arrives on large rooms — re-read it.
-        if (engine.LocalNetworkQuality == NetworkQuality.Down) _networkMonitor.OnQuality(poor: true, System.Environment.TickCount64);
+        if (engine.LocalNetworkQuality == NordeLix.NetworkQuality.Down) _networkMonitor.OnQuality(poor: true, System.Environment.TickCount64);
         _networkTimer.Start();
         StatusLabel.Text = $"已连接(uid={uid})";
         NordeLixLog.D($"didJoin roomId={roomId} uid={uid} role={RoleWire.Name(role)}");

@@ -116,7 +116,7 @@ public static class ErrorReporter
     /// 上报报错,只写本地队列,立刻返回。
     /// </summary>
     public static void ReportError(string category, string message, Exception? ex = null,
-                                   string page = "", IReadOnlyDictionary<string, string>? context = null)
+                                   string page = "", Dictionary<string, string>? context = null)
     {
         // Both stay empty when no exception is given, so the event then carries only the message.
         var exceptionType = "";
@@ -139,7 +139,7 @@ public static class ErrorReporter
     /// 上报非异常报错,显式给出类型 / Report a non-exception error with an explicit type.
     /// </summary>
     public static void ReportErrorText(string category, string exceptionType, string message,
-                                       string page = "", IReadOnlyDictionary<string, string>? context = null)
+                                       string page = "", Dictionary<string, string>? context = null)
     {
         // No stack is recorded, so the fingerprint rests on the category, type, message and page
         // alone.

@@ -73,6 +73,9 @@ namespace LiveKit.Rtc.Internal
     {
         public ulong HandleId { get; init; }
         public bool IsInvalid => HandleId == 0;
+
+        /// <summary>Wraps a handle id the FFI answered with.</summary>
+        public static FfiHandle FromId(ulong id) => new() { HandleId = id };
     }
 
     /// <summary>

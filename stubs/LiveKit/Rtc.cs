@@ -394,7 +394,7 @@ namespace LiveKit.Rtc
     }
 
     /// <summary>Sums one frame from each stream into a 16-bit frame of the given size.</summary>
-    public sealed class AudioMixer
+    public sealed class AudioMixer : IDisposable
     {
         private readonly uint _sampleRate;
         private readonly uint _channels;
@@ -412,6 +412,8 @@ namespace LiveKit.Rtc
 
         public void AddStream(IAudioStreamSource source) { lock (_streams) _streams.Add(source); }
         public void RemoveStream(IAudioStreamSource source) { lock (_streams) _streams.Remove(source); }
+
+        public void Dispose() { lock (_streams) _streams.Clear(); }
 
         /// <summary>Null when no stream gave a frame within the timeout.</summary>
         public async ValueTask<AudioFrame?> ReadAsync(CancellationToken cancellationToken)

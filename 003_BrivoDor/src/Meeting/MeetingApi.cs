@@ -58,12 +58,9 @@ public static partial class MeetingApi
 
     public sealed record MeetingJoin(
         MeetingInfo Meeting, string Token, string SessionId, uint Uid, string Name, string Role, LiveKitInfo? LiveKit,
-        long ExpiresAt, string UserId, ParticipantDevice? Device, bool MicLocked, bool MicCanSpeak, bool Recording,
+        long UserId, string WsUrl, ParticipantDevice? Device, bool MicLocked, bool MicCanSpeak, bool Recording,
         bool Captions, MeetingRolePolicy? RolePolicy, RoomCapabilities? Capabilities, bool AllowMultiDevice,
-        RoomContext? Room)
-    {
-        public string WsUrl { get; init; } = "";
-    }
+        RoomContext? Room);
 
     public sealed record ClassRating(string ParticipantId, string LessonId, long StartTime, long EndTime, bool CanRate);
 
@@ -72,11 +69,21 @@ public static partial class MeetingApi
         string SessionId, long ClassEndAt, LiveKitInfo? LiveKit, string ConferenceNo, RoomCapabilities Capabilities,
         ClassRating? Rating, RoomContext? Room);
 
-    public sealed record CreatedMeeting(string MeetingNo, string Title, long ScheduledStart, int DurationMinutes, bool Instant);
+    public sealed record CreatedMeeting(string MeetingNo, string Title, long ScheduledStart, int DurationMinutes, bool Instant, string RoomNo)
+    {
+        public string DisplayNo => RoomNo.Length > 0 ? RoomNo : MeetingNo;
+    }
 
     public sealed record MeetingShare(string Url, string Text);
 
-    public sealed record MeetingRolePolicy(string SelfRole, bool CanReclaim, bool Recording, bool Captions, bool AllowMultiDevice);
+    public sealed record MeetingRolePolicy(string SelfRole, bool CanReclaim, bool Recording, bool Captions, bool AllowMultiDevice,
+        bool IsCreator, IReadOnlyDictionary<string, string> Roles)
+    {
+        public bool IsManager => SelfRole is "host" or "admin";
+
+        /// <summary>The role the policy lists for a user id; null when the user is not listed.</summary>
+        public string? RoleOf(long userId) => Roles.TryGetValue(userId.ToString(), out var role) ? role : null;
+    }
 
     public sealed record MeetingMicPolicy(string Mode, bool Locked, bool CanSpeak);
 
@@ -170,7 +177,7 @@ public static partial class MeetingApi
         using var doc = await PostAsync("/api/v1/meeting/create", token, new { title, instant, startAt, durationMinutes }, ct);
         var d = doc.RootElement;
         return new CreatedMeeting(JsonHelp.Str(d, "meetingNo"), JsonHelp.Str(d, "title"), JsonHelp.Long(d, "scheduledStart"),
-            JsonHelp.Int(d, "durationMinutes"), JsonHelp.Bool(d, "instant"));
+            JsonHelp.Int(d, "durationMinutes"), JsonHelp.Bool(d, "instant"), JsonHelp.Str(d, "roomNo"));
     }
 
     public static async Task<MeetingInfo> GetInfoAsync(string meetingNo, CancellationToken ct = default)
@@ -215,16 +222,13 @@ public static partial class MeetingApi
         var role = JsonHelp.Str(d, "role") is { Length: > 0 } r ? r : "participant";
         var caps = JsonHelp.Obj(d, "capabilities");
         return new MeetingJoin(info, JsonHelp.Str(d, "token"), JsonHelp.Str(d, "sessionId"), uid, JsonHelp.Str(d, "name"),
-            role, ParseLiveKit(d), JsonHelp.Long(d, "expiresAt"), JsonHelp.Str(d, "userId"),
+            role, ParseLiveKit(d), JsonHelp.Long(d, "userId"), JsonHelp.Str(d, "wsUrl"),
             ParticipantDevice.FromMetadata(JsonHelp.Str(d, "metadata")), JsonHelp.Bool(d, "micLocked"),
             JsonHelp.BoolOrNull(d, "micCanSpeak") ?? true, JsonHelp.Bool(d, "recording"), JsonHelp.Bool(d, "captions"),
             ParseRolePolicy(JsonHelp.Obj(d, "rolePolicy")),
             caps.ValueKind == JsonValueKind.Object ? RoomCapabilities.Parse(caps, RoomCapabilities.Meeting) : null,
             JsonHelp.Bool(d, "allowMultiDevice"),
-            RoomContext.ParseOrFallback(JsonHelp.Obj(d, "room"), info.MeetingNo, "meeting", 0, uid.ToString(), role, JsonHelp.Str(d, "name")))
-        {
-            WsUrl = JsonHelp.Str(d, "wsUrl"),
-        };
+            RoomContext.ParseOrFallback(JsonHelp.Obj(d, "room"), info.MeetingNo, "meeting", JsonHelp.Long(d, "userId"), uid.ToString(), role, JsonHelp.Str(d, "name")));
     }
 
     public static async Task<long> ExtendAsync(string meetingNo, string token, long fromEndAt, int minutes, CancellationToken ct = default)
@@ -312,8 +316,14 @@ public static partial class MeetingApi
     {
         var role = JsonHelp.Str(o, "selfRole");
         if (!RoomContext.IsKnownRole(role)) return null;
+        var roles = new Dictionary<string, string>(StringComparer.Ordinal);
+        var listed = JsonHelp.Obj(o, "roles");
+        if (listed.ValueKind == JsonValueKind.Object)
+            foreach (var member in listed.EnumerateObject())
+                if (member.Value.ValueKind == JsonValueKind.String && RoomContext.IsKnownRole(member.Value.GetString()!))
+                    roles[member.Name] = member.Value.GetString()!;
         return new MeetingRolePolicy(role, JsonHelp.Bool(o, "canReclaim"), JsonHelp.Bool(o, "recording"),
-            JsonHelp.Bool(o, "captions"), JsonHelp.Bool(o, "allowMultiDevice"));
+            JsonHelp.Bool(o, "captions"), JsonHelp.Bool(o, "allowMultiDevice"), JsonHelp.Bool(o, "isCreator"), roles);
     }
 
     public static MeetingMicPolicy ParseMicPolicy(JsonElement o) =>

@@ -594,7 +594,7 @@ public sealed class MeetingLiveKitEngine : IDisposable
             if (!IsSecondaryCameraPublication(e.Publication)) return;
             var identity = e.Participant.Identity ?? "";
             if (identity.Length == 0) return;
-            _pendingSecondaryCamera.TryRemove(identity, out _);
+            _pendingSecondaryCamera.TryRemove(identity, out var _);
             StopSecondaryCameraLoop(identity);
         };
         // Muting the secondary camera stops its reader and clears its picture without refreshing
@@ -1357,7 +1357,7 @@ public sealed class MeetingLiveKitEngine : IDisposable
         {
             try { cts.Cancel(); } catch { }
         }
-        _pendingSecondaryCamera.TryRemove(identity, out _);
+        _pendingSecondaryCamera.TryRemove(identity, out var _);
         StopSecondaryCameraLoop(identity);
         if (_cameraSinks.TryRemove(identity, out var sink))
             sink.Dispose();
@@ -2948,7 +2948,7 @@ public sealed class MeetingLiveKitEngine : IDisposable
         {
             if (IsSecondaryCameraPublication(e.Publication))
             {
-                _pendingSecondaryCamera.TryRemove(identity, out _);
+                _pendingSecondaryCamera.TryRemove(identity, out var _);
                 StopSecondaryCameraLoop(identity);
                 return;
             }

@@ -416,7 +416,7 @@ namespace BrivoDor.Meeting
         /// <summary>成员面板中应显示摄像头画面的成员；面板未开或不在成员标签时为空。</summary>
         private List<string> VisibleThumbnailIdentities()
         {
-            if (!(_panelOpen && _panelTab == PanelTab.Members)) return new List<string>();
+            if (!(_panelOpen && _panelTab == 0)) return new List<string>();
             if (IsSharing)
             {
                 if (_videoDock is not { Collapsed: false }) return new List<string>();

@@ -658,7 +658,7 @@ public partial class MeetingRoomWindow
         Dispatcher.BeginInvoke(new Action(PositionMeetingChatWindow), System.Windows.Threading.DispatcherPriority.Loaded);
         // Only the chat tab takes activation and input focus; opening the members tab clears no
         // counter.
-        if (tab == PanelTab.Chat)
+        if (tab == PanelTab.Messages)
         {
             win.Activate();
             win.FocusInput();
@@ -674,8 +674,7 @@ public partial class MeetingRoomWindow
 
     /// <summary>
     /// Lists the local participant first and everyone else in original order, the index keeping
-    /// ties stable; IsManager marks only the identity of the first participant whose role is
-    /// Manager.
+    /// ties stable; hosts and admins carry their role label.
     /// </summary>
     private IReadOnlyList<PanelMemberEntry> BuildFloatingMembers()
         => Humans
@@ -685,13 +684,10 @@ public partial class MeetingRoomWindow
             .Select(x => x.Person)
             .Select(p => new PanelMemberEntry
             {
-                Identity = p.Identity,
                 Name = DisplayName(p),
-                IsManager = p.Identity == _participants.FirstOrDefault(q => q.Role == MeetingRole.Manager)?.Identity,
-                HandUp = p.HandUp,
-                MicMuted = p.MicMuted,
-                SpeakingScore = p.SpeakingScore,
-                Initial = TranscriptInitials(DisplayName(p)),
+                RoleText = RoleOf(p) switch { "host" => "主持人", "admin" => "管理员", _ => "" },
+                CameraOn = p.CamOn,
+                IsSelf = p.IsLocal,
                 AvatarBrush = AvatarBrush(DisplayName(p)),
             })
             .ToList();

@@ -83,6 +83,13 @@ public partial class AvatarPlaceholderControl : UserControl
         SubText.Visibility = sub.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
 
+    /// <summary>The name the placeholder shows (set from XAML); setting it goes through SetAvatar.</summary>
+    public string UserName
+    {
+        get => NameText.Text;
+        set => SetAvatar(value);
+    }
+
     /// <summary>设置说话者字母头像;null/空白回落到默认相机图标。</summary>
     public void SetAvatar(string? name)
     {

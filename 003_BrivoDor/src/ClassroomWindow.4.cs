@@ -454,16 +454,12 @@ namespace BrivoDor
                         participantId: _participantId,
                         uid: Uid,
                         hostName: _hostName,
-                        roomName: RoomName,
-                        role: 0,
+                        skuName: RoomName,
                         lessonId: _lessonId,
-                        classStartAt: _classStartAt,
-                        classEndScheduledAt: _classEndScheduledAt,
-                        classEndedAt: DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                        newComputerName: null,
-                        cwebApiBase: "",
-                        roomDisplayId: "",
-                        loginSessionId: _loginSessionId);
+                        startTime: _classStartAt,
+                        endTime: _classEndScheduledAt,
+                        endedAt: DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                        sessionId: _loginSessionId);
                     if (owner != null && owner != this && owner.IsLoaded)
                     {
                         rating.Owner = owner;

@@ -41,7 +41,7 @@ public partial class ClassroomWindow
         {
             var ann = _annotationService?.CreateOverlayView() as AnnotationOverlay;
             if (ann == null) return;
-            _overlayWindow = new AnnotationOverlayWindow(ann, showAnnotationToolbarButton: true, showChatToolbarButton: true);
+            _overlayWindow = new AnnotationOverlayWindow(ann);
             _annotationOverlay = ann;
         }
 
@@ -111,21 +111,18 @@ public partial class ClassroomWindow
             // Switch-camera visibility comes from HasMultipleCameras, both in the options and in
             // the setter below.
             var bar = new RoomShareBarWindow(new RoomShareBarWindow.Options(
-                ShowMicControl: true,
+                ChatEntry: true,
                 ChatLabel: "消息",
-                ShowChat: true,
-                ShowHand: true,
-                ShowMembers: true,
-                ShowMore: true,
-                ShowSwitch: false,
-                ShowLeave: true,
+                MembersEntry: true,
+                MoreEntry: true,
+                HandEntry: true,
                 HandLabel: "参会者举手",
-                HandInteractive: true,
-                SwitchCamera: HasMultipleCameras(),
-                ShowVirtualBg: true,
-                InviteAvailable: CanInvite,
+                MoreOpensMenu: true,
+                ShowSwitchCameraInMenu: HasMultipleCameras(),
+                ShowVirtualBgInMenu: true,
+                ShowInviteInMenu: CanInvite,
                 LeaveLabel: "结束",
-                LeaveHost: "共享屏幕"));
+                InitialShareLabel: "共享屏幕"));
             bar.SetSwitchCameraVisible(HasMultipleCameras());
             // Most bar events call the main window's own handlers with this window as sender, so
             // the bar and the main buttons share one code path.
@@ -582,6 +579,24 @@ public partial class ClassroomWindow
         bool click = !_annotating || tool == AnnotationTool.Pointer || !_overlayVisible || _sharedWindowMissing;
         _overlayWindow.SetClickThrough(click);
         NordeLixLog.D($"overlay: 拦截={(click ? "穿" : "拦")} 标注={_annotating} 工具={tool}");
+    }
+
+    /// <summary>
+    /// Turns the host's own annotation on or off over the shared screen: starts the service on first
+    /// use, switches the overlay between drawing and click-through, and syncs the toolbar, button and
+    /// share bar.
+    /// </summary>
+    private void SetAnnotationEnabled(bool on)
+    {
+        if (Role != Role.Host || _overlayWindow == null) return;
+        if (on && !_annotationServiceStarted) StartHostAnnotation();
+        _annotating = on;
+        if (on) _annotationService?.SetTool(CurrentToolFromFloating());
+        UpdateOverlayInteraction();
+        UpdateToolbarVisibility();
+        AnnotationButton.Content = on ? "结束标注" : "标注";
+        if (!on) _overlayWindow.RestoreNoActivate();
+        SyncShareControlBar();
     }
 
     /// <summary>确认弹窗期间临时挂起教师本机标注。</summary>

@@ -238,9 +238,10 @@ public static class MeetingProtocol
         var units = AvccUnits(avcc);
         if (units == null) return Array.Empty<byte>();
         using var ms = new MemoryStream(avcc.Length + 8);
+        ReadOnlySpan<byte> startCode = [0, 0, 0, 1];
         foreach (var unit in units)
         {
-            ms.Write(stackalloc byte[] { 0, 0, 0, 1 });
+            ms.Write(startCode);
             ms.Write(unit);
         }
         return ms.ToArray();

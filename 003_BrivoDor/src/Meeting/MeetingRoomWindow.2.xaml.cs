@@ -608,8 +608,8 @@ public partial class MeetingRoomWindow : Window
                 ? "已到延时上限"
                 : "延时 10 或 20 分钟后结束时间顺延");
             dialog.SetActionEnabled(true, _maxEndAt <= 0 || _endAt < _maxEndAt);
-            dialog.ExtendRequested += () => ExtendMeeting(EndExtendMinutes);
-            dialog.Extend20Requested += () => ExtendMeeting(EndExtend20Minutes);
+            dialog.ExtendRequested += () => _ = Extend(10);
+            dialog.Extend20Requested += () => _ = Extend(20);
         }
         else
         {
@@ -630,28 +630,8 @@ public partial class MeetingRoomWindow : Window
         dialog.ShowOver(ShareDialogHost());
     }
 
-    /// <summary>
-    /// The desired set is applied to the engine locally before it is reported. "Ended" closes the
-    /// room. "Unsupported" turns off both this call and the policy poll for the rest of the
-    /// session.
-    /// </summary>
-    private async Task ReportVisibilityAsync()
-    {
-        if (_engine == null || !_demandSupported) return;
-        if (!_capabilities.VideoDemand)
-        {
-            return;
-        }
-        // 成员方视频需求:接口按租约续期,故期望集即使不增减也需定期上报;
-        // 大窗口全屏时暂停卡片订阅仍由需求驱动(空集即停订)。
-        var cardVisible = FullscreenPublisherSid == null && IsCardLayout ? GetCardVisibleIds() : new List<string>();
-        var desired = _engine.ComputeDesiredSet(FullscreenPublisherSid, cardVisible, ScreenShareSid);
-        _engine.ApplyDesiredSet(desired);
-        var result = await MeetingApi.ReportVisibilityAsync(_join.Meeting.MeetingNo, _join.Token, desired, _camOn);
-        if (result.Ended) { CloseWith("会议已结束"); return; }
-        if (result.Unsupported) { _demandSupported = false; return; }
-        ApplyVideoPolicy(result.Policy);
-    }
+    /// <summary>Reports the visible video set; the full report is ReportVisibilityCoreAsync.</summary>
+    private Task ReportVisibilityAsync() => ReportVisibilityCoreAsync();
 
     private async Task PollVideoPolicyAsync()
     {

@@ -292,7 +292,7 @@ public partial class MeetingRoomWindow : Window
                 if (_annotation.CreateOverlayView() is AnnotationOverlay overlayView)
                 {
                     annotationReady = true;
-                    _annotOverlay = new AnnotationOverlayWindow(overlayView, allowHitTest: false, topMost: false);
+                    _annotOverlay = new AnnotationOverlayWindow(overlayView);
                     _annotToolbar = new FloatingToolbarWindow { ShowAllowToggle = false };
                     // The Text tool takes keyboard focus only while annotating; any other tool
                     // returns the overlay to no-activate mode, and Text chosen while not
@@ -350,21 +350,12 @@ public partial class MeetingRoomWindow : Window
                 _shareBrackets.ShowAtPhysical(frame.X, frame.Y, frame.Width, frame.Height);
             }
             _shareBar = new RoomShareBarWindow(new RoomShareBarWindow.Options(
-                IncludeMute: true,
+                ChatEntry: true,
                 ChatLabel: "消息",
-                IncludeCamera: true,
-                ShowCamera: true,
-                IncludeShare: true,
-                ToggleShare: false,
-                IncludeChat: true,
-                IncludeMembers: false,
-                MemberLabel: "举手",
-                ShowMemberDot: false,
-                IncludeMore: false,
-                IncludeAnnotate: false,
-                ShowEnd: false,
-                DangerLabel: "结束",
-                ShareLabel: "共享屏幕"));
+                HandEntry: true,
+                HandLabel: "举手",
+                LeaveLabel: "结束",
+                InitialShareLabel: "共享屏幕"));
             _shareBar.MicToggled += () => OnMicClick(this, new RoutedEventArgs());
             _shareBar.CameraToggled += () => OnCameraClick(this, new RoutedEventArgs());
             _shareBar.ShareToggled += () => OnShareClick(this, new RoutedEventArgs());

@@ -61,4 +61,25 @@ public class LaunchTests
         Assert.Equal("other", ErrorCategories.Normalize("crash"));
         Assert.Equal("other", ErrorCategories.Normalize(null));
     }
+
+    [Fact]
+    public void ErrorReportsAreFingerprintedSanitizedAndBatched()
+    {
+        var a = ErrorReportPolicy.Fingerprint("windows", "network", "IOException", "Read 42 bytes at 0xFF", "IOException: x\n  at A.B()\n  at C.D()", "Home");
+        var b = ErrorReportPolicy.Fingerprint("windows", "network", "ioexception", "read 7  bytes at 0x10", "IOException: y\n at A.B()", "home");
+        Assert.Equal(a, b);
+        Assert.NotEqual(a, ErrorReportPolicy.Fingerprint("windows", "media", "IOException", "Read 42 bytes at 0xFF", "", "Home"));
+
+        Assert.Equal("see https://h.example/p token=*** call 1*********",
+            ErrorReportPolicy.SanitizeText("see https://h.example/p?token=abc token=xyz call 13812345678"));
+        Assert.Equal((0L, 2000L, 1_800_000L), (ErrorReportPolicy.BackoffMs(0), ErrorReportPolicy.BackoffMs(1), ErrorReportPolicy.BackoffMs(99)));
+        Assert.True(ErrorReportPolicy.IsDuplicate(1000, 1000 + 599_999));
+        Assert.False(ErrorReportPolicy.IsDuplicate(1000, 1000 + 600_000));
+
+        var e = new ErrorEvent { ClientReportId = "r1", Category = "Crash", Message = "m" };
+        using var doc = System.Text.Json.JsonDocument.Parse(ErrorReportPolicy.BuildBatchBody("windows", "1", "os", "pc", "dev", "release", new[] { e }));
+        var item = doc.RootElement.GetProperty("events")[0];
+        Assert.Equal("other", item.GetProperty("category").GetString());
+        Assert.False(item.TryGetProperty("context", out _));
+    }
 }

@@ -57,4 +57,27 @@ public class ClassroomLogicTests
         Assert.Equal((2.0, -100.0), (z.Zoom, z.PanX));
         Assert.Equal((0, 0, 1920, 1080), ShareZoomLogic.SourceRect(1.0, 50, 50, 1920, 1080, 800, 450));
     }
+
+    [Fact]
+    public void RoomSignalsRoundTripAndRepeatsAreDropped()
+    {
+        var packets = RoomSignaling.Outgoing("hand", RoomSignaling.KindClass, """{"b":1,"a":2}""", "legacy", "raw", "u1", 42);
+        Assert.Equal(new[] { RoomSignaling.Topic, "legacy" }, packets.Select(p => p.Topic));
+        Assert.True(RoomSignaling.TryDecode(System.Text.Encoding.UTF8.GetBytes(packets[0].Payload), out var env));
+        Assert.Equal(("hand", "class", 42L, "u1"), (env!.Event, env.Kind, env.At, env.By));
+        Assert.Equal("""{"a":2,"b":1}""", RoomSignaling.Canonical(env.Data));
+        Assert.False(RoomSignaling.TryDecode("""{"v":1,"t":"hand"}""", out _));
+        Assert.False(RoomSignaling.TryDecode("""{"v":2,"t":""}""", out _));
+        Assert.True(RoomSignaling.TryDecode("""{"v":"2","t":"x","data":[1]}""", out var loose));
+        Assert.Equal(System.Text.Json.JsonValueKind.Object, loose!.Data.ValueKind);
+
+        var window = new RoomSignaling.DedupWindow(800, 2);
+        Assert.True(window.Accept("k", 1000));
+        Assert.False(window.Accept("k", 1700));
+        Assert.False(window.Accept("k", 2400));
+        Assert.True(window.Accept("k", 3300));
+        window.Accept("x", 3301);
+        window.Accept("y", 3302);
+        Assert.True(window.Accept("k", 3303));
+    }
 }

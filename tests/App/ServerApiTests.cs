@@ -105,4 +105,28 @@ public class ServerApiTests
         Assert.False(File.Exists(Path.Combine(dir, "setup.exe")));
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public async Task JoinByNumberCarriesCredentialsAndRoles()
+    {
+        using var server = Serve(r => r.Path == "/api/v1/meeting/join" && r.Token == "acct"
+            ? LocalBizServer.Ok(new
+            {
+                meeting = new { meetingNo = r.Body.GetProperty("meetingNo").GetString(), status = "active" },
+                token = "mt", uid = 7, name = r.Body.GetProperty("name").GetString(), role = "host", userId = 99,
+                liveKit = new { url = "wss://lk", token = "lt", room = "r" },
+                rolePolicy = new { selfRole = "host", roles = new Dictionary<string, object> { ["99"] = "host", ["5"] = "owner", ["6"] = 1 } },
+            })
+            : LocalBizServer.Fail(50005, "login"));
+        var join = await MeetingApi.JoinAsync("123456789", "Ann", "acct");
+        Assert.Equal(("123456789", 7u, "Ann", 99L), (join.Meeting.MeetingNo, join.Uid, join.Name, join.UserId));
+        Assert.Equal(new MeetingApi.LiveKitInfo("wss://lk", "lt", "r"), join.LiveKit);
+        Assert.True(join.MicCanSpeak);
+        Assert.True(join.RolePolicy!.IsManager);
+        Assert.Equal("host", join.RolePolicy.RoleOf(99));
+        Assert.Null(join.RolePolicy.RoleOf(5));
+        Assert.Null(join.RolePolicy.RoleOf(6));
+        Assert.Null(MeetingApi.ParseRolePolicy(System.Text.Json.JsonDocument.Parse("""{"selfRole":"Host"}""").RootElement));
+        Assert.Equal(50005, (await Assert.ThrowsAsync<MeetingApiException>(() => MeetingApi.JoinAsync("123456789", "Ann", ""))).Code);
+    }
 }

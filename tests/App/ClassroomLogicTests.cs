@@ -84,8 +84,8 @@ public class ClassroomLogicTests
     [Fact]
     public async Task HostBackgroundIsDownloadedVerifiedAndCached()
     {
-        File.Delete(ClassroomBackgroundStore.CachePath);
-        File.Delete(ClassroomBackgroundStore.VersionPath);
+        if (File.Exists(ClassroomBackgroundStore.CachePath)) File.Delete(ClassroomBackgroundStore.CachePath);
+        if (File.Exists(ClassroomBackgroundStore.VersionPath)) File.Delete(ClassroomBackgroundStore.VersionPath);
         int downloads = 0;
         using var server = new BrivoDor.Tests.Support.LocalBizServer(r => { downloads++; return new BrivoDor.Tests.Support.LocalBizServer.Raw("abc"); });
         const string sha = "BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD";
@@ -95,7 +95,7 @@ public class ClassroomLogicTests
         Assert.Equal("abc", File.ReadAllText(ClassroomBackgroundStore.CachePath));
         Assert.False(await ClassroomBackgroundStore.EnsureAsync(new ClassroomBackgroundMeta(server.Url + "/bg.jpg", sha.ToLowerInvariant())));
         Assert.Equal(2, downloads);
-        File.Delete(ClassroomBackgroundStore.CachePath);
-        File.Delete(ClassroomBackgroundStore.VersionPath);
+        if (File.Exists(ClassroomBackgroundStore.CachePath)) File.Delete(ClassroomBackgroundStore.CachePath);
+        if (File.Exists(ClassroomBackgroundStore.VersionPath)) File.Delete(ClassroomBackgroundStore.VersionPath);
     }
 }

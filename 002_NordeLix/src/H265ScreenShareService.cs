@@ -1382,7 +1382,7 @@ public sealed class H265ScreenShareService : IScreenShare
 
     /// <summary>共享期间阻止显示器/系统因无操作而息屏休眠,以免采集中断。
     /// Acquire/Release 按计数配对,最后一路释放时恢复默认电源策略;多余的释放把计数钳回 0。</summary>
-    static class DisplaySleepGuard
+    public static class DisplaySleepGuard
     {
         const uint ES_CONTINUOUS = 0x80000000;
         const uint ES_SYSTEM_REQUIRED = 0x00000001;

@@ -1,33 +1,15 @@
 /*
- * Keeps the display and system awake while any call holds the guard: the first Acquire asks
- * Windows for it, the last Release gives it back. Calls are counted, so a classroom and a meeting
- * can hold it at once.
+ * Keeps the display and system awake while a call is on. The counting, and restoring the power
+ * state on the thread that set it, are the screen share's DisplaySleepGuard, so a call and a share
+ * hold one shared count.
  */
-using System.Runtime.InteropServices;
+using NordeLix;
 
 namespace BrivoDor;
 
 public static class CallAwakeGuard
 {
-    private const uint EsContinuous = 0x80000000, EsSystemRequired = 0x1, EsDisplayRequired = 0x2;
-    private static readonly object Gate = new();
-    private static int _holders;
+    public static void Acquire() => H265ScreenShareService.DisplaySleepGuard.Acquire();
 
-    [DllImport("kernel32.dll")]
-    private static extern uint SetThreadExecutionState(uint flags);
-
-    public static void Acquire()
-    {
-        lock (Gate)
-            if (_holders++ == 0) SetThreadExecutionState(EsContinuous | EsSystemRequired | EsDisplayRequired);
-    }
-
-    public static void Release()
-    {
-        lock (Gate)
-        {
-            if (_holders == 0) return;
-            if (--_holders == 0) SetThreadExecutionState(EsContinuous);
-        }
-    }
+    public static void Release() => H265ScreenShareService.DisplaySleepGuard.Release();
 }

@@ -8,7 +8,8 @@ using System.Text.Json;
 
 namespace BrivoDor.Tests.Support;
 
-public sealed record BizRequest(string Path, JsonElement Body, string Token);
+public sealed record BizRequest(string Path, JsonElement Body, string Token,
+    System.Collections.Specialized.NameValueCollection Headers, byte[] Bytes);
 
 public sealed class LocalBizServer : IDisposable
 {
@@ -33,18 +34,23 @@ public sealed class LocalBizServer : IDisposable
     /// <summary>A handler result of this type is written as the whole body.</summary>
     public sealed record Raw(string Body);
 
+    /// <summary>A handler result of this type answers with that HTTP status.</summary>
+    public sealed record Status(int Code);
+
     private async Task LoopAsync()
     {
         while (_listener.IsListening)
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            using var reader = new StreamReader(ctx.Request.InputStream);
-            var text = await reader.ReadToEndAsync();
+            using var ms = new MemoryStream();
+            await ctx.Request.InputStream.CopyToAsync(ms);
+            var text = ctx.Request.ContentType?.Contains("json") == false ? "" : Encoding.UTF8.GetString(ms.ToArray());
             using var doc = JsonDocument.Parse(text.Length == 0 ? "{}" : text);
             var auth = ctx.Request.Headers["Authorization"] ?? "";
             var result = _handler(new BizRequest(ctx.Request.Url!.AbsolutePath, doc.RootElement.Clone(),
-                auth.StartsWith("Bearer ") ? auth[7..] : ""));
+                auth.StartsWith("Bearer ") ? auth[7..] : "", ctx.Request.Headers, ms.ToArray()));
+            if (result is Status status) ctx.Response.StatusCode = status.Code;
             var body = result is Raw raw ? raw.Body : JsonSerializer.Serialize(result);
             var bytes = Encoding.UTF8.GetBytes(body);
             ctx.Response.ContentType = "application/json";

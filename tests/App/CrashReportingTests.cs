@@ -78,6 +78,22 @@ public class CrashReportingTests
     }
 
     [Fact]
+    public void ErrorTestModeQueuesAnExceptionReportAndUploadsIt()
+    {
+        var seen = new List<BizRequest>();
+        using var server = Serve(seen, _ => LocalBizServer.Ok(new { stored = true }));
+
+        var exit = -1;
+        AsUploadRun(() => exit = ErrorReporter.RunSelfTest(" Exception "));
+
+        Assert.Equal(0, exit);
+        var sent = seen.SelectMany(r => r.Body.GetProperty("events").EnumerateArray())
+            .Single(e => e.GetProperty("page").GetString() == "selftest");
+        Assert.Equal("System.InvalidOperationException", sent.GetProperty("exceptionType").GetString());
+        Assert.Equal("exception", sent.GetProperty("context").GetProperty("errorTest").GetString());
+    }
+
+    [Fact]
     public void WithoutRecordedConsentNothingIsClaimedOrSent()
     {
         var seen = new List<BizRequest>();

@@ -28,7 +28,7 @@ namespace BrivoDor;
 /// </summary>
 public static class ClassroomBackgroundStore
 {
-    private const string BaseUrl = "https://api.example";
+    private static string BaseUrl => Meeting.MeetingApi.BaseUrl;
 
     /// <summary>
     /// Per-user local application data folder, created on demand by EnsureAsync before the first

@@ -617,7 +617,7 @@ public partial class ClassroomWindow : Window, INordeLixEngineDelegate, IScreenS
             StartScreenShareSender(target);
     }
 
-    private void StartScreenShareSender(SharePickerWindow.ShareTarget target)
+    private void StartScreenShareSender(SharePickerWindow.ShareTarget? target = null)
     {
         // Records whether auto-receive was active, not paused and not left, before
         // StopReceivingForLocalShare stops it.

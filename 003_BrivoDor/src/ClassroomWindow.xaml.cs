@@ -276,7 +276,7 @@ public partial class ClassroomWindow : Window, INordeLixEngineDelegate, IScreenS
         {
             NordeLixLog.D("autoShare armed");
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
-            timer.Tick += (_, _) => { timer.Stop(); NordeLixLog.D("autoShare firing (整屏主显示器)"); StartScreenShareSender(ScreenShareDiagBridge.EnumerateShareSources().FirstOrDefault(t => !t.IsWindowShare)!); };
+            timer.Tick += (_, _) => { timer.Stop(); NordeLixLog.D("autoShare firing (整屏主显示器)"); StartScreenShareSender(); };
             timer.Start();
         }
         if (!string.IsNullOrEmpty(LaunchArgs.AutoShareWindowKeyword))

@@ -80,22 +80,4 @@ public class ClassroomLogicTests
         window.Accept("y", 3302);
         Assert.True(window.Accept("k", 3303));
     }
-
-    [Fact]
-    public async Task HostBackgroundIsDownloadedVerifiedAndCached()
-    {
-        if (File.Exists(ClassroomBackgroundStore.CachePath)) File.Delete(ClassroomBackgroundStore.CachePath);
-        if (File.Exists(ClassroomBackgroundStore.VersionPath)) File.Delete(ClassroomBackgroundStore.VersionPath);
-        int downloads = 0;
-        using var server = new BrivoDor.Tests.Support.LocalBizServer(r => { downloads++; return new BrivoDor.Tests.Support.LocalBizServer.Raw("abc"); });
-        const string sha = "BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD";
-        Assert.False(await ClassroomBackgroundStore.EnsureAsync(new ClassroomBackgroundMeta(server.Url + "/bg.jpg", new string('0', 64))));
-        Assert.False(File.Exists(ClassroomBackgroundStore.CachePath));
-        Assert.True(await ClassroomBackgroundStore.EnsureAsync(new ClassroomBackgroundMeta(server.Url + "/bg.jpg", sha)));
-        Assert.Equal("abc", File.ReadAllText(ClassroomBackgroundStore.CachePath));
-        Assert.False(await ClassroomBackgroundStore.EnsureAsync(new ClassroomBackgroundMeta(server.Url + "/bg.jpg", sha.ToLowerInvariant())));
-        Assert.Equal(2, downloads);
-        if (File.Exists(ClassroomBackgroundStore.CachePath)) File.Delete(ClassroomBackgroundStore.CachePath);
-        if (File.Exists(ClassroomBackgroundStore.VersionPath)) File.Delete(ClassroomBackgroundStore.VersionPath);
-    }
 }

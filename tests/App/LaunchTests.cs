@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using BrivoDor;
 using Xunit;
 
@@ -81,5 +82,31 @@ public class LaunchTests
         var item = doc.RootElement.GetProperty("events")[0];
         Assert.Equal("other", item.GetProperty("category").GetString());
         Assert.False(item.TryGetProperty("context", out _));
+    }
+
+    [Fact]
+    public void AppResourcesHoldEveryKeyTheWindowsLookUp()
+    {
+        var src = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(src, "003_BrivoDor"))) src = Path.GetDirectoryName(src)!;
+        src = Path.Combine(src, "003_BrivoDor", "src");
+        HashSet<string> Keys(string text) =>
+            Regex.Matches(text, "x:Key=\"(\\w+)\"").Select(m => m.Groups[1].Value).ToHashSet();
+        var appKeys = Keys(File.ReadAllText(Path.Combine(src, "App.xaml")));
+        var missing = new List<string>();
+        foreach (var file in Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories))
+        {
+            var pattern = file.EndsWith(".xaml") ? @"\{(?:Static|Dynamic)Resource (\w+)\}"
+                : file.EndsWith(".cs") ? @"\b(?:FindResource|res|R|resources)\(""(\w+)""\)|(?<![.\w])SetHint\([^;]*?, ""(\w+)""\)" : null;
+            if (pattern is null) continue;
+            var text = File.ReadAllText(file);
+            var own = Keys(text);
+            foreach (Match m in Regex.Matches(text, pattern))
+            {
+                var key = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+                if (!appKeys.Contains(key) && !own.Contains(key)) missing.Add(Path.GetFileName(file) + ": " + key);
+            }
+        }
+        Assert.Empty(missing);
     }
 }

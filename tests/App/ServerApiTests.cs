@@ -129,4 +129,42 @@ public class ServerApiTests
         Assert.Null(MeetingApi.ParseRolePolicy(System.Text.Json.JsonDocument.Parse("""{"selfRole":"Host"}""").RootElement));
         Assert.Equal(50005, (await Assert.ThrowsAsync<MeetingApiException>(() => MeetingApi.JoinAsync("123456789", "Ann", ""))).Code);
     }
+
+    [Fact]
+    public async Task MediaPolicySendsOnlyTheGivenFlags()
+    {
+        var bodies = new List<string>();
+        using var server = Serve(r => { bodies.Add(r.Body.GetRawText()); return LocalBizServer.Ok(new { }); });
+        await MeetingApi.SetMediaPolicyAsync("123456789", "t", recordingEnabled: false);
+        await MeetingApi.SetMediaPolicyAsync("123456789", "t", allowMultiDevice: true, builtinCaptionsEnabled: true);
+        Assert.Equal(new[] { """{"meetingNo":"123456789","recordingEnabled":false}""",
+            """{"meetingNo":"123456789","allowMultiDevice":true,"builtinCaptionsEnabled":true}""" }, bodies);
+    }
+
+    [Fact]
+    public async Task HostBackgroundMetadataLeadsToAVerifiedCachedDownload()
+    {
+        if (File.Exists(ClassroomBackgroundStore.CachePath)) File.Delete(ClassroomBackgroundStore.CachePath);
+        if (File.Exists(ClassroomBackgroundStore.VersionPath)) File.Delete(ClassroomBackgroundStore.VersionPath);
+        int downloads = 0;
+        var version = new string('0', 64);
+        using var server = Serve(r =>
+        {
+            if (r.Path != "/bg.jpg") return LocalBizServer.Ok(new { url = "/bg.jpg", version });
+            downloads++;
+            return new LocalBizServer.Raw("abc");
+        });
+        const string sha = "BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD";
+        Assert.False(await ClassroomBackgroundStore.EnsureAsync(await ClassroomBackgroundStore.FetchMetaAsync()));
+        Assert.False(File.Exists(ClassroomBackgroundStore.CachePath));
+        version = sha;
+        Assert.Equal(server.Url + "/bg.jpg", (await ClassroomBackgroundStore.FetchMetaAsync())!.Url);
+        Assert.True(await ClassroomBackgroundStore.EnsureAsync(await ClassroomBackgroundStore.FetchMetaAsync()));
+        Assert.Equal("abc", File.ReadAllText(ClassroomBackgroundStore.CachePath));
+        version = sha.ToLowerInvariant();
+        Assert.False(await ClassroomBackgroundStore.EnsureAsync(await ClassroomBackgroundStore.FetchMetaAsync()));
+        Assert.Equal(2, downloads);
+        if (File.Exists(ClassroomBackgroundStore.CachePath)) File.Delete(ClassroomBackgroundStore.CachePath);
+        if (File.Exists(ClassroomBackgroundStore.VersionPath)) File.Delete(ClassroomBackgroundStore.VersionPath);
+    }
 }

@@ -270,8 +270,11 @@ public static partial class MeetingApi
     public static async Task SetMediaPolicyAsync(string meetingNo, string token, bool? allowMultiDevice = null,
         bool? recordingEnabled = null, bool? builtinCaptionsEnabled = null, CancellationToken ct = default)
     {
-        using var _ = await PostAsync("/api/v1/meeting/media-policy/set", token,
-            new { meetingNo, allowMultiDevice, recordingEnabled, builtinCaptionsEnabled }, ct);
+        var body = new Dictionary<string, object> { ["meetingNo"] = meetingNo };
+        if (allowMultiDevice is bool multi) body["allowMultiDevice"] = multi;
+        if (recordingEnabled is bool recording) body["recordingEnabled"] = recording;
+        if (builtinCaptionsEnabled is bool captions) body["builtinCaptionsEnabled"] = captions;
+        using var _ = await PostAsync("/api/v1/meeting/media-policy/set", token, body, ct);
     }
 
     public static async Task<MeetingRolePolicy?> GetRolePolicyAsync(string meetingNo, string token, CancellationToken ct = default)

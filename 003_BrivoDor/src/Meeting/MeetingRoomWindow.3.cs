@@ -292,7 +292,7 @@ public partial class MeetingRoomWindow : Window
                 if (_annotation.CreateOverlayView() is AnnotationOverlay overlayView)
                 {
                     annotationReady = true;
-                    _annotOverlay = new AnnotationOverlayWindow(overlayView);
+                    _annotOverlay = new AnnotationOverlayWindow(overlayView, excludeFromCapture: false, showBrackets: false);
                     _annotToolbar = new FloatingToolbarWindow { ShowAllowToggle = false };
                     // The Text tool takes keyboard focus only while annotating; any other tool
                     // returns the overlay to no-activate mode, and Text chosen while not

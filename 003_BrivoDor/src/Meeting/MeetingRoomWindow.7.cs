@@ -156,7 +156,7 @@ public partial class MeetingRoomWindow : System.Windows.Window
                     ? new System.Collections.Generic.List<string>()
                     : System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
                         System.Linq.Enumerable.Where(
-                            ChosenShareParticipants(MaxDockTiles()),
+                            ChosenShareParticipants(MaxDockTiles(), keepCameraOff: Humans.Count <= 2),
                             p => !p.IsLocal),
                         p => p.Identity)))
                 : (_panelOpen && _panelTab == 0

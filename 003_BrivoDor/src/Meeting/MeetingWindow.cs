@@ -1,7 +1,8 @@
 /*
  * The window a meeting opens in from the home screen: it looks the meeting up, lets the user set
- * the name, microphone and camera, and joins; the meeting room then replaces it. An empty number
- * asks for one first.
+ * the name, microphone and camera, and joins; the meeting room then replaces it. Under the empty
+ * key it is the meeting portal: the signed-in account's meetings, each row joining as a typed
+ * number does.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -16,6 +17,7 @@ public sealed class MeetingWindow : Window
     private readonly CheckBox _mic = new() { Content = "入会开启麦克风", Margin = new Thickness(0, 0, 0, 6) };
     private readonly CheckBox _cam = new() { Content = "入会开启摄像头", Margin = new Thickness(0, 0, 0, 10) };
     private readonly TextBlock _info = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) };
+    private readonly StackPanel _portal = new();
     private readonly Button _join = new() { Content = "加入会议", MinWidth = 96, IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
 
     public MeetingWindow(string meetingNo, string displayName)
@@ -28,6 +30,7 @@ public sealed class MeetingWindow : Window
         _no.Text = MeetingLink.FormatRoomNo(meetingNo);
         _name.Text = displayName.Length > 0 ? displayName : MeetingAccountStore.DisplayName;
         var root = new StackPanel { Margin = new Thickness(20) };
+        root.Children.Add(new ScrollViewer { Content = _portal, MaxHeight = 320, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         root.Children.Add(new TextBlock { Text = "会议号" });
         root.Children.Add(_no);
         root.Children.Add(_info);
@@ -38,7 +41,7 @@ public sealed class MeetingWindow : Window
         root.Children.Add(_join);
         Content = root;
         _join.Click += async (_, _) => await JoinAsync();
-        Loaded += async (_, _) => await LookUpAsync();
+        Loaded += async (_, _) => await (meetingNo.Trim().Length == 0 ? ShowPortalAsync() : LookUpAsync());
     }
 
     private string Number => MeetingLink.TryParseMeetingNo(_no.Text, out var no) ? no : "";
@@ -55,6 +58,41 @@ public sealed class MeetingWindow : Window
         catch (Exception ex)
         {
             _info.Text = "查询会议失败:" + ex.Message;
+        }
+    }
+
+    /// <summary>Without an account it asks for login first, as the home's meeting entries do.</summary>
+    private async Task ShowPortalAsync()
+    {
+        if (!MeetingAccountStore.IsLoggedIn && new MeetingLoginWindow("", false) { Owner = this }.ShowDialog() != true)
+        {
+            _info.Text = "登录后可查看会议";
+            return;
+        }
+        try
+        {
+            var portal = await MeetingApi.GetPortalAsync(MeetingAccountStore.Token);
+            foreach (var meeting in portal.Upcoming.Concat(portal.Hosted).Concat(portal.Joined))
+            {
+                var row = HomeWindow.MeetingRow.FromServer(meeting);
+                var button = new Button
+                {
+                    Content = $"{row.Title} · {row.WhenDay} {row.WhenTime} · {row.ChipText}\n{row.MetaText}",
+                    IsEnabled = row.CanOpenMeeting,
+                    HorizontalContentAlignment = HorizontalAlignment.Left,
+                    Margin = new Thickness(0, 0, 0, 6),
+                };
+                button.Click += async (_, _) =>
+                {
+                    _no.Text = row.MeetingNo;
+                    await JoinAsync();
+                };
+                _portal.Children.Add(button);
+            }
+        }
+        catch (Exception ex)
+        {
+            _info.Text = "加载会议失败:" + ex.Message;
         }
     }
 

@@ -1,7 +1,9 @@
 // Stand-in for the MediaPipeNet vision tasks library (not served by any registry): only the
-// members the application calls. It carries no inference engine: creating a segmenter checks that
-// the model directory exists and then reports that no engine is available, so callers take their
-// failure path (the virtual background leaves frames unchanged and retries later).
+// members the application calls. It carries no model and no inference engine. Creating a segmenter
+// checks that the model directory exists; its mask comes from one plain colour rule instead of a
+// model: a pixel is "person" (confidence 1) when its colour is skin-toned, that is R > 95, G > 40,
+// B > 20, R > B, R - G > 15 and max(R, G, B) - min(R, G, B) > 15; every other pixel is
+// background (confidence 0).
 using Microsoft.Extensions.Logging;
 
 namespace MediaPipeNet.Inference
@@ -101,6 +103,8 @@ namespace MediaPipeNet.Tasks.Vision
 
     public sealed class ImageSegmenter : IDisposable
     {
+        private bool _disposed;
+
         private ImageSegmenter() { }
 
         public static ImageSegmenter Create(ImageSegmenterOptions options)
@@ -108,14 +112,30 @@ namespace MediaPipeNet.Tasks.Vision
             var dir = options.BaseOptions.ModelDirectory;
             if (!Directory.Exists(dir))
                 throw new DirectoryNotFoundException("model directory not found: " + dir);
-            options.BaseOptions.LoggerFactory?.CreateLogger("MediaPipeNet").LogWarning("no inference engine in this build");
-            throw new NotSupportedException("no inference engine is available for " + options.Model);
+            options.BaseOptions.LoggerFactory?.CreateLogger("MediaPipeNet").LogWarning("no model loaded: masks follow the skin-tone colour rule");
+            return new ImageSegmenter();
         }
 
-        public ImageSegmenterResult Segment(MPImage image, object? imageProcessingOptions) =>
-            throw new ObjectDisposedException(nameof(ImageSegmenter));
+        /// <summary>One confidence per pixel, row by row, by the colour rule at the top of this file.</summary>
+        public ImageSegmenterResult Segment(MPImage image, object? imageProcessingOptions)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            int bytesPerPixel = image.Format == PixelFormat.Rgb ? 3 : 4;
+            var mask = new float[image.Width * image.Height];
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++)
+                {
+                    int o = y * image.Stride + x * bytesPerPixel;
+                    int r = image.Data[image.Format == PixelFormat.Bgra ? o + 2 : o], g = image.Data[o + 1];
+                    int b = image.Data[image.Format == PixelFormat.Bgra ? o : o + 2];
+                    bool skin = r > 95 && g > 40 && b > 20 && r > b && r - g > 15
+                        && Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 15;
+                    mask[y * image.Width + x] = skin ? 1f : 0f;
+                }
+            return new ImageSegmenterResult { ConfidenceMask = new FloatMask { Data = mask } };
+        }
 
-        public void Dispose() { }
+        public void Dispose() => _disposed = true;
     }
 }
 

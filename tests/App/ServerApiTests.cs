@@ -158,8 +158,9 @@ public class ServerApiTests
         Assert.False(await ClassroomBackgroundStore.EnsureAsync(await ClassroomBackgroundStore.FetchMetaAsync()));
         Assert.False(File.Exists(ClassroomBackgroundStore.CachePath));
         version = sha;
-        Assert.Equal(server.Url + "/bg.jpg", (await ClassroomBackgroundStore.FetchMetaAsync())!.Url);
-        Assert.True(await ClassroomBackgroundStore.EnsureAsync(await ClassroomBackgroundStore.FetchMetaAsync()));
+        var meta = await ClassroomBackgroundStore.FetchMetaAsync();
+        Assert.Equal(server.Url + "/bg.jpg", meta!.Url);
+        Assert.True(await ClassroomBackgroundStore.EnsureAsync(meta));
         Assert.Equal("abc", File.ReadAllText(ClassroomBackgroundStore.CachePath));
         version = sha.ToLowerInvariant();
         Assert.False(await ClassroomBackgroundStore.EnsureAsync(await ClassroomBackgroundStore.FetchMetaAsync()));

@@ -47,6 +47,7 @@ public class NodeTests
         Assert.Equal("x3", sent.Single().Packet.Value);
         Assert.Equal(5, sent.Single().Packet.Timestamp.Value);
         Assert.Empty(await Run(node, 6, ("A", 0), ("B", "x")));
+        Assert.Empty(await Run(node, 7, ("A", 3)));
     }
 
     [Fact]

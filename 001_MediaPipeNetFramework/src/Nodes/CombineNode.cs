@@ -17,8 +17,10 @@ public sealed class CombineNode<TA, TB, TOut>(Func<TA, TB, TOut> combine) : Calc
 
     protected override void Process(CalculatorContext context)
     {
-        context.TryGetInput("A", out TA? a);
-        context.TryGetInput("B", out TB? b);
+        if (!context.TryGetInput("A", out TA? a) || !context.TryGetInput("B", out TB? b))
+        {
+            return;
+        }
         var output = combine(a!, b!);
         if (output is not null)
         {

@@ -142,7 +142,13 @@ public static class FfmpegCodec
             ffmpeg.av_opt_set(_ctx->priv_data, "preset", "ultrafast", 0);
             ffmpeg.av_opt_set(_ctx->priv_data, "tune", "zerolatency", 0);
 
-            ffmpeg.avcodec_open2(_ctx, codec, null).ThrowExceptionIfError();
+            var openRet = ffmpeg.avcodec_open2(_ctx, codec, null);
+            if (openRet < 0)
+            {
+                var ctx = _ctx;
+                ffmpeg.avcodec_free_context(&ctx);
+                openRet.ThrowExceptionIfError();
+            }
 
             _frame = ffmpeg.av_frame_alloc();
             _frame->width = width;
@@ -323,7 +329,13 @@ public static class FfmpegCodec
                 TryEnableHardware();
             // Opening comes after the optional device is attached, because hw_device_ctx has to be
             // on the context before avcodec_open2.
-            ffmpeg.avcodec_open2(_ctx, codec, null).ThrowExceptionIfError();
+            var openRet = ffmpeg.avcodec_open2(_ctx, codec, null);
+            if (openRet < 0)
+            {
+                var ctx = _ctx;
+                ffmpeg.avcodec_free_context(&ctx);
+                openRet.ThrowExceptionIfError();
+            }
             _frame = ffmpeg.av_frame_alloc();
             _swFrame = ffmpeg.av_frame_alloc();
             _packet = ffmpeg.av_packet_alloc();

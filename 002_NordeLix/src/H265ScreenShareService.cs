@@ -567,6 +567,7 @@ public sealed class H265ScreenShareService : IScreenShare
         {
             // 已 Acquire 的显示器常亮要成对释放。
             if (guardHeld) DisplaySleepGuard.Release();
+            StopShareAudioCapture();
             // Undoes whatever the locked block got to set. The generation bump makes an already
             // started encode loop exit, and the local capture is disposed even if it was never
             // stored in _capture.
@@ -904,7 +905,7 @@ public sealed class H265ScreenShareService : IScreenShare
     {
         var decodeChannel = _decodeChannel;
         if (decodeChannel is null) return;
-        while (_running)
+        while (_running && ReferenceEquals(_decodeChannel, decodeChannel))
         {
             // 按到达节奏均匀释放下一帧
             double waitMs = _receivePacer.DelayToNextMs(ReceiveFramePacer.NowMs());

@@ -35,7 +35,7 @@ public static class NordeLixRoom
         if (string.IsNullOrEmpty(roomId) || string.IsNullOrEmpty(token))
             throw new HttpRequestException("createRoom 响应异常: " + body);
         // exp is optional and becomes 0 when absent or not a number.
-        var exp = root.TryGetProperty("exp", out var e) && e.TryGetDouble(out var ev) ? ev : 0;
+        var exp = root.TryGetProperty("exp", out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Number && e.TryGetDouble(out var ev) ? ev : 0;
         return new Room(roomId, token, exp);
     }
 }

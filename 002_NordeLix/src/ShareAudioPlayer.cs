@@ -97,6 +97,16 @@ public sealed class ShareAudioPlayer
         {
             return true;
         }
+        // Headers left behind by a worker that did not exit in Stop are never reused; no new device
+        // is opened until that worker has exited.
+        if (_buffers.Count > 0)
+        {
+            if (!_exited.IsSet)
+            {
+                return false;
+            }
+            _buffers.Clear();
+        }
         // The format must agree with how Enqueue decodes input: one channel, 2 bytes per frame, so
         // 96000 bytes per second at 48 kHz.
         var fmt = new WAVEFORMATEX
@@ -211,6 +221,11 @@ public sealed class ShareAudioPlayer
         _worker = null;
         if (_waveOut != IntPtr.Zero)
         {
+            // A write submitted after the first reset is returned here before any header is released.
+            try
+            { waveOutReset(_waveOut); }
+            catch
+            { }
             // Each header is unprepared before its data block and the header itself are freed; the
             // data pointer is read from the unmanaged header.
             foreach (var hdrPtr in _buffers)
@@ -273,12 +288,12 @@ public sealed class ShareAudioPlayer
                     Overflows++;
                 }
             }
-        }
-        // If waveOutOpen fails, _running stays false, so every later Enqueue tries to open the
-        // device again.
-        if (!_running)
-        {
-            Start();
+            // If waveOutOpen fails, _running stays false, so every later Enqueue tries to open the
+            // device again. Starting under the lock keeps concurrent callers from opening twice.
+            if (!_running)
+            {
+                Start();
+            }
         }
     }
 

@@ -80,7 +80,7 @@ public sealed class WsAnnotationTransport : IScreenAnnotationTransport
         NordeLixLog.D($"annot: connect gen={myGen} room={rid} client={cid}");
 
         CloseSocket();
-        ClientWebSocket socket;
+        ClientWebSocket socket = null!;
         try
         {
             socket = new ClientWebSocket();
@@ -94,6 +94,7 @@ public sealed class WsAnnotationTransport : IScreenAnnotationTransport
         catch (Exception ex)
         {
             NordeLixLog.D($"annot: connect failed gen={myGen} {ex.Message}");
+            try { socket?.Dispose(); } catch { }
             HandleFailure(myGen);
             return;
         }
@@ -123,7 +124,7 @@ public sealed class WsAnnotationTransport : IScreenAnnotationTransport
                 writer.WriteEndObject();
             }
             var joinMsg = Encoding.UTF8.GetString(ms.ToArray());
-            NordeLixLog.D("annot: join sent " + (string.IsNullOrEmpty(token) ? joinMsg : joinMsg.Replace(token, "***")));
+            NordeLixLog.D("annot: join sent " + (string.IsNullOrEmpty(token) ? joinMsg : joinMsg.Replace(JsonEncodedText.Encode(token).ToString(), "***")));
             await SendTextCoreAsync(joinMsg);
         }
 
@@ -275,12 +276,12 @@ public sealed class WsAnnotationTransport : IScreenAnnotationTransport
                 ClientWebSocket? socket;
                 lock (_stateLock)
                 {
-                    gen = _generation;
+                    gen = ++_generation;
                     socket = _socket;
                     _socket = null;
                 }
                 try { socket?.Abort(); } catch { }
-                ScheduleReconnect(gen);
+                HandleFailure(gen);
             }
         }, null, timeout, timeout);
     }

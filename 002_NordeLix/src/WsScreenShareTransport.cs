@@ -101,7 +101,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
         NordeLixLog.D($"ws: connect gen={myGen} room={rid} role={(role == ScreenShareRole.Sender ? "sender" : "receiver")}");
         CloseSocket();
 
-        ClientWebSocket socket;
+        ClientWebSocket socket = null!;
         try
         {
             socket = new ClientWebSocket();
@@ -116,6 +116,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
         catch (Exception ex)
         {
             NordeLixLog.D($"ws: connect failed gen={myGen} {ex.Message}");
+            try { socket?.Dispose(); } catch { }
             HandleFailure(myGen, null);
             return;
         }
@@ -136,8 +137,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
                 FullMode = BoundedChannelFullMode.DropOldest,
                 SingleReader = true,
                 SingleWriter = false
-            });
-            _sendQueue = queue;
+            }, dropped => { if (!dropped.Text) Interlocked.Add(ref _pendingBytes, -dropped.Data.Length); });
             Interlocked.Exchange(ref _pendingBytes, 0);
         }
 
@@ -157,9 +157,13 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
             }
             payload = Encoding.UTF8.GetString(ms.ToArray());
         }
-        NordeLixLog.D("ws: join sent " + (string.IsNullOrEmpty(token) ? payload : payload.Replace(token, "***")));
+        NordeLixLog.D("ws: join sent " + (string.IsNullOrEmpty(token) ? payload : payload.Replace(JsonEncodedText.Encode(token).ToString(), "***")));
         var joinBytes = Encoding.UTF8.GetBytes(payload);
         queue.Writer.TryWrite(new OutMsg(joinBytes, Text: true));
+        lock (_stateLock)
+        {
+            if (!_closed && _generation == myGen) _sendQueue = queue;
+        }
 
         _sendTask = SendLoopAsync(myGen, socket, queue);
         StartWatchdog(role);
@@ -326,12 +330,12 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
                 ClientWebSocket? s;
                 lock (_stateLock)
                 {
-                    gen = _generation;
+                    gen = ++_generation;
                     s = _socket;
                     _socket = null;
                 }
                 try { s?.Abort(); } catch { }
-                ScheduleReconnect(gen);
+                HandleFailure(gen, null);
             }
         }, null, TimeSpan.FromSeconds(ReceiveTimeoutSeconds), TimeSpan.FromSeconds(ReceiveTimeoutSeconds));
     }

@@ -180,9 +180,6 @@ public partial class App : System.Windows.Application
         var zoneSwitch = AppContext.TryGetSwitch("Switch.System.Windows.Net.DoNotApplyZoneCheckForDefaultCredentials", out var zoneSwitchOn) && zoneSwitchOn;
         NordeLixLog.D($"app runtime={Environment.Version} replay-remote-media-switch={zoneSwitch}");
         CrashReporter.InstallHooks();
-        // Runs before consent is known. Without consent, ReportLandingOpen queues the code instead
-        // of sending it.
-        ReportLandingOpen(LaunchArgs.ShortCode);
         RegisterNordeLixScheme();
 
         var codecProblem = NordeLixApi.DescribeCodecProblem();
@@ -203,6 +200,9 @@ public partial class App : System.Windows.Application
             Shutdown();
             return;
         }
+        // Runs before consent is known. Without consent, ReportLandingOpen queues the code instead
+        // of sending it.
+        ReportLandingOpen(LaunchArgs.ShortCode);
 
         if (!PrivacyConsentStore.HasAgreed && !PrivacyConsentStore.SelfTestBypass)
         {
@@ -358,9 +358,8 @@ public partial class App : System.Windows.Application
     {
         // initiallyOwned is false, so even the creator takes ownership explicitly with WaitOne.
         var primary = new Mutex(false, SingleInstanceMutexName, out var createdNew);
-        if (createdNew)
+        if (createdNew && primary.WaitOne(0))
         {
-            primary.WaitOne();
             _singleInstanceMutex = primary;
             StartPipeListener();
             return true;

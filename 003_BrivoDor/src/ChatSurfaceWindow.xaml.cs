@@ -83,6 +83,7 @@ public sealed partial class ChatSurfaceWindow : Window
             // Only meeting mode listens, so the empty hint and auto-scroll also follow items added
             // to the shared collection from outside.
             _history.CollectionChanged += OnHistoryChanged;
+            Closed += (_, _) => _history.CollectionChanged -= OnHistoryChanged;
             UpdateEmptyHint();
             // notify is false because no TabChanged handler can be attached yet.
             ShowTab(PanelTab.Messages, notify: false);

@@ -316,7 +316,8 @@ public sealed class ClassInfoHudWindow : Window
     }
 
     /// <summary>
-    /// Reads the current extended style and ORs in the two bits so existing styles survive.
+    /// Reads the current extended style and ORs in the three bits so existing styles survive; the
+    /// layered window is made fully opaque.
     /// SetWindowPos with SWP_FRAMECHANGED applies the change without moving, resizing or activating
     /// the window.
     /// </summary>
@@ -329,8 +330,9 @@ public sealed class ClassInfoHudWindow : Window
         const uint SWP_NOMOVE = 0x0002, SWP_NOSIZE = 0x0001, SWP_NOACTIVATE = 0x0010, SWP_FRAMECHANGED = 0x0020;
 
         long ex = Win32.GetWindowLong(hwnd, GWL_EXSTYLE);
-        ex |= WS_EX_TRANSPARENT | WS_EX_NOACTIVATE;
+        ex |= WS_EX_TRANSPARENT | Win32.WS_EX_LAYERED | WS_EX_NOACTIVATE;
         Win32.SetWindowLong(hwnd, GWL_EXSTYLE, ex);
+        Win32.SetLayeredWindowAttributes(hwnd, 0, 255, Win32.LWA_ALPHA);
         Win32.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE | SWP_FRAMECHANGED);
     }
 

@@ -146,12 +146,14 @@ internal sealed class ClassroomAudioPlayer : IDisposable
         for (int i = 0; i < BufferCount; i++)
         {
             _data[i] = Marshal.AllocHGlobal(FrameBytes);
-            var hdr = new WAVEHDR { lpData = _data[i], dwBufferLength = FrameBytes, dwFlags = WhdrPrepared };
+            var hdr = new WAVEHDR { lpData = _data[i], dwBufferLength = FrameBytes, dwFlags = 0 };
             _headers[i] = Marshal.AllocHGlobal(Marshal.SizeOf<WAVEHDR>());
             Marshal.StructureToPtr(hdr, _headers[i], false);
             waveOutPrepareHeader(_hwo, _headers[i], (uint)Marshal.SizeOf<WAVEHDR>());
         }
 
+        _blockEvent?.Dispose();
+        _stopEvent?.Dispose();
         _blockEvent = new AutoResetEvent(false);
         _stopEvent = new ManualResetEvent(false);
         _pump = new Thread(PumpLoop) { IsBackground = true, Name = "pl-classroom-audio" };
@@ -307,6 +309,7 @@ internal sealed class ClassroomAudioPlayer : IDisposable
             if (_data[i] != nint.Zero) Marshal.FreeHGlobal(_data[i]);
             if (_headers[i] != nint.Zero) Marshal.FreeHGlobal(_headers[i]);
             _data[i] = nint.Zero; _headers[i] = nint.Zero;
+            _inUse[i] = false;
         }
         try { waveOutClose(_hwo); } catch (Exception) { }
         _hwo = nint.Zero;

@@ -154,6 +154,22 @@ public sealed class ClassroomMeetingScreenShareService : IScreenShare, IDisposab
         _engine.RemoteScreenAudioReceived += OnRemoteScreenAudioReceived;
     }
 
+    private void Unhook()
+    {
+        if (!_hooked) return;
+        _hooked = false;
+        _engine.ScreenShareStarted -= OnScreenShareStarted;
+        _engine.ScreenShareFailed -= OnScreenShareFailed;
+        _engine.ScreenShareResized -= OnScreenShareResized;
+        _engine.ScreenShareWindowFrame -= OnScreenShareWindowFrame;
+        _engine.ScreenShareCaptureHealth -= OnScreenShareCaptureHealth;
+        _engine.ScreenShareFrameRate -= OnScreenShareFrameRate;
+        _engine.RemoteScreenShareStarted -= OnRemoteScreenShareStarted;
+        _engine.RemoteScreenShareEnded -= OnRemoteScreenShareEnded;
+        _engine.RemoteScreenResized -= OnRemoteScreenResized;
+        _engine.RemoteScreenAudioReceived -= OnRemoteScreenAudioReceived;
+    }
+
     private bool SenderActive => _running && _config?.Role == ScreenShareRole.Sender;
     private bool ReceiverActive => _running && _config?.Role == ScreenShareRole.Receiver;
 
@@ -261,6 +277,7 @@ public sealed class ClassroomMeetingScreenShareService : IScreenShare, IDisposab
         // Set before Stop, so a Start attempted afterwards returns at once.
         _disposed = true;
         Stop();
+        Unhook();
         // engine 是外部共享实例,不在此 Dispose(生命周期归 ClassroomMeetingEngine 所有者)
     }
 }

@@ -392,7 +392,7 @@ public partial class ClassroomWindow
                 workPhys = w;
             }
             var (barXPhys, beaconYPhys) = ShareStageMath.BottomCenter(
-                overlayPhysical, barWDip, barHDip, dpi.M11, dpi.M22, monPhys, workPhys, ClassExtendMinutes);
+                overlayPhysical, barWDip, barHDip, dpi.M11, dpi.M22, monPhys, workPhys, 10);
             _shareControlBarWindow.PositionPhysical(barXPhys, beaconYPhys);
             NordeLixLog.D($"overlay: 控制栏定位 size={barWDip}x{barHDip} at={barXPhys},{beaconYPhys} " +
                           $"overlay={_overlayWindow.Left},{_overlayWindow.Top} {_overlayWindow.Width}x{_overlayWindow.Height}");

@@ -152,6 +152,9 @@ public static class CrashReporter
     [DllImport("kernel32.dll")]
     private static extern nint GetCurrentProcess();
 
+    [DllImport("kernel32.dll")]
+    private static extern uint GetCurrentThreadId();
+
     /// <summary>
     /// 挂所有钩子:AppDomain.UnhandledException / Dispatcher.UnhandledException /
     /// TaskScheduler.UnobservedTaskException / native SUEF + MiniDump。
@@ -289,6 +292,8 @@ public static class CrashReporter
                     // waits for the next start.
                     if (claimed) break;
                 }
+                // The marker is removed once the WER scans have used it.
+                ClearLastFatalMarker();
             }
             catch (Exception ex)
             {
@@ -759,11 +764,30 @@ public static class CrashReporter
             // of 0 produces a dump with no exception stream.
             using var stream = new FileStream(rawPath, FileMode.Create, FileAccess.Write, FileShare.None);
             const int dumpType = MiniDumpNormal | MiniDumpWithUnloadedModules | MiniDumpWithThreadInfo;
-            if (!MiniDumpWriteDump(GetCurrentProcess(), (uint)Environment.ProcessId, stream.SafeFileHandle,
-                    dumpType, exceptionInfo, IntPtr.Zero, IntPtr.Zero))
+            var exceptionParam = IntPtr.Zero;
+            if (exceptionInfo != IntPtr.Zero)
             {
-                NordeLixLog.D($"crash: MiniDumpWriteDump 失败 err={Marshal.GetLastWin32Error()}");
-                return false;
+                exceptionParam = Marshal.AllocHGlobal(Marshal.SizeOf<MiniDumpExceptionInformation>());
+                Marshal.StructureToPtr(new MiniDumpExceptionInformation
+                {
+                    ThreadId = GetCurrentThreadId(),
+                    ExceptionPointers = exceptionInfo,
+                    ClientPointers = 0,
+                }, exceptionParam, false);
+            }
+            try
+            {
+                if (!MiniDumpWriteDump(GetCurrentProcess(), (uint)Environment.ProcessId, stream.SafeFileHandle,
+                        dumpType, exceptionParam, IntPtr.Zero, IntPtr.Zero))
+                {
+                    NordeLixLog.D($"crash: MiniDumpWriteDump 失败 err={Marshal.GetLastWin32Error()}");
+                    return false;
+                }
+            }
+            finally
+            {
+                if (exceptionParam != IntPtr.Zero)
+                    Marshal.FreeHGlobal(exceptionParam);
             }
             stream.Flush();
             return true;
@@ -986,7 +1010,7 @@ public static class CrashReporter
         // dump and DuringClass true produce one kind=unknown report.
         var previous = ReadSession();
         var dirty = File.Exists(CrashUploader.SessionLockPath) && !IsPreviousSessionAlive(previous);
-        // Reads the marker before it is cleared below. A claimable dump means the WER claim will
+        // Reads the marker before it is cleared after the WER scans. A claimable dump means the WER claim will
         // describe the exit, so no dirty-exit report is added.
         var werWillCover = HasClaimableWerDump(ReadLastFatalMarker());
         var reportDirty = dirty && !werWillCover
@@ -1014,8 +1038,6 @@ public static class CrashReporter
             _ownsSessionLock = true;
             PersistSessionLocked();
         }
-        // The marker is removed once the dirty-exit decision has used it.
-        ClearLastFatalMarker();
         return previous;
     }
 
@@ -1277,6 +1299,14 @@ public static class CrashReporter
     /// Mirrors EXCEPTION_POINTERS: a pointer to the exception record followed by a pointer to the
     /// CPU context.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    private struct MiniDumpExceptionInformation
+    {
+        public uint ThreadId;
+        public nint ExceptionPointers;
+        public int ClientPointers;
+    }
+
     [StructLayout(LayoutKind.Sequential)]
     private struct ExceptionPointers
     {

@@ -430,11 +430,11 @@ public static class ErrorReportPolicy
 
     /// <summary>
     /// Keys match only at a word start, and the value runs up to whitespace, &amp;, comma,
-    /// semicolon or a quote.
+    /// semicolon or a quote; for authorization, a leading scheme word is taken with the value.
     /// </summary>
     private static readonly Regex SecretRe =
         new(@"\b(token|access_token|meetingtoken|roomtoken|usertoken|password|passwd|pwd|secret|signature|sig|authorization)" +
-            @"\s*[=:]\s*[^\s&,;""']+",
+            @"\s*[=:]\s*(?:(?<=authorization\s*[=:]\s*)\w+\s+)?[^\s&,;""']+",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -73,6 +73,7 @@ public class LaunchTests
 
         Assert.Equal("see https://h.example/p token=*** call 1*********",
             ErrorReportPolicy.SanitizeText("see https://h.example/p?token=abc token=xyz call 13812345678"));
+        Assert.Equal("401 Authorization=*** sent", ErrorReportPolicy.SanitizeText("401 Authorization: Bearer eyJabc sent"));
         Assert.Equal((0L, 2000L, 1_800_000L), (ErrorReportPolicy.BackoffMs(0), ErrorReportPolicy.BackoffMs(1), ErrorReportPolicy.BackoffMs(99)));
         Assert.True(ErrorReportPolicy.IsDuplicate(1000, 1000 + 599_999));
         Assert.False(ErrorReportPolicy.IsDuplicate(1000, 1000 + 600_000));

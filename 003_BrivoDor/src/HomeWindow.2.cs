@@ -139,7 +139,8 @@ public partial class HomeWindow : Window
                     "用户身份已失效(已清除),下面是本机上过的课。重新进一次教室可恢复跨设备列表。",
                     "小统智学");
             }
-            _replayRetryAfterBusy = true;
+            if (identity != null)
+                _replayRetryAfterBusy = true;
             return;
         }
         ReplayErrorText.Text = ex.Message;
@@ -514,6 +515,7 @@ public partial class HomeWindow : Window
         int i = _replayItems.IndexOf(item);
         if (i < 0) return;
         _replayItems[i] = item.WithRating(score, ScoreText(score), tags, comment);
+        RenderReplayList();
         NordeLixLog.D($"replay rating updated locally: roomId={item.RoomId} score={score} tags={tags.Count}");
     }
 

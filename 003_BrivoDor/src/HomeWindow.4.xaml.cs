@@ -173,7 +173,10 @@ public partial class HomeWindow : Window
             using var doc = JsonDocument.Parse(raw);
             if (TryGetData(doc.RootElement, out var d))
                 return ParseResolvedData(d);
-            throw new InvalidOperationException(ErrorMsg(doc.RootElement) ?? "解析失败");
+            var bizCode = GetInt(doc.RootElement, "code", 0);
+            var msg = ErrorMsg(doc.RootElement) ?? "解析失败";
+            if (bizCode != 0) throw new BizApiException(bizCode, msg);
+            throw new InvalidOperationException(msg);
         }
         catch (JsonException)
         {
@@ -241,8 +244,8 @@ public partial class HomeWindow : Window
             var root = doc.RootElement;
             // A response without a code field is never treated as success, even when it parses.
             var hasCode = root.TryGetProperty("code", out var c);
-            var code = hasCode && c.ValueKind == JsonValueKind.Number && c.TryGetInt32(out var parsed) ? parsed : 0;
-            if (hasCode && code == 0)
+            var code = hasCode ? GetInt(root, "code", 0) : 0;
+            if (hasCode && GetInt(root, "code", 1) == 0)
                 return JsonDocument.Parse(root.GetRawText());
             var msg = ErrorMsg(root) ?? "请求失败";
             // A nonzero code keeps its value in BizApiException so callers can branch on it; the
@@ -278,6 +281,7 @@ public partial class HomeWindow : Window
     {
         // A missing key gives null, which callers turn into "" or a default with ??.
         if (!o.TryGetProperty(key, out var v)) return null;
+        if (v.ValueKind == JsonValueKind.Null) return null;
         // 兜底与 web/mobile 一致：服务端时间戳若是数字而非字符串，按原样串回，避免卡片里成空白
         return v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText();
     }

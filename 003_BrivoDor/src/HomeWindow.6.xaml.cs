@@ -536,9 +536,8 @@ namespace BrivoDor
                     await ReplayApi.HideByUserAsync(identity!.Token, item.RoomId, item.LessonId, accountToken);
                 else
                     await ReplayApi.HideByDeviceAsync(DeviceId(), item.RoomId, item.Role, item.Uid, item.LessonId, accountToken);
-                // Matches on room and lesson only, not role, so only the first row for that lesson
-                // is removed even if another role's row exists.
-                var existing = _replayItems.FirstOrDefault(r => r.RoomId == item.RoomId && r.LessonId == item.LessonId);
+                // Matches on room, lesson and role, so another role's row for that lesson stays.
+                var existing = _replayItems.FirstOrDefault(r => r.RoomId == item.RoomId && r.LessonId == item.LessonId && r.Role == item.Role);
                 if (existing != null) _replayItems.Remove(existing);
                 RenderReplayList();
                 ShowHomeToast("已删除");

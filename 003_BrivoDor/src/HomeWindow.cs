@@ -654,6 +654,13 @@ public partial class HomeWindow : Window
             EnsureHomeVisible();
             MessageBox.Show(this, ex.Message, "小统智学");
         }
+        // A meeting number deferred during this join is opened once the join ends without a class.
+        string pending = _pendingMeetingNo;
+        if (pending != null && _classroom == null && !_joining && !_closed)
+        {
+            _pendingMeetingNo = null;
+            OpenMeetingOrClass(pending);
+        }
     }
 
     private static bool IsExpectedJoinFailure(Exception ex)
@@ -745,9 +752,6 @@ public partial class HomeWindow : Window
             if (join.LiveKit == null)
                 throw new InvalidOperationException("课堂服务未下发实时音视频凭证,无法进入教室。请稍后重试;若持续出现,请联系管理员检查课堂 RTC 配置。");
 
-            _joining = false;
-            JoinButton.IsEnabled = true;
-            JoinButton.Content = "进入";
             SetStatus("验证通过,进入教室…");
 
             // The identity is saved only when both token and user id are present. The server's
@@ -778,6 +782,9 @@ public partial class HomeWindow : Window
 
             // A zero uid from the server keeps the uid computed locally. For example, if the
             // server returns 0 and the computed uid is 12345, the classroom opens with 12345.
+            _joining = false;
+            JoinButton.IsEnabled = true;
+            JoinButton.Content = "进入";
             uint effectiveUid = join.Uid > 0u ? join.Uid : uid;
             OpenClassroomWindow(roomId, effectiveUid, role, join.RoomToken, join.SessionId, roomName, hostName,
                 participantName, participantId, join.ClassEndAt, joinDeadline, join.LiveKit, shortCode, "", null,
@@ -917,6 +924,7 @@ public partial class HomeWindow : Window
         // Closes the open classroom so the new link can open. If the classroom is still set
         // afterwards, because the close was cancelled or threw, the flag is reset and the code is
         // dropped.
+        bool closedClassroom = false;
         if (_classroom != null)
         {
             NordeLixLog.D("external launch: closing current classroom, code=" + code);
@@ -934,10 +942,18 @@ public partial class HomeWindow : Window
                 _suppressHomeReopen = false;
                 return;
             }
+            closedClassroom = true;
         }
 
         LinkBox.Text = code;
-        _ = ResolveAndJoinAsync(code);
+        _ = closedClassroom ? ResolveAfterClassroomCloseAsync(code) : ResolveAndJoinAsync(code);
+    }
+
+    private async Task ResolveAfterClassroomCloseAsync(string code)
+    {
+        await ResolveAndJoinAsync(code);
+        if (_classroom == null)
+            EnsureHomeVisible();
     }
 
     /// <summary>

@@ -321,11 +321,11 @@ internal sealed class HwndVideoSink : IDisposable
 
     public void PushBgra(byte[] bgra, int width, int height, int stride)
     {
-        // Muted pushes return before NoteFrame and the counter, so they neither fire OnFirstFrame
-        // nor advance FrameSeq.
-        if (_muted) return;
+        // Muted pushes still fire OnFirstFrame and advance FrameSeq, then return before the frame
+        // is copied or drawn.
         NoteFrame();
         Interlocked.Increment(ref _frameSeq);
+        if (_muted) return;
         lock (_gate)
         {
             int need = stride * height;
@@ -423,7 +423,7 @@ internal sealed class HwndVideoSink : IDisposable
                 bmiHeader = new BitmapInfoHeader
                 {
                     biSize = Marshal.SizeOf<BitmapInfoHeader>(),
-                    biWidth = _lastW,
+                    biWidth = _lastStride / 4,
                     biHeight = -_lastH, // top-down
                     biPlanes = 1,
                     biBitCount = 32,

@@ -128,8 +128,8 @@ internal sealed class MeetingApm : IDisposable
         }
 
         // Uses integer math. 16000 Hz gives 16*10*2 = 320 bytes per block and 48000 Hz gives 960;
-        // below 1000 Hz the result is 0 and the call is refused.
-        var chunkBytes = sampleRate / 1000 * ChunkMs * 2; // 10ms, 16-bit mono
+        // below 100 Hz the result is 0 and the call is refused.
+        var chunkBytes = sampleRate * ChunkMs / 1000 * 2; // 10ms, 16-bit mono
         if (chunkBytes <= 0)
         {
             return false;

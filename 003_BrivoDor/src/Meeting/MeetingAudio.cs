@@ -338,6 +338,11 @@ public sealed class MeetingAudio : IDisposable
         {
             MicError = "打开麦克风失败:" + e.Message;
             NordeLixLog.D("meeting audio: " + MicError);
+            if (_hwi != 0)
+            {
+                _ = waveInReset(_hwi);
+            }
+
             // _hwi is nonzero here when the open succeeded, so CloseCapture also closes the
             // device.
             CloseCapture();

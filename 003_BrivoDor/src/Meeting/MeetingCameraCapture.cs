@@ -61,10 +61,17 @@ public sealed partial class MeetingCameraCapture : IDisposable
 
     public void Start(string? preferredDevice = null)
     {
-        // A second Start is ignored until Stop has cleared the thread reference.
+        // A second Start is ignored until Stop has been called. If Stop left a thread still
+        // finishing, Start waits for it to end before creating a new one.
         if (_thread != null)
         {
-            return;
+            if (!_stop)
+            {
+                return;
+            }
+
+            _thread.Join();
+            _thread = null;
         }
 
         _stop = false;
@@ -317,9 +324,12 @@ public sealed partial class MeetingCameraCapture : IDisposable
         _stop = true;
         try
         {
-            // Waits at most 1.5 s. The reference is cleared even if the thread is still running,
-            // so a later Start can create a new thread while the old one is still finishing.
-            _thread?.Join(1500);
+            // Waits at most 1.5 s. If the thread is still running, the reference is kept so that
+            // a later Start waits for the old thread to finish before creating a new one.
+            if (_thread != null && !_thread.Join(1500))
+            {
+                return;
+            }
         }
         catch (Exception)
         {

@@ -224,7 +224,7 @@ public sealed class MeetingLiveKitEngine : IDisposable
                 }
                 else
                 {
-                    _micHealth.MarkCaptureRestarted(usingFallback: !mic.UsingFallback, now);
+                    _micHealth.MarkCaptureRestarted(usingFallback: mic.UsingFallback, now);
                     NordeLixLog.D($"meeting mic: 切换 WinMM 兜底失败 {sw}");
                     Error?.Invoke("麦克风采集不可用:" + sw);
                 }
@@ -2542,7 +2542,9 @@ public sealed class MeetingLiveKitEngine : IDisposable
             using var doc = JsonDocument.Parse(e.Data);
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return;
-            var type = root.TryGetProperty("type", out var typeElement) ? typeElement.GetString() ?? "" : "";
+            var type = root.TryGetProperty("type", out var typeElement) && typeElement.ValueKind == JsonValueKind.String
+                ? typeElement.GetString() ?? ""
+                : "";
             var t = root.TryGetProperty("t", out var tElement) && tElement.ValueKind == JsonValueKind.String
                 ? tElement.GetString() ?? ""
                 : "";

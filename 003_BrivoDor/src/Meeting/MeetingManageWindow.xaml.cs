@@ -32,7 +32,7 @@ public partial class MeetingManageWindow : Window
 
     private async void OnMultiDeviceClick(object sender, RoutedEventArgs e)
     {
-        if (_busy) return;
+        if (_busy) { MultiDeviceCheck.IsChecked = !MultiDeviceCheck.IsChecked; return; }
         _busy = true;
         try
         {
@@ -53,7 +53,7 @@ public partial class MeetingManageWindow : Window
 
     private async void OnRecordingClick(object sender, RoutedEventArgs e)
     {
-        if (_busy) return;
+        if (_busy) { RecordingCheck.IsChecked = !RecordingCheck.IsChecked; return; }
         _busy = true;
         try
         {
@@ -70,7 +70,7 @@ public partial class MeetingManageWindow : Window
 
     private async void OnCaptionsClick(object sender, RoutedEventArgs e)
     {
-        if (_busy) return;
+        if (_busy) { CaptionsCheck.IsChecked = !CaptionsCheck.IsChecked; return; }
         _busy = true;
         try
         {

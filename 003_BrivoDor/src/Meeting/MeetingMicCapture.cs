@@ -176,10 +176,13 @@ internal sealed class MeetingMicCapture : IDisposable
         lock (_gate)
         {
             if (_disposed) return false;
-            // Only the MediaCapture backend is torn down here.
+            // Whichever backend is active is torn down here before WinMM is opened again.
             var prev = _media; _media = null;
+            var prevWave = _wave; _wave = null;
             try { prev?.Dispose(); }
             catch (Exception ex) { NordeLixLog.D($"meeting mic: 停 MediaCapture 失败 {ex.Message}"); }
+            try { prevWave?.Dispose(); }
+            catch (Exception ex) { NordeLixLog.D($"meeting mic: 停 WinMM 失败 {ex.Message}"); }
             if (StartWaveLocked(out var waveErr))
             {
                 message = $"已切换到 WinMM 兜底采集;{waveErr}";

@@ -132,8 +132,16 @@ public sealed class MeetingRemoteStream : IDisposable
         // loop when other pushers race for the freed slot, and the frame is lost if all fail.
         for (var attempt = 0; attempt < 8; attempt++)
         {
-            if (_frames.TryAdd(frame))
+            try
             {
+                if (_frames.TryAdd(frame))
+                {
+                    return;
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // 已停止接收新帧,直接丢弃。
                 return;
             }
 

@@ -254,7 +254,13 @@ public partial class MeetingRoomWindow
     {
         if (_engine == null) return;
         _handRaised = !_handRaised;
-        await _engine.SetHandAsync(_handRaised);
+        try { await _engine.SetHandAsync(_handRaised); }
+        catch (Exception ex)
+        {
+            _handRaised = !_handRaised;
+            ErrorReporter.ReportError("other", "举手失败", ex);
+            Toast("举手操作失败:" + ex.Message);
+        }
         UpdateControls();
     }
 
@@ -394,6 +400,7 @@ public partial class MeetingRoomWindow
                 _windowShare = false;
                 _captureRegion = true;
                 _shareWindowMissing = false;
+                SetCaptureExcluded(false);
                 RepositionShareDock();
                 UpdateLiveOverlayPosition();
                 UpdateLiveOverlayVisibility();
@@ -585,6 +592,7 @@ public partial class MeetingRoomWindow
         // drops the first.
         if (_chatView.Count > 500) _chatView.RemoveAt(0);
         ChatList.ScrollIntoView(_chatView[^1]);
+        UpdateTabTitles();
         // 同步到浮动聊天窗的气泡列表,并按开关推送弹幕(见 PushDanmakuToActiveLayer)。
         _chatBubbles.Add(new ChatBubbleEntry { Sender = name, Text = text, Mine = own });
         while (_chatBubbles.Count > 500) _chatBubbles.RemoveAt(0);
@@ -864,8 +872,10 @@ public partial class MeetingRoomWindow
         if (vm.Row is { } tracked)
             TranscriptList.ScrollIntoView(tracked.Item);
         // Every insert or update, revisions of the same line included, adds one unread unless the
-        // docked panel is on the transcript tab; a preview ignored after finalization adds none.
-        if (!_panelOpen || _panelTab != 1)
+        // docked panel or the visible floating panel is on the transcript tab; a preview ignored
+        // after finalization adds none.
+        if ((!_panelOpen || _panelTab != 1)
+            && _meetingChatWindow is not { IsVisible: true, ActiveTab: PanelTab.Transcript })
         {
             _unreadTranscript++;
             UpdateControls();

@@ -203,6 +203,7 @@ public partial class MeetingRoomWindow : Window
         try
         {
             await engine.ConnectAsync(liveKit.Url, liveKit.Token, _join.Uid, _join.Name, _join.UserId, CancellationToken.None);
+            if (_leaving) return;
             CrashReporter.SetRoom(_join.Meeting.MeetingNo, _join.SessionId, _join.Uid, _join.Role, CrashReporter.NowMs());
             _network.Reset();
             SeedNetworkQuality(engine);

@@ -565,6 +565,7 @@ public sealed class MeetingShareDanmakuWindow : Window
         catch (Exception ex)
         {
             // 显示失败(如窗口正在关闭)时吞掉异常,只记一次日志
+            _captureExcludedOk = false;
             if (_showFailureLogged) return;
             _showFailureLogged = true;
             NordeLixLog.D($"meeting share danmaku: 显示请求失败 {ex.GetType().Name}: {ex.Message}");

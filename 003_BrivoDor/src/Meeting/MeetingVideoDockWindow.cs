@@ -588,8 +588,8 @@ public sealed class MeetingVideoDockWindow : Window
     }
 
     /// <summary>
-    /// Anchoring runs again after Show because PixelScales returns 1.0 until the window has a
-    /// presentation source. Before the first show, placement would use unscaled values.
+    /// Layout and anchoring run again after Show because PixelScales returns 1.0 until the window
+    /// has a presentation source. Before the first show, sizes and placement use unscaled values.
     /// </summary>
     public void ShowAtPhysical(Int32Rect stage)
     {
@@ -599,7 +599,8 @@ public sealed class MeetingVideoDockWindow : Window
         // If the native window is still hidden after Show, it is shown without activation.
         if (h != IntPtr.Zero && !IsWindowVisible(h))
             ShowWindow(h, 4); // SW_SHOWNOACTIVATE
-        ApplyAnchor();
+        if (_collapsed) RebuildCapsuleAvatars();
+        ApplySize();
     }
 
     /// <summary>

@@ -108,24 +108,35 @@ namespace BrivoDor.Meeting
             // 每个关键帧前重复 SPS/PPS,便于中途加入的接收端解码
             ffmpeg.av_opt_set(_ctx->priv_data, "x264-params", "repeat-headers=1", 0);
 
-            Check(ffmpeg.avcodec_open2(_ctx, codec, null), "avcodec_open2");
-
-            _frame = ffmpeg.av_frame_alloc();
-            if (_frame == null)
+            try
             {
-                throw new InvalidOperationException("av_frame_alloc 失败");
+                Check(ffmpeg.avcodec_open2(_ctx, codec, null), "avcodec_open2");
+
+                _frame = ffmpeg.av_frame_alloc();
+                if (_frame == null)
+                {
+                    throw new InvalidOperationException("av_frame_alloc 失败");
+                }
+                _frame->width = width;
+                _frame->height = height;
+                _frame->format = (int)AVPixelFormat.AV_PIX_FMT_YUV420P;
+                // The 32-byte alignment can make linesize larger than the plane width, which is why
+                // CopyPlane handles a stride.
+                Check(ffmpeg.av_frame_get_buffer(_frame, 32), "av_frame_get_buffer");
+
+                _packet = ffmpeg.av_packet_alloc();
+                if (_packet == null)
+                {
+                    throw new InvalidOperationException("av_packet_alloc 失败");
+                }
             }
-            _frame->width = width;
-            _frame->height = height;
-            _frame->format = (int)AVPixelFormat.AV_PIX_FMT_YUV420P;
-            // The 32-byte alignment can make linesize larger than the plane width, which is why
-            // CopyPlane handles a stride.
-            Check(ffmpeg.av_frame_get_buffer(_frame, 32), "av_frame_get_buffer");
-
-            _packet = ffmpeg.av_packet_alloc();
-            if (_packet == null)
+            catch
             {
-                throw new InvalidOperationException("av_packet_alloc 失败");
+                var frame = _frame;
+                ffmpeg.av_frame_free(&frame);
+                var ctx = _ctx;
+                ffmpeg.avcodec_free_context(&ctx);
+                throw;
             }
 
             NordeLixLog.D($"meeting encoder: H.264 就绪 {width}x{height}@{Fps}fps bitrate={bitrate}");

@@ -95,5 +95,9 @@ public class MeetingLogicTests
         Assert.Equal(MicCaptureHealth.Action.RestartCapture, h.Evaluate(15_100));
         h.OnFrame(new byte[] { 0, 1 }, 15_200);
         Assert.Equal(MicCaptureHealth.Action.None, h.Evaluate(15_300));
+
+        h.SetMicEnabled(false, 16_000);
+        h.SetMicEnabled(true, 30_000);
+        Assert.Equal(MicCaptureHealth.Action.None, h.Evaluate(30_100));
     }
 }

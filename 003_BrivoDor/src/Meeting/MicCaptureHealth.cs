@@ -69,6 +69,7 @@ public sealed class MicCaptureHealth
         // stall window from nowMs so the time spent muted doesn't count as a stall.
         if (!enabled) return;
         Interlocked.Exchange(ref _monitorStartMs, nowMs);
+        Interlocked.Exchange(ref _lastFrameMs, 0);
         Interlocked.Exchange(ref _silentSinceMs, 0);
         _switchTried = _usingFallback;
         _noFramesWarned = false;

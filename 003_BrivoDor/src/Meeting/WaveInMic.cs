@@ -146,6 +146,7 @@ internal sealed class WaveInMic : IDisposable
             rc = waveInStart(_hwi);
             if (rc != 0) throw new InvalidOperationException("waveInStart 失败:" + ErrorText(rc));
             _stopping = false;
+            _stopEvent.Reset();
             _thread = new Thread(CaptureLoop) { IsBackground = true, Name = "meeting-mic-wavein" };
             _thread.Start();
             LastError = "";

@@ -348,8 +348,10 @@ internal static class WindowsAudioDevices
         if (!string.IsNullOrWhiteSpace(resolvedName))
         {
             // If two devices normalize to the same name, the lower index wins.
+            // A WinMM name cut to the 31-character caps buffer matches as a prefix of the full name.
             foreach (var d in waveDevices)
-                if (string.Equals(NormalizeName(d.Name), NormalizeName(resolvedName), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(NormalizeName(d.Name), NormalizeName(resolvedName), StringComparison.OrdinalIgnoreCase)
+                    || (d.Name.Length >= 31 && NormalizeName(resolvedName).StartsWith(NormalizeName(d.Name), StringComparison.OrdinalIgnoreCase)))
                     return d.Index;
         }
 

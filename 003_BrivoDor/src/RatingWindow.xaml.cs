@@ -470,6 +470,7 @@ public partial class RatingWindow : Window
         // SetBusy(false) comes first because it resets the button label; the label is then
         // replaced with "重试".
         SetBusy(false);
+        _userDecided = false;
         _failed = true;
         SubmitButton.Content = "重试";
         SubmitButton.IsEnabled = _selectedTags.Count > 0;

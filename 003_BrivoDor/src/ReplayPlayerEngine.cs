@@ -132,7 +132,13 @@ public sealed class ReplayPlayerEngine : IDisposable
         if (!Independent) _clock.Pause();
         // ApplyPlayState goes by each tile's own Playing flag; in timeline mode the next Tick's
         // SyncTile copies the engine's Playing=false into that flag and pauses the players.
-        foreach (var tile in Tiles) ApplyPlayState(tile);
+        // Independent tiles keep their flag (so Play resumes them) and their players pause here.
+        foreach (var tile in Tiles)
+        {
+            if (!Independent) { ApplyPlayState(tile); continue; }
+            if (tile.MainPlayer is { } mp) SetPlaying(tile, mp, false);
+            if (tile.AudioPlayer is { } amp) SetPlaying(tile, amp, false, isAudio: true);
+        }
     }
 
     /// <summary>只改进度记号;播放器在 EndScrub / Tick 时再追上来。</summary>
@@ -521,6 +527,7 @@ public sealed class ReplayPlayerEngine : IDisposable
         // offsets mean no pending seek.
         tile.PendingSeekMs = tile.WantMs >= 0 ? tile.WantMs : null;
         tile.AudioPendingSeekMs = tile.AudioWantMs >= 0 ? tile.AudioWantMs : null;
+        var failed = false;
         tile.MainPlayer = CreatePlayer(tile, seg, main.ViewUrl, false, (mp, durMs) =>
         {
             tile.Prepared = true;
@@ -531,7 +538,8 @@ public sealed class ReplayPlayerEngine : IDisposable
             if (tile.PendingSeekMs is { } ms) { SeekToMs(mp, Math.Max(0, ms)); tile.PendingSeekMs = null; }
             // Bumped so the host redraws rails with the real duration.
             RailsVersion++;
-        }, msg => { tile.ErrorNote = msg; seg.Failed = true; var role = tile.Runtime.Role; ReleasePlayers(tile); tile.StatusText = "放不出来"; tile.Placeholder = HevcHint(role, msg); });
+        }, msg => { failed = true; tile.ErrorNote = msg; seg.Failed = true; var role = tile.Runtime.Role; ReleasePlayers(tile); tile.StatusText = "放不出来"; tile.Placeholder = HevcHint(role, msg); });
+        if (failed) { ReleasePlayers(tile); return; }
         if (audio != null)
         {
             tile.AudioPlayer = CreatePlayer(tile, seg, audio.ViewUrl, true, (mp2, durMs) =>

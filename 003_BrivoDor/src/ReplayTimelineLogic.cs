@@ -129,7 +129,7 @@ public static class ReplayTimelineLogic {
             if (s.HeadAligned)
                 for (int j = i + 1; j < segments.Count; j++) {
                     var n = segments[j];
-                    if (EffectiveStart(n) is not long nStart || nStart <= start) continue;
+                    if (n.Failed || EffectiveStart(n) is not long nStart || nStart <= start) continue;
                     if (end != null && nStart >= end) break;
                     end = nStart;
                     break;

@@ -94,6 +94,9 @@ public class ReplayLogicTests
         Assert.Null(ReplayTimelineLogic.PickSegment(rt.Segments, 500).Segment);
         Assert.Equal("a", ReplayTimelineLogic.PickSegment(rt.Segments, 10_000).Segment!.Key);
         Assert.Equal("b", ReplayTimelineLogic.PickSegment(rt.Segments, 30_000).Segment!.Key);
+        rt.Segments[1].Failed = true;
+        Assert.Equal("a", ReplayTimelineLogic.PickSegment(rt.Segments, 40_000).Segment!.Key);
+        rt.Segments[1].Failed = false;
         a.Failed = true;
         Assert.Equal("b", ReplayTimelineLogic.PickSegment(rt.Segments, 10_000).Next!.Key);
     }

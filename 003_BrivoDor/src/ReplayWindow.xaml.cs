@@ -433,6 +433,7 @@ public partial class ReplayWindow : Window
         if (engine == null || !_tileControls.TryGetValue(role, out var control)) return;
         var state = engine.Tiles.Find(t => t.Runtime.Role == role);
         if (state == null) { control.Visibility = Visibility.Collapsed; return; }
+        if (!_pipStates.ContainsKey(role)) control.Visibility = Visibility.Visible;
 
         control.SetBadge(state.Runtime.Label, state.StatusText, state.OffsetNote);
         // The engine's placeholder wins. Otherwise the placeholder is empty when something is
@@ -1125,9 +1126,19 @@ public partial class ReplayWindow : Window
 
     private bool RefreshPipVisibility()
     {
-        TileHost.Visibility = Visibility.Visible;
-        TileParticipant.Visibility = Visibility.Visible;
-        return false;
+        var engine = _engine;
+        if (engine == null) return false;
+        var changed = false;
+        foreach (var (role, pip) in _pipStates)
+        {
+            var tile = _tileControls[role];
+            var want = pip.Visible && engine.Tiles.Exists(t => t.Runtime.Role == role)
+                ? Visibility.Visible : Visibility.Collapsed;
+            if (tile.Visibility == want) continue;
+            tile.Visibility = want;
+            changed = true;
+        }
+        return changed;
     }
 
     /// <summary>

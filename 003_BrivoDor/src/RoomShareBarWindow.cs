@@ -163,7 +163,7 @@ public sealed class RoomShareBarWindow : Window
         _annotBtn = AddCell(stack, "标注", "pen", "标注", () => AnnotateToggled?.Invoke(), out _annotLabel);
         // Each of the three hand conditions excludes the others, so AddHandCell runs at most once.
         if (_options.HandEntry && _options.HandBeforeChat) AddHandCell(stack);
-        if (_options.ChatEntry) _chatBtn = AddCell(stack, "消息", "chat", "消息", () => ChatClicked?.Invoke(), badge: true);
+        if (_options.ChatEntry) _chatBtn = AddCell(stack, _options.ChatLabel, "chat", _options.ChatLabel, () => ChatClicked?.Invoke(), badge: true);
         if (_options.HandEntry && !_options.HandBeforeChat && _options.HandBeforeMembers) AddHandCell(stack);
         if (_options.MembersEntry) _membersBtn = AddCell(stack, "成员", "users", "成员", () => MembersClicked?.Invoke(), membersBadge: true);
         if (_options.HandEntry && !_options.HandBeforeChat && !_options.HandBeforeMembers) AddHandCell(stack);
@@ -386,7 +386,7 @@ public sealed class RoomShareBarWindow : Window
     public void SyncStates(bool muted, bool cameraOn, bool sharing)
     {
         // Content and Tag are set together, so the text and the icon stay in step for each button.
-        _micBtn.Content = muted ? "静音麦克风" : "取消静音";
+        _micBtn.Content = muted ? "取消静音" : "静音麦克风";
         _cameraBtn.Content = cameraOn ? "关闭摄像头" : "打开摄像头";
         _shareBtn.Content = sharing ? "停止共享" : "共享屏幕";
 
@@ -446,6 +446,7 @@ public sealed class RoomShareBarWindow : Window
         _annotBtn.IsEnabled = available;
         _annotBtn.Content = active ? "结束标注" : "标注";
         _annotLabel.Text = active ? "结束标注" : "标注";
+        ReMeasure();
         // A disabled button greys itself out, but the label is a separate TextBlock, so it is
         // dimmed by hand.
         _annotLabel.Opacity = available ? 1 : 0.45;
@@ -485,6 +486,7 @@ public sealed class RoomShareBarWindow : Window
                 raised ? ClassroomUiMetrics.DockState.On : ClassroomUiMetrics.DockState.Normal);
             // In the always-visible mode, the cell is forced visible on every call.
             if (_handCell != null) _handCell.Visibility = Visibility.Visible;
+            ReMeasure();
         }
     }
 

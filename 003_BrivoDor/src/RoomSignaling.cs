@@ -382,6 +382,15 @@ public static class RoomSignaling
                     if (_seen.TryGetValue(oldest.Key, out var current) && current.Token == oldest.Token)
                         _seen.Remove(oldest.Key);
                 }
+                // Stale entries are dropped once they outnumber the capacity, keeping the queue
+                // bounded.
+                if (_order.Count > _seen.Count + _maxEntries)
+                {
+                    var live = _order.Where(e => _seen.TryGetValue(e.Key, out var c) && c.Token == e.Token).ToList();
+                    _order.Clear();
+                    foreach (var e in live)
+                        _order.Enqueue(e);
+                }
             }
             return true;
         }

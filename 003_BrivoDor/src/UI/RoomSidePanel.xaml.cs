@@ -60,7 +60,8 @@ public partial class RoomSidePanel : UserControl
     private void ApplyMode()
     {
         // The classroom branch hides the standard-only controls and selects the members tab. The
-        // standard branch only hides the classroom card lists and leaves the current tab as it is.
+        // standard branch restores mute-all, hides the classroom card lists and, when a classroom
+        // card list was showing, selects the members tab; otherwise it leaves the current tab as it is.
         if (IsClassroom)
         {
             TranscriptTabButton.Visibility = Visibility.Collapsed;
@@ -74,8 +75,12 @@ public partial class RoomSidePanel : UserControl
         else
         {
             TranscriptTabButton.Visibility = Visibility.Visible;
+            MuteAllButton.Visibility = Visibility.Visible;
+            bool wasClassLayout = ClassMembersScroll.Visibility == Visibility.Visible
+                || ClassChatScroll.Visibility == Visibility.Visible;
             ClassMembersScroll.Visibility = Visibility.Collapsed;
             ClassChatScroll.Visibility = Visibility.Collapsed;
+            if (wasClassLayout) ShowTab(0, notify: true);
         }
     }
 

@@ -158,8 +158,9 @@ public sealed class MeetingShareHudWindow : Window
         if (hwnd == IntPtr.Zero)
             return;
         var ex = Win32.GetWindowLong(hwnd, Win32.GWL_EXSTYLE);
-        ex |= Win32.WS_EX_TRANSPARENT | Win32.WS_EX_NOACTIVATE;
+        ex |= Win32.WS_EX_TRANSPARENT | Win32.WS_EX_LAYERED | Win32.WS_EX_NOACTIVATE;
         Win32.SetWindowLong(hwnd, Win32.GWL_EXSTYLE, ex);
+        Win32.SetLayeredWindowAttributes(hwnd, 0, 255, Win32.LWA_ALPHA);
         Win32.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOACTIVATE | Win32.SWP_FRAMECHANGED);
     }
 

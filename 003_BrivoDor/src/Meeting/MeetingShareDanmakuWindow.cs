@@ -126,16 +126,17 @@ public sealed class MeetingShareDanmakuWindow : Window
         };
         _ticker.Tick += (_, _) => Tick();
 
-        // Once the HWND exists, the no-activate and transparent extended styles let clicks fall
-        // through and keep focus elsewhere. The empty region then hides the opaque background
-        // until bubbles arrive.
+        // Once the HWND exists, the no-activate, transparent and layered (fully opaque) extended
+        // styles let clicks fall through and keep focus elsewhere. The empty region then hides the
+        // opaque background until bubbles arrive.
         SourceInitialized += (_, _) =>
         {
             var hwnd = new WindowInteropHelper(this).Handle;
             if (hwnd == IntPtr.Zero) return;
             var exStyle = Win32.GetWindowLong(hwnd, -20); // GWL_EXSTYLE
-            exStyle |= 0x08000000 | 0x20; // WS_EX_NOACTIVATE | WS_EX_TRANSPARENT
+            exStyle |= 0x08000000 | 0x20 | Win32.WS_EX_LAYERED; // WS_EX_NOACTIVATE | WS_EX_TRANSPARENT
             Win32.SetWindowLong(hwnd, -20, exStyle);
+            Win32.SetLayeredWindowAttributes(hwnd, 0, 255, Win32.LWA_ALPHA);
             ApplyEmptyRegion();
         };
         // Deferred to Loaded priority so the new DPI transform is in effect before the last frame

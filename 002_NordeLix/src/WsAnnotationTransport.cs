@@ -403,7 +403,7 @@ public sealed class WsAnnotationTransport : IScreenAnnotationTransport
             using var doc = JsonDocument.Parse(text);
             var root = doc.RootElement;
             var pong = root.TryGetProperty("pong", out var p) && p.ValueKind == JsonValueKind.True;
-            var interval = root.TryGetProperty("heartbeatMs", out var h) && h.TryGetInt64(out var hb) ? hb : 2000L;
+            var interval = root.TryGetProperty("heartbeatMs", out var h) && h.ValueKind == JsonValueKind.Number && h.TryGetInt64(out var hb) ? hb : 2000L;
             return (pong, Math.Clamp(interval, 1000L, 5000L));
         }
         catch (JsonException) { return (false, 2000L); }

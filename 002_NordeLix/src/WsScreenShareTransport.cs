@@ -550,8 +550,8 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
             using var doc = JsonDocument.Parse(text);
             var root = doc.RootElement;
             if (root.TryGetProperty("type", out var t) && t.GetString() != "resize") return false;
-            if (!root.TryGetProperty("width", out var w) || !w.TryGetInt32(out width)) return false;
-            if (!root.TryGetProperty("height", out var h) || !h.TryGetInt32(out height)) return false;
+            if (!root.TryGetProperty("width", out var w) || w.ValueKind != JsonValueKind.Number || !w.TryGetInt32(out width)) return false;
+            if (!root.TryGetProperty("height", out var h) || h.ValueKind != JsonValueKind.Number || !h.TryGetInt32(out height)) return false;
             return width > 0 && height > 0;
         }
         catch (JsonException) { return false; }

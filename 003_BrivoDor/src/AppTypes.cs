@@ -1,7 +1,5 @@
 /*
- * Declares app-wide types: the update action and phase enums, chat display modes, replay-minutes
- * states, markdown block kinds, video pointer events, the replay video host interface and
- * KeyCenter's server constants.
+ * Declares app-wide types: the chat display modes and the replay video host interface.
  */
 using System.Net.Http;
 using System.Windows;

@@ -61,7 +61,7 @@ public sealed class ScreenAnnotationService : IScreenAnnotation
     /// <summary>镜像钩子:每个发出的事件 JSON 也交给它。</summary>
     public Action<string>? Mirror { get; set; }
 
-    /// <summary>[v2.5 P1 对齐 js-sdk/harmony] 服务端 command 透传。</summary>
+    /// <summary>服务端 command 透传。</summary>
     public Action<string>? OnServerCommand { get; set; }
 
     // ========== 生命周期 ==========

@@ -35,7 +35,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
     private System.Threading.Timer? _watchdog;
     private DateTime _lastReceiveAt = DateTime.MinValue;
     private long _lastDropLogMs;
-    private long _pendingBytes; // I-4: 发送队列字节总数
+    private long _pendingBytes; // 发送队列字节总数
     private int _audioFrames;
     public Action<byte[]>? OnAudio { get; set; }
 
@@ -131,7 +131,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
             }
             _socket = socket;
             _lastReceiveAt = DateTime.UtcNow;
-            // I-4: SingleReader + 受限容量，发送端打满时丢最旧帧而不是阻塞网络
+            // SingleReader + 受限容量，发送端打满时丢最旧帧而不是阻塞网络
             queue = Channel.CreateBounded<OutMsg>(new BoundedChannelOptions(SendQueueCapacity)
             {
                 FullMode = BoundedChannelFullMode.DropOldest,
@@ -220,7 +220,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
                         {
                             UiThread.Post(() => OnResize?.Invoke(w, h));
                         }
-                        // 共享状态消息在 UI 线程上分发（C-4）
+                        // 共享状态消息在 UI 线程上分发
                         UiThread.Post(() => DispatchShareEvent(text));
                     }
                 }
@@ -294,7 +294,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
 
     private void ScheduleReconnect(int gen)
     {
-        // I-13: 不在这里 CloseSocket。HandleFailure 调用前 receive-loop 已经退出，
+        // 不在这里 CloseSocket。HandleFailure 调用前 receive-loop 已经退出，
         // 由 ConnectOnceAsync 自己 CloseSocket。
         lock (_stateLock)
         {
@@ -356,7 +356,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
 
     private readonly record struct OutMsg(byte[] Data, bool Text);
 
-    // I-4: 唯一发送循环。WebSocket 不支持并发 SendAsync，所有出站帧（二进制视频帧、ping、resize、resync、
+    // 唯一发送循环。WebSocket 不支持并发 SendAsync，所有出站帧（二进制视频帧、ping、resize、resync、
     // join）都串到这条循环；队列有界（DropOldest），发送端打满时丢最旧的 P 帧而不是阻塞网络线程。
     private async Task SendLoopAsync(int gen, ClientWebSocket socket, Channel<OutMsg> queue)
     {
@@ -367,7 +367,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
                 int curGen;
                 lock (_stateLock) curGen = _generation;
                 if (curGen != gen || _closed) break;
-                if (!out0.Text) Interlocked.Add(ref _pendingBytes, -out0.Data.Length); // I-12
+                if (!out0.Text) Interlocked.Add(ref _pendingBytes, -out0.Data.Length);
                 // C-2a: 给每次 SendAsync 一个 10s 超时，超时时 abort 掉让 receive-loop 把 HandleFailure 推走（升级为重连）
                 using var ct = new CancellationTokenSource(SendTimeout);
                 try
@@ -416,13 +416,13 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
         Channel<OutMsg>? queue;
         lock (_stateLock) queue = _sendQueue;
         if (queue == null) return;
-        // I-4: 发送端队列满则丢最旧帧（A2-P1 关键帧请求会让接收端自恢复）
+        // 发送端队列满则丢最旧帧（关键帧请求会让接收端自恢复）
         if (queue.Reader.Count >= SendQueueCapacity) LogSendDrop();
-        try { if (queue.Writer.TryWrite(new OutMsg(data, Text: false))) Interlocked.Add(ref _pendingBytes, data.Length); } // I-12
+        try { if (queue.Writer.TryWrite(new OutMsg(data, Text: false))) Interlocked.Add(ref _pendingBytes, data.Length); }
         catch { }
     }
 
-    /// <summary>发送队列中尚未发出的字节总数，用于调度器背压（I-4）。</summary>
+    /// <summary>发送队列中尚未发出的字节总数，用于调度器背压。</summary>
     public long SendQueueBytes => Interlocked.Read(ref _pendingBytes);
 
     public void RequestResync()
@@ -465,7 +465,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
 
     private void CloseSocket()
     {
-        StopSendPipeline(); // C-5: 先停止发送泵，避免泵对已释放/坏掉的 socket 继续 SendAsync
+        StopSendPipeline(); // 先停止发送泵，避免泵对已释放/坏掉的 socket 继续 SendAsync
         var socket = _socket;
         _socket = null;
         try

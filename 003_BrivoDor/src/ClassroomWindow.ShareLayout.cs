@@ -318,7 +318,7 @@ public partial class ClassroomWindow
             }
             UpdateParticipantVideosParticipantUi();
             ApplyParticipantVideosToggleVisuals();
-            Panel.SetZIndex(DualVideoPanel, ClassExtendMinutes);
+            Panel.SetZIndex(DualVideoPanel, 10);
         }
         else if (_participantShareFullscreen)
         {

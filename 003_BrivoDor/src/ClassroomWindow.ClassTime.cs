@@ -68,7 +68,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         if (_classEndAt <= 0) return;
 
         // 课程剩余 180s<diff≤600s 时 toast「课程还剩 分:秒…」(每轮最多 1 次)。
-        if (diff > 180 && diff <= 600 && _classEndNotifiedFor != _classEndAt)
+        if (diff > ClassEndPromptSeconds && diff <= ClassEndCountdownSeconds && _classEndNotifiedFor != _classEndAt)
         {
             // Recorded before the toast so each end time toasts once; e.g. diff 425 shows 07:05,
             // and later calls inside the window skip because the marker already equals
@@ -79,7 +79,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         }
 
         // 剩余 ≤3 分钟(含 0 及之后)驱动「课程即将结束」弹窗,并刷新已打开弹窗的文案。
-        if (diff <= 180)
+        if (diff <= ClassEndPromptSeconds)
         {
             // diff can be zero or negative here, so this path also covers the time after the end
             // has passed.
@@ -159,7 +159,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         if (end <= 0) return;
         long remaining = end - NowEpoch();
         // More than 180 seconds left is too early for the dialog.
-        if (remaining > 180) return;
+        if (remaining > ClassEndPromptSeconds) return;
 
         // 已到点且由服务端自动结束:只刷新已打开弹窗的文案,不再新弹。
         if (remaining <= 0 && _classEndAutoEnd)
@@ -248,7 +248,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         // The extended end shown is end plus 600 seconds, capped by a known maximum; e.g. end
         // 10:00:00 with max 10:06:00 shows 10:06:00, with no max 10:10:00. At the maximum the
         // value is zero and shows as a dash.
-        long maxAt = atMax ? 0 : Math.Min(end + 10 * 60, _classEndMaxAt > 0 ? _classEndMaxAt : end + 10 * 60);
+        long maxAt = atMax ? 0 : Math.Min(end + ClassExtendMinutes * 60, _classEndMaxAt > 0 ? _classEndMaxAt : end + ClassExtendMinutes * 60);
         string maxClock = maxAt > 0 ? WallClock(maxAt) : "—";
         if (remaining <= 0)
         {
@@ -357,7 +357,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
         // Only one heartbeat timer runs; repeated calls do nothing.
         if (_heartbeatTimer != null) return;
         // 每 5s 心跳:回传本端 uid + sessionId,同步下课时间/自动结束开关,并检测课程结束与被踢
-        _heartbeatTimer = new DispatcherTimer(DispatcherPriority.Normal) { Interval = TimeSpan.FromSeconds(5) };
+        _heartbeatTimer = new DispatcherTimer(DispatcherPriority.Normal) { Interval = TimeSpan.FromSeconds(HeartbeatIntervalSeconds) };
         _heartbeatTimer.Tick += async (_, _) =>
         {
             // A request can last 15 seconds against a 5-second tick, so ticks are skipped while
@@ -403,7 +403,7 @@ public partial class ClassroomWindow : System.Windows.Window, INordeLixEngineDel
             finally { Interlocked.Exchange(ref _heartbeatInFlight, 0); }
         };
         _heartbeatTimer.Start();
-        NordeLixLog.D($"heartbeat started (every {5}s)");
+        NordeLixLog.D($"heartbeat started (every {HeartbeatIntervalSeconds}s)");
     }
 
     // 心跳 data.ended=true → 服务端已结束课程,本端退出教室(正在结束或已离室时忽略)。

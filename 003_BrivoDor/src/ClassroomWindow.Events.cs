@@ -242,8 +242,8 @@ public partial class ClassroomWindow
         return sb.ToString();
     }
 
-    /// <summary>E4.1d 选「离开一下」前:可回来时间已到/120 秒内 → 需要进一步确认。无可回来时长(本地兜底 0)不拦。</summary>
-    private bool AwayReentryExpiring() => _joinDeadline > 0 && _joinDeadline - NowEpoch() <= 120;
+    /// <summary>选「离开一下」前:可回来时间已到/120 秒内 → 需要进一步确认。无可回来时长(本地兜底 0)不拦。</summary>
+    private bool AwayReentryExpiring() => _joinDeadline > 0 && _joinDeadline - NowEpoch() <= AwayReentryWarnSeconds;
 
     /// <summary>E4.1d 二次确认卡:主持人选「离开一下」时 joinDeadline 已过/即将过 → 仍要走这步才真的离开。</summary>
     private void ShowAwayExpiryConfirm()

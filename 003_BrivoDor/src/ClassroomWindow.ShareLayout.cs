@@ -359,7 +359,7 @@ public partial class ClassroomWindow
         for (int i = 1; i < _remoteUids.Count; i++) heads.Add(RemoteAvatarName()); // 其他远端(同学)
         var avatarPalette = new[]
         {
-            (Color.FromRgb(220, 235, 246), Color.FromRgb(60, 94, (byte)AwayReentryWarnSeconds)),
+            (Color.FromRgb(220, 235, 246), Color.FromRgb(60, 94, 120)),
             (Color.FromRgb(243, 227, 212), Color.FromRgb(107, 85, 68)),
             (Color.FromRgb(223, 244, 238), Color.FromRgb(47, 107, 92)),
             (Color.FromRgb(233, 230, 246), Color.FromRgb(90, 78, 124)),
@@ -395,7 +395,7 @@ public partial class ClassroomWindow
             {
                 Text = $"+{count - shown}",
                 FontSize = 11,
-                Foreground = new SolidColorBrush(Color.FromRgb(0x8F, 0xA6, (byte)ClassEndPromptSeconds)),
+                Foreground = new SolidColorBrush(Color.FromRgb(0x8F, 0xA6, 0xB4)),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 1, 0, 0),
                 IsHitTestVisible = false,

@@ -365,8 +365,8 @@ public sealed class AdaptiveFrameRate
                     var cols = Math.Max(1, Math.Min(x1, width) - x0);
                     // About 8 samples per axis: a 1920×1080 frame has 48×45 cells, giving steps of
                     // 6 and 5, so 8 columns by 9 rows, 72 samples per cell.
-                    var yStep = Math.Max(1, rows / 8);
-                    var xStep = Math.Max(1, cols / 8);
+                    var yStep = Math.Max(1, rows / MaxStepsPerAxis);
+                    var xStep = Math.Max(1, cols / MaxStepsPerAxis);
                     for (var y = y0; y < Math.Min(y1, height); y += yStep)
                     {
                         var row = y * stride;

@@ -309,11 +309,11 @@ public partial class ClassroomWindow
             {
                 // Expanded tiles are 220x165 with 8px side margins, so the card is 236 wide, the
                 // fallback width used by placement and drag.
-                RemoteVideoTile.Width = 220;
-                RemoteVideoTile.Height = 165;
+                RemoteVideoTile.Width = ClassroomUiMetrics.VideoTileWidth;
+                RemoteVideoTile.Height = ClassroomUiMetrics.VideoTileHeight;
                 RemoteVideoTile.Margin = new Thickness(8, 0, 8, 0);
-                LocalVideoTile.Width = 220;
-                LocalVideoTile.Height = 165;
+                LocalVideoTile.Width = ClassroomUiMetrics.VideoTileWidth;
+                LocalVideoTile.Height = ClassroomUiMetrics.VideoTileHeight;
                 LocalVideoTile.Margin = new Thickness(8, 8, 8, 8);
             }
             UpdateParticipantVideosParticipantUi();

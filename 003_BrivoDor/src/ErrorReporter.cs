@@ -208,7 +208,7 @@ public static class ErrorReporter
                 RollHourLocked(now); // 进入新小时时重置计数
                 // The 61st distinct report in one hour bucket, and every one after it, goes to the
                 // storm record instead of getting its own file.
-                if (_hourEvents >= 60)
+                if (_hourEvents >= ErrorReportPolicy.HourlyMaxEvents)
                 {
                     // 达到每小时上限:改记聚合记录,不逐条入队
                     BumpStormLocked(now);
@@ -725,7 +725,7 @@ public static class ErrorReporter
             // Rolls first, so a new hour starts with zero batches even when no report has arrived
             // to roll it.
             RollHourLocked(now);
-            return _hourBatches >= 30;
+            return _hourBatches >= ErrorReportPolicy.HourlyMaxBatches;
         }
     }
 

@@ -314,7 +314,7 @@ public sealed class ReplayPlayerEngine : IDisposable
             var dur = mp.DurationMs;
             // Uses a 200 ms tolerance: with a duration of 60000, the tile stops once its position
             // reaches 59800.
-            if (tile.Playing && dur > 0 && tile.LocalPositionMs >= dur - 200)
+            if (tile.Playing && dur > 0 && tile.LocalPositionMs >= dur - ReplayConst.MediaEndTolMs)
             {
                 // 放到头就停,不从头接着放
                 tile.Playing = false;
@@ -390,7 +390,7 @@ public sealed class ReplayPlayerEngine : IDisposable
         // Companion audio keeps the tile alive when its offset is non-negative and either its
         // length is unknown (AudioMs ≤ 0) or the offset is within 200 ms past it. With AudioMs
         // 120000, an offset of 120150 continues and 120300 does not.
-        var audioContinues = audio != null && audioWantMs >= 0 && (!(seg.AudioMs > 0) || !(audioWantMs > seg.AudioMs + 200));
+        var audioContinues = audio != null && audioWantMs >= 0 && (!(seg.AudioMs > 0) || !(audioWantMs > seg.AudioMs + ReplayConst.MediaEndTolMs));
 
         if (wantMs < 0 && !audioContinues)
         {
@@ -437,7 +437,7 @@ public sealed class ReplayPlayerEngine : IDisposable
     void SyncMedia(ReplayTileState tile, long wantMs, ReplayMediaPlayer mp, long durationMs, bool isAudio)
     {
         // 还没开始或已经放完:不往后 seek。视频停住;伴音不动,它可能还在接着放。
-        if (wantMs < 0 || (durationMs > 0 && wantMs > durationMs + 200))
+        if (wantMs < 0 || (durationMs > 0 && wantMs > durationMs + ReplayConst.MediaEndTolMs))
         {
             if (!isAudio) SetPlaying(tile, mp, false);
             return;

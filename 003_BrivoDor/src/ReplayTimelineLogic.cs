@@ -66,7 +66,7 @@ public static class ReplayTimelineLogic {
         rt.HeadAligned = false;
         // Example: offset 0, media 60_000, end 100_000 leaves 40_000 unexplained, which is over 10
         // s, so start becomes 40_000 and the segment is tail-aligned.
-        if (rt.EndMs is long end && mediaMs > 0 && end - off.Value - mediaMs > 10 * 1000L) {
+        if (rt.EndMs is long end && mediaMs > 0 && end - off.Value - mediaMs > ReplayConst.TailAlignTolMs) {
             rt.StartMs = end - mediaMs;
             rt.TailAligned = true;
         } else {
@@ -146,8 +146,8 @@ public static class ReplayTimelineLogic {
         // Positive delta means the player runs ahead of the wanted position.
         float delta = actualMs - wantMs, dt = Math.Abs(delta);
         // Drift over 1200 ms is corrected by seeking, with negative targets clamped to 0.
-        if (dt > 1200) return new SyncAction.Seek { ToMs = wantMs < 0 ? 0 : wantMs };
-        if (dt > 300) {
+        if (dt > ReplayConst.SeekTolMs) return new SyncAction.Seek { ToMs = wantMs < 0 ? 0 : wantMs };
+        if (dt > ReplayConst.NudgeTolMs) {
             // Speed scales by 1% per 100 ms of drift: rate 1 and +500 ms give 0.95, while −800 ms
             // gives 1.08, clamped to 0.25–4.
             float scaled = rate * (1 - delta / 10_000);
@@ -157,7 +157,7 @@ public static class ReplayTimelineLogic {
     }
 
     /// <summary>Past the media's own known end by more than 200 ms.</summary>
-    public static bool MediaEnded(long wantMs, long durationMs) => durationMs > 0 && wantMs > durationMs + 200;
+    public static bool MediaEnded(long wantMs, long durationMs) => durationMs > 0 && wantMs > durationMs + ReplayConst.MediaEndTolMs;
 
     /// <summary>The main variant while its upload state is set and not "complete", else null.</summary>
     public static ReplayVariant? PartialVariant(SegRuntime rt, ReplayVariant? main) {

@@ -71,7 +71,7 @@ public partial class ReplayWindow : Window
     /// text, slider, tiles and rails four times a second.
     /// </summary>
     private readonly DispatcherTimer _timer =
-        new() { Interval = TimeSpan.FromMilliseconds(250) };
+        new() { Interval = TimeSpan.FromMilliseconds(ReplayConst.TickMs) };
     /// <summary>
     /// Maps the role keys "host", "participant" and "screen" to their tile controls. The engine
     /// reaches tiles through HostLookup, which is built on this map, and RefreshUi walks these keys
@@ -599,7 +599,7 @@ public partial class ReplayWindow : Window
         _minutesFetch = fetch;
         _minutesTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
-            Interval = TimeSpan.FromSeconds(30),
+            Interval = TimeSpan.FromSeconds(ReplaySideText.MinutesPollSeconds),
         };
         _minutesTimer.Tick += async (_, _) => await PollMinutesOnceAsync();
         _minutesTimer.Start();

@@ -89,8 +89,8 @@ public class LaunchTests
     public void AppResourcesHoldEveryKeyTheWindowsLookUp()
     {
         var src = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(src, "003_BrivoDor"))) src = Path.GetDirectoryName(src)!;
-        src = Path.Combine(src, "003_BrivoDor", "src");
+        while (!Directory.Exists(Path.Combine(src, "BrivoDor", "src"))) src = Path.GetDirectoryName(src)!;
+        src = Path.Combine(src, "BrivoDor", "src");
         HashSet<string> Keys(string text) =>
             Regex.Matches(text, "x:Key=\"(\\w+)\"").Select(m => m.Groups[1].Value).ToHashSet();
         var appKeys = Keys(File.ReadAllText(Path.Combine(src, "App.xaml")));

@@ -210,7 +210,7 @@ public partial class ClassroomWindow
     /// A「什么都不选(再想想)」— 关窗、留在教室,课程继续、参会者在线
     /// B「离开一下」— 只是主持人本人暂时离开,课程继续、参会者保持在线;广播「主持人暂时离开」信令,参会者仍能用原链接进教室
     /// C「结束课程」— 结束这节课本身:广播课堂结束信令 → 上报服务端下课标记 → 本地退出(等同「结束课堂」)
-    /// E4.1d 双确认(可回来时间卡片):
+    /// 双确认(可回来时间卡片):
     ///   选「离开一下」时,若此刻距 joinDeadline 已不足 120 秒(已过点或即将到点)→ 先弹二次确认框
     ///   明示「离开后就回不来了」;主持人仍坚持则真正离开(只是少一段软提示,不因此拦销)。
     /// </summary>
@@ -245,7 +245,7 @@ public partial class ClassroomWindow
     /// <summary>选「离开一下」前:可回来时间已到/120 秒内 → 需要进一步确认。无可回来时长(本地兜底 0)不拦。</summary>
     private bool AwayReentryExpiring() => _joinDeadline > 0 && _joinDeadline - NowEpoch() <= AwayReentryWarnSeconds;
 
-    /// <summary>E4.1d 二次确认卡:主持人选「离开一下」时 joinDeadline 已过/即将过 → 仍要走这步才真的离开。</summary>
+    /// <summary>二次确认卡:主持人选「离开一下」时 joinDeadline 已过/即将过 → 仍要走这步才真的离开。</summary>
     private void ShowAwayExpiryConfirm()
     {
         // Without a deadline there is nothing to warn about, so no dialog is shown.
@@ -317,7 +317,7 @@ public partial class ClassroomWindow
                 // leaves at once.
                 if (!expiryConfirm && AwayReentryExpiring())
                 {
-                    // E4.1d 双确认(可回来时间卡片):joinDeadline 已过/即将过,先弹二次确认框
+                    // 双确认(可回来时间卡片):joinDeadline 已过/即将过,先弹二次确认框
                     ShowAwayExpiryConfirm();
                     break;
                 }
@@ -331,7 +331,7 @@ public partial class ClassroomWindow
     }
 
     /// <summary>
-    /// E4.1d 「离开一下」:主持人本人暂时离开、课程继续、参会者保持在线。
+    /// 「离开一下」:主持人本人暂时离开、课程继续、参会者保持在线。
     /// 发一次「主持人暂时离开」信令 → ~700ms 后关窗离开(LeaveInternal → 不调 ReportClassEnded)。
     /// </summary>
     private void LeaveForAWhile()
@@ -740,7 +740,7 @@ public partial class ClassroomWindow
         }
     }
 
-    /// <summary>E4.4 参会者重新进入 → 收掉「参会者已全部离线」弹框。
+    /// <summary>参会者重新进入 → 收掉「参会者已全部离线」弹框。
     /// 只动自己 _classOfflineDialog,不碰关窗流程(LeaveChoiceDialogWindow)。</summary>
     private void DismissOfflineDialogOnRejoin()
     {
@@ -754,7 +754,7 @@ public partial class ClassroomWindow
     }
 
     /// <summary>
-    /// E4.4 主持人端「参会者已全部离线」提醒卡片;两个按钮「结束课堂」「继续等待」。
+    /// 主持人端「参会者已全部离线」提醒卡片;两个按钮「结束课堂」「继续等待」。
     /// 不自动结束课堂 — 纯提醒,只给两个显式选择。
     /// · 点「结束课堂」→ 走既有 BeginEndClass 主动下课链路
     /// · 点「继续等待」→ 只关卡、留在教室、不结束、不离室,恢复挂起中的标注

@@ -368,7 +368,7 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
                 lock (_stateLock) curGen = _generation;
                 if (curGen != gen || _closed) break;
                 if (!out0.Text) Interlocked.Add(ref _pendingBytes, -out0.Data.Length);
-                // C-2a: 给每次 SendAsync 一个 10s 超时，超时时 abort 掉让 receive-loop 把 HandleFailure 推走（升级为重连）
+                // 给每次 SendAsync 一个 10s 超时，超时时 abort 掉让 receive-loop 把 HandleFailure 推走（升级为重连）
                 using var ct = new CancellationTokenSource(SendTimeout);
                 try
                 {
@@ -505,10 +505,10 @@ public sealed class WsScreenShareTransport : IScreenShareTransport
         OnShareEnded = null;
         OnShareReplaced = null;
         StopWatchdog();
-        // C-2b: stop + SendAsync 都做超时收敛，避免 Close 后 stop 帧卡 adapter
+        // stop + SendAsync 都做超时收敛，避免 Close 后 stop 帧卡 adapter
         Task.Run(() =>
         {
-            StopSendPipeline(); // C-5a: 先停发送泵，避免与下面的 SendAsync 并发 + 幽灵泵发送
+            StopSendPipeline(); // 先停发送泵，避免与下面的 SendAsync 并发 + 幽灵泵发送
             if (role == ScreenShareRole.Sender && socket != null && socket.State == WebSocketState.Open)
             {
                 try

@@ -25,7 +25,7 @@ public partial class RoomStage : UserControl
     public RoomStage()
     {
         InitializeComponent();
-        // WPF Click 路由不经任何派发器，组件创建时即绑定（计划 0521-续16-fix T1.2）
+        // WPF Click 路由不经任何派发器，组件创建时即绑定
         MemberWallPrev.Click += (_, _) => WallPrevRequested?.Invoke();
         MemberWallNext.Click += (_, _) => WallNextRequested?.Invoke();
         Loaded += (_, _) => ApplyMode();
@@ -44,7 +44,7 @@ public partial class RoomStage : UserControl
     public ScrollViewer WallScroll => MemberWallScroll;
     public Grid WallStack => MemberWallStack;
 
-    /// <summary>墙翻页栏「上一页 · i/n · 下一页」；compact=窄窗时尺寸更小(计划 0521-续16)</summary>
+    /// <summary>墙翻页栏「上一页 · i/n · 下一页」；compact=窄窗时尺寸更小</summary>
     public void SetWallPage(int page, int pageCount, bool compact)
     {
         _wallPagerCompact = compact;
@@ -53,7 +53,7 @@ public partial class RoomStage : UserControl
         bool show = pageCount > 1 && MemberWallScroll.Visibility == Visibility.Visible;
         MemberWallPager.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         if (!show) return;
-        // A3 触控热区(方案 0521-续29 §3.2)：compact 36/28、标准 40/32
+        // 触控热区：compact 36/28、标准 40/32
         int barH = compact ? 36 : 40, btn = compact ? 28 : 32;
         MemberWallPager.Height = barH;
         MemberWallPrev.Width = MemberWallPrev.Height = btn;
@@ -107,7 +107,7 @@ public partial class RoomStage : UserControl
         MemberWallScroll.Visibility = Visibility.Visible;
         ScreenLayer.Visibility = Visibility.Collapsed;
         ExtraHost.Visibility = Visibility.Collapsed;
-        // 教室态隐藏舞台状态条与「全屏」入口(计划 0521-续3)。
+        // 教室态隐藏舞台状态条与「全屏」入口。
         StagePills.Visibility = classroom ? Visibility.Collapsed : Visibility.Visible;
         StageFullscreenHost.Visibility = classroom ? Visibility.Collapsed : Visibility.Visible;
         // The dock gets the same mode, so its controls follow the classroom switch.

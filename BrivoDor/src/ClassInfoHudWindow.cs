@@ -75,7 +75,7 @@ public sealed class ClassInfoHudWindow : Window
             var hwnd = new WindowInteropHelper(this).Handle;
             bool ok = Win32.TryExcludeFromCapture(hwnd);
             NordeLixLog.D("overlay: 信息条 WDA 排除 " + (ok ? "OK" : "FAIL"));
-            ApplyClickThrough(hwnd);
+            Win32.MakeClickThrough(hwnd);
             ApplyRegion();
         };
 
@@ -313,27 +313,6 @@ public sealed class ClassInfoHudWindow : Window
     {
         Left = left;
         Top = top;
-    }
-
-    /// <summary>
-    /// Reads the current extended style and ORs in the three bits so existing styles survive; the
-    /// layered window is made fully opaque.
-    /// SetWindowPos with SWP_FRAMECHANGED applies the change without moving, resizing or activating
-    /// the window.
-    /// </summary>
-    static void ApplyClickThrough(IntPtr hwnd)
-    {
-        if (hwnd == IntPtr.Zero) return;
-        const int GWL_EXSTYLE = -20;
-        const long WS_EX_TRANSPARENT = 0x00000020L;
-        const long WS_EX_NOACTIVATE = 0x08000000L;
-        const uint SWP_NOMOVE = 0x0002, SWP_NOSIZE = 0x0001, SWP_NOACTIVATE = 0x0010, SWP_FRAMECHANGED = 0x0020;
-
-        long ex = Win32.GetWindowLong(hwnd, GWL_EXSTYLE);
-        ex |= WS_EX_TRANSPARENT | Win32.WS_EX_LAYERED | WS_EX_NOACTIVATE;
-        Win32.SetWindowLong(hwnd, GWL_EXSTYLE, ex);
-        Win32.SetLayeredWindowAttributes(hwnd, 0, 255, Win32.LWA_ALPHA);
-        Win32.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE | SWP_FRAMECHANGED);
     }
 
     /// 重测芯片尺寸(内容加载完成 / 文字宽度变化 / 显隐变化后)。

@@ -47,7 +47,7 @@ public sealed class MeetingShareHudWindow : Window
             // follows.
             var capOk = Win32.TryExcludeFromCapture(hwnd);
             NordeLixLog.D($"meeting overlay: 信息条 WDA 排除 {(capOk ? "OK" : "FAIL")}");
-            ApplyClickThrough(hwnd);
+            Win32.MakeClickThrough(hwnd);
             // The region is applied here because ApplyRegion returns early while there is no
             // handle, as happens during the constructor's ReMeasure.
             ApplyRegion();
@@ -152,17 +152,6 @@ public sealed class MeetingShareHudWindow : Window
     /// Removes all ContentWidthChanged subscribers, so later resizes call no host code.
     /// </summary>
     public void Detach() => ContentWidthChanged = null;
-
-    private static void ApplyClickThrough(IntPtr hwnd)
-    {
-        if (hwnd == IntPtr.Zero)
-            return;
-        var ex = Win32.GetWindowLong(hwnd, Win32.GWL_EXSTYLE);
-        ex |= Win32.WS_EX_TRANSPARENT | Win32.WS_EX_LAYERED | Win32.WS_EX_NOACTIVATE;
-        Win32.SetWindowLong(hwnd, Win32.GWL_EXSTYLE, ex);
-        Win32.SetLayeredWindowAttributes(hwnd, 0, 255, Win32.LWA_ALPHA);
-        Win32.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOACTIVATE | Win32.SWP_FRAMECHANGED);
-    }
 
     private void ApplyRegion()
     {

@@ -83,6 +83,20 @@ public static class Win32
     public static bool TryExcludeFromCapture(IntPtr hWnd) =>
         hWnd != IntPtr.Zero && SetWindowDisplayAffinity(hWnd, WDA_EXCLUDEFROMCAPTURE);
 
+    /// <summary>
+    /// Lets clicks pass through the window without it taking focus. WS_EX_TRANSPARENT passes clicks
+    /// on only for a layered window, so the window is also made layered and kept fully opaque; the
+    /// existing extended styles stay, and SWP_FRAMECHANGED applies the change without moving,
+    /// resizing or activating the window.
+    /// </summary>
+    public static void MakeClickThrough(IntPtr hWnd)
+    {
+        if (hWnd == IntPtr.Zero) return;
+        SetWindowLong(hWnd, GWL_EXSTYLE, GetWindowLong(hWnd, GWL_EXSTYLE) | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_NOACTIVATE);
+        SetLayeredWindowAttributes(hWnd, 0, 255, LWA_ALPHA);
+        SetWindowPos(hWnd, IntPtr.Zero, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_FRAMECHANGED);
+    }
+
     /// <summary>Client width of a video host window in pixels, 0 when it has none.</summary>
     public static int VideoHostWidth(IntPtr hWnd)
     {

@@ -45,7 +45,7 @@ public sealed class NetworkWarningWindow : Window
             var hwnd = new WindowInteropHelper(this).Handle;
             var capOk = Win32.TryExcludeFromCapture(hwnd);
             NordeLixLog.D($"overlay: 网络不佳提示 WDA 排除 {(capOk ? "OK" : "FAIL")}");
-            ApplyClickThrough(hwnd);
+            Win32.MakeClickThrough(hwnd);
             // The region needs the handle, so it is applied here as well as after each width
             // change.
             ApplyRegion();
@@ -93,16 +93,6 @@ public sealed class NetworkWarningWindow : Window
         // the next Show.
         if (IsVisible)
             Hide();
-    }
-
-    private static void ApplyClickThrough(IntPtr hwnd)
-    {
-        if (hwnd == IntPtr.Zero)
-            return;
-        var ex = Win32.GetWindowLong(hwnd, Win32.GWL_EXSTYLE);
-        ex |= Win32.WS_EX_TRANSPARENT | Win32.WS_EX_NOACTIVATE;
-        Win32.SetWindowLong(hwnd, Win32.GWL_EXSTYLE, ex);
-        Win32.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOACTIVATE | Win32.SWP_FRAMECHANGED);
     }
 
     /// <summary>Width/Height 是 DIP,×M11 换物理像素,按当前尺寸设圆角窗口区域。</summary>

@@ -134,11 +134,7 @@ public partial class HomeWindow : Window
             // Reached when code is nonzero, data is missing or not an object, or the token is
             // absent. If code is 0 in that last case, the message is thrown as a plain
             // InvalidOperationException.
-            var code = GetInt(root, "code", 0);
-            var msg = ErrorMsg(root) ?? "验证失败";
-            // 非 0 code 携带具体业务错误码上抛。
-            if (code != 0) throw new BizApiException(code, msg);
-            throw new InvalidOperationException(msg);
+            throw EnvelopeFailure(root, "验证失败");
         }
         catch (JsonException)
         {
@@ -173,10 +169,7 @@ public partial class HomeWindow : Window
             using var doc = JsonDocument.Parse(raw);
             if (TryGetData(doc.RootElement, out var d))
                 return ParseResolvedData(d);
-            var bizCode = GetInt(doc.RootElement, "code", 0);
-            var msg = ErrorMsg(doc.RootElement) ?? "解析失败";
-            if (bizCode != 0) throw new BizApiException(bizCode, msg);
-            throw new InvalidOperationException(msg);
+            throw EnvelopeFailure(doc.RootElement, "解析失败");
         }
         catch (JsonException)
         {
@@ -242,15 +235,11 @@ public partial class HomeWindow : Window
         {
             using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;
-            // A response without a code field is never treated as success, even when it parses.
-            var hasCode = root.TryGetProperty("code", out var c);
-            var code = hasCode ? GetInt(root, "code", 0) : 0;
-            if (hasCode && GetInt(root, "code", 1) == 0)
+            // A response without a code field is never treated as success, even when it parses:
+            // the fallback 1 stands for a missing or unreadable code.
+            if (GetInt(root, "code", 1) == 0)
                 return JsonDocument.Parse(root.GetRawText());
-            var msg = ErrorMsg(root) ?? "请求失败";
-            // A nonzero code keeps its value in BizApiException so callers can branch on it; the
-            // message falls back to a generic text when none is sent.
-            throw code != 0 ? new BizApiException(code, msg) : new InvalidOperationException(msg);
+            throw EnvelopeFailure(root, "请求失败");
         }
         catch (JsonException)
         {
@@ -272,6 +261,19 @@ public partial class HomeWindow : Window
             return true;
         }
         return false;
+    }
+
+    /// <summary>
+    /// The failure a non-success envelope stands for. A nonzero code keeps its value in
+    /// BizApiException so callers can branch on it (非 0 code 携带具体业务错误码上抛); a missing or
+    /// zero code gives a plain InvalidOperationException. The message falls back to the given text
+    /// when none is sent.
+    /// </summary>
+    private static Exception EnvelopeFailure(JsonElement root, string fallbackMessage)
+    {
+        var code = GetInt(root, "code", 0);
+        var msg = ErrorMsg(root) ?? fallbackMessage;
+        return code != 0 ? new BizApiException(code, msg) : new InvalidOperationException(msg);
     }
 
     private static string? ErrorMsg(JsonElement root)

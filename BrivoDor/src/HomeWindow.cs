@@ -655,12 +655,8 @@ public partial class HomeWindow : Window
             MessageBox.Show(this, ex.Message, "小统智学");
         }
         // A meeting number deferred during this join is opened once the join ends without a class.
-        string pending = _pendingMeetingNo;
-        if (pending != null && _classroom == null && !_joining && !_closed)
-        {
-            _pendingMeetingNo = null;
-            OpenMeetingOrClass(pending);
-        }
+        if (_classroom == null && !_joining && !_closed)
+            OpenPendingMeetingNo();
     }
 
     private static bool IsExpectedJoinFailure(Exception ex)
@@ -849,12 +845,20 @@ public partial class HomeWindow : Window
             return;
 
         LoadBusinessAfterLoginAsync();
+        OpenPendingMeetingNo();
+    }
+
+    /// <summary>
+    /// The deferred meeting number is cleared before it is opened, so it is not opened a second
+    /// time.
+    /// </summary>
+    private void OpenPendingMeetingNo()
+    {
         string pending = _pendingMeetingNo;
-        if (pending != null)
-        {
-            _pendingMeetingNo = null;
-            OpenMeetingOrClass(pending);
-        }
+        if (pending == null)
+            return;
+        _pendingMeetingNo = null;
+        OpenMeetingOrClass(pending);
     }
 
     private void EnsureHomeVisible()

@@ -91,6 +91,19 @@ public static class FfmpegCodec
             throw new System.InvalidOperationException($"FFmpeg 调用失败(ret={ret})");
     }
 
+    /// <summary>
+    /// Opens a freshly allocated codec context for a session constructor. On failure the context is
+    /// freed before the error is thrown, since the constructor never returns a session that could
+    /// free it in Dispose.
+    /// </summary>
+    private static unsafe void OpenOrFree(AVCodecContext* ctx, AVCodec* codec)
+    {
+        var ret = ffmpeg.avcodec_open2(ctx, codec, null);
+        if (ret >= 0) return;
+        ffmpeg.avcodec_free_context(&ctx);
+        ret.ThrowExceptionIfError();
+    }
+
     #region HEVC encoder (sender side)
 
     /// <summary>
@@ -142,13 +155,7 @@ public static class FfmpegCodec
             ffmpeg.av_opt_set(_ctx->priv_data, "preset", "ultrafast", 0);
             ffmpeg.av_opt_set(_ctx->priv_data, "tune", "zerolatency", 0);
 
-            var openRet = ffmpeg.avcodec_open2(_ctx, codec, null);
-            if (openRet < 0)
-            {
-                var ctx = _ctx;
-                ffmpeg.avcodec_free_context(&ctx);
-                openRet.ThrowExceptionIfError();
-            }
+            OpenOrFree(_ctx, codec);
 
             _frame = ffmpeg.av_frame_alloc();
             _frame->width = width;
@@ -329,13 +336,7 @@ public static class FfmpegCodec
                 TryEnableHardware();
             // Opening comes after the optional device is attached, because hw_device_ctx has to be
             // on the context before avcodec_open2.
-            var openRet = ffmpeg.avcodec_open2(_ctx, codec, null);
-            if (openRet < 0)
-            {
-                var ctx = _ctx;
-                ffmpeg.avcodec_free_context(&ctx);
-                openRet.ThrowExceptionIfError();
-            }
+            OpenOrFree(_ctx, codec);
             _frame = ffmpeg.av_frame_alloc();
             _swFrame = ffmpeg.av_frame_alloc();
             _packet = ffmpeg.av_packet_alloc();

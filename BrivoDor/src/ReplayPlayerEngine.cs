@@ -135,9 +135,8 @@ public sealed class ReplayPlayerEngine : IDisposable
         // Independent tiles keep their flag (so Play resumes them) and their players pause here.
         foreach (var tile in Tiles)
         {
-            if (!Independent) { ApplyPlayState(tile); continue; }
-            if (tile.MainPlayer is { } mp) SetPlaying(tile, mp, false);
-            if (tile.AudioPlayer is { } amp) SetPlaying(tile, amp, false, isAudio: true);
+            if (Independent) PausePlayers(tile);
+            else ApplyPlayState(tile);
         }
     }
 
@@ -489,6 +488,12 @@ public sealed class ReplayPlayerEngine : IDisposable
     void PauseTile(ReplayTileState tile)
     {
         tile.Playing = false;
+        PausePlayers(tile);
+    }
+
+    /// <summary>Pauses the tile's players and leaves its own Playing flag as it is.</summary>
+    void PausePlayers(ReplayTileState tile)
+    {
         if (tile.MainPlayer is { } mp) SetPlaying(tile, mp, false);
         if (tile.AudioPlayer is { } amp) SetPlaying(tile, amp, false, isAudio: true);
     }
